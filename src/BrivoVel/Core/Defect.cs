@@ -1,0 +1,10 @@
+namespace BrivoVel.Core
+{
+    public class Defect
+    {
+        public Defect()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using Cutsom.Net;
+using BrivoVel.Core.API;
+using BrivoVel.Core.Views;
+using BrivoVel.Core.Views.Classes;
+using Newtonsoft.Json;
+using System.Data.SQLite;
+using System.Resources;
+namespace BrivoVel.Core
+{
+    // ConnetcionStatus
+    public enum ConnetcionStatus
+    {
+        // Deconectat.
+        Offilne = 0,
+        // Ocupat.
+        Busy = 1,
+        // Conectat.
+        Online = 2
+    }
+    // delegate - ManagerConnectionChangeStatusEvent
+    public delegate void ManagerConnectionChangeStatusEvent(object sender, ConnetcionStatus connectionStatus);
+    // delegate - ManagerEndCompetitionEvent
+    public delegate void ManagerEndCompetitionEvent(object sender);
+    // delegate - ManagerIdentifyCompletedEvent
+    public delegate void ManagerIdentifyCompletedEvent(object sender);
+}

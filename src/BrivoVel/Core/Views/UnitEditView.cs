@@ -1,0 +1,125 @@
+using BrivoVel.Core.Views.Classes;
+using System;
+using System.Data.SQLite;
+using System.Windows.Forms;
+
+namespace BrivoVel.Core.Views
+{
+    /// <summary>
+    /// Form view that renames an existing unit; Tag must hold the unit id as a boxed long.
+    /// </summary>
+    internal class UnitEditView : UnitFormView
+    {
+        public UnitEditView()
+        {
+            this.Id = 13;
+            this.Name = UnitEditName;
+        }
+
+        public override string GetContent()
+        {
+            return PrepareContent(base.GetContent(), "unit_form");
+        }
+
+        public override void Init()
+        {
+            base.Init();
+
+            // set empty unit
+            Unit unit = new Unit();
+            // Tag must be a long; a boxed int throws on this unbox.
+            unit.Id = (long)this.Tag;
+
+            // get unit
+            this.LoadUnit(unit);
+
+            // setup fields
+            this.HTMLView.Document.GetElementById("title").InnerText = "Edit unit";
+            this.SetInputValueById("name", unit.Name);           
+        }
+
+        protected override bool SaveAction()
+        {
+            Unit unit;
+            if (this.GetValidUnit(out unit) && this.Save(unit))
+            {
+                return true;
+            }
+            return false;
+        }
+
+        protected override void RedirectAction()
+        {
+            this.OnChangeView(UnitListName);
+        }
+
+        /// <summary>
+        /// Fills the given unit in place and returns whether a row was found; errors are logged and
+        /// reported as not found.
+        /// </summary>
+        private bool LoadUnit(Unit unit)
+        {
+            bool found = false;
+            this.View.Connection.Open();
+            try
+            {
+                using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                {
+                    command.CommandText = "SELECT status_id, name FROM unit WHERE id = @id";
+                    command.Parameters.AddWithValue("id", unit.Id);
+                    using (SQLiteDataReader reader = command.ExecuteReader())
+                    {
+                        if (reader.Read())
+                        {
+                            found = true;
+                            unit.Status = (UnitStatus)reader.GetInt32(0);
+                            unit.Name = reader.GetString(1);
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                LogFile.Write(e);
+            }
+            finally
+            {
+                this.View.Connection.Close();
+            }
+            return found;
+        }
+
+        /// <summary>
+        /// Updates only the name; the status stays as it was.
+        /// </summary>
+        private bool Save(Unit unit)
+        {
+            this.View.Connection.Open();
+            SQLiteTransaction transaction = this.View.Connection.BeginTransaction();
+            try
+            {
+                // set name
+                using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                {
+                    command.Transaction = transaction;
+                    command.CommandText = "UPDATE unit SET name=@name WHERE id = @id";
+                    command.Parameters.AddWithValue("name", unit.Name);
+                    command.Parameters.AddWithValue("id", unit.Id);
+                    command.ExecuteNonQuery();
+                }
+                transaction.Commit();
+            }
+            catch (Exception e)
+            {
+                transaction.Rollback();
+                LogFile.Write(e);
+                return false;
+            }
+            finally
+            {
+                this.View.Connection.Close();
+            }
+            return true;
+        }
+    }
+}
