@@ -87,7 +87,7 @@ namespace BrivoVel.Core
                         "GROUP BY u.id";
 
                     command.Parameters.AddWithValue("username", username.ToLower());
-                    command.Parameters.AddWithValue("status_id", (int)UserStatus.Inactive);
+                    command.Parameters.AddWithValue("status_id", (int)UserStatus.Deleted);
 
                     using (SQLiteDataReader reader = command.ExecuteReader())
                     {

@@ -17,10 +17,4 @@ namespace BrivoVel.Core
         // Conectat.
         Online = 2
     }
-    // delegate - ManagerConnectionChangeStatusEvent
-    public delegate void ManagerConnectionChangeStatusEvent(object sender, ConnetcionStatus connectionStatus);
-    // delegate - ManagerEndCompetitionEvent
-    public delegate void ManagerEndCompetitionEvent(object sender);
-    // delegate - ManagerIdentifyCompletedEvent
-    public delegate void ManagerIdentifyCompletedEvent(object sender);
 }

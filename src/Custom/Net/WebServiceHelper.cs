@@ -1,4 +1,3 @@
-using Custom.Common;
 using Custom.Net;
 using Newtonsoft.Json;
 using System.Data.SQLite;

@@ -1,6 +1,4 @@
-using Custom.Common;
 using Custom.Component;
-using Custom.Database;
 using Custom.Net;
 using System.Data.SQLite;
 using System.Net.Http;

@@ -12,7 +12,7 @@ namespace BrivoVel.Core.API
     {
         public ProviderAPI() : base()
         {
-            Id = (uint)Views.ViewType.Provider;
+            Id = 103;
             Name = "provider";
         }
 
@@ -95,7 +95,7 @@ namespace BrivoVel.Core.API
                         + " WHERE status_id!=@status_id GROUP BY p.id ORDER BY p.name";
                     cmd.Parameters.AddWithValue("status_id", (int)ProviderStatus.Deleted);
                     cmd.Parameters.AddWithValue("u_status_id", (int)UserStatus.Deleted);
-                    cmd.Parameters.AddWithValue("cr_status_id", (int)CrStatus.Deleted);
+                    cmd.Parameters.AddWithValue("cr_status_id", (int)CRStatus.Deleted);
 
                     using (SQLiteDataReader r = cmd.ExecuteReader())
                     {
@@ -143,7 +143,7 @@ namespace BrivoVel.Core.API
                         + " WHERE status_id!=@status_id AND p.id = @id";
                     cmd.Parameters.AddWithValue("status_id", (int)ProviderStatus.Deleted);
                     cmd.Parameters.AddWithValue("u_status_id", (int)UserStatus.Deleted);
-                    cmd.Parameters.AddWithValue("cr_status_id", (int)CrStatus.Deleted);
+                    cmd.Parameters.AddWithValue("cr_status_id", (int)CRStatus.Deleted);
                     // The deleted-status filter means a soft-deleted provider cannot be loaded by
                     // id.
                     cmd.Parameters.AddWithValue("id", provider.Id);
@@ -229,7 +229,7 @@ namespace BrivoVel.Core.API
                 {
                     cmd.Transaction = transaction;
                     cmd.CommandText = "INSERT INTO provider (status_id, name, price) VALUES (@status_id, @name, @price)";
-                    cmd.Parameters.AddWithValue("status_id", (int)ProviderStatus.OK);
+                    cmd.Parameters.AddWithValue("status_id", (int)ProviderStatus.Active);
                     cmd.Parameters.AddWithValue("name", provider.Name);
                     cmd.Parameters.AddWithValue("price", provider.Price);
                     cmd.ExecuteNonQuery();
@@ -274,7 +274,7 @@ namespace BrivoVel.Core.API
                         + " WHERE status_id!=@status_id AND p.id = @id";
                     cmd.Parameters.AddWithValue("status_id", (int)ProviderStatus.Deleted);
                     cmd.Parameters.AddWithValue("u_status_id", (int)UserStatus.Deleted);
-                    cmd.Parameters.AddWithValue("cr_status_id", (int)CrStatus.Deleted);
+                    cmd.Parameters.AddWithValue("cr_status_id", (int)CRStatus.Deleted);
                     cmd.Parameters.AddWithValue("id", id);
 
                     using (SQLiteDataReader r = cmd.ExecuteReader())
@@ -327,11 +327,11 @@ namespace BrivoVel.Core.API
                 {
                     // This joins the enum values into a comma list for the IN clause, for example
                     // "1,2,3,4,5" if the statuses were numbered 1 to 5.
-                    string statusIds = (int)CrStatus.StandardApproving
-                        + "," + (int)CrStatus.UrgentApproving
-                        + "," + (int)CrStatus.WaitProvider
-                        + "," + (int)CrStatus.InProcess
-                        + "," + (int)CrStatus.Pending;
+                    string statusIds = (int)CRStatus.Draft
+                        + "," + (int)CRStatus.New
+                        + "," + (int)CRStatus.Rejected
+                        + "," + (int)CRStatus.ToComplete
+                        + "," + (int)CRStatus.Approved;
                     cmd.Transaction = transaction;
                     // Only change requests in the listed open statuses that already carry a price
                     // take the new price. Requests in any other status, and requests with a null

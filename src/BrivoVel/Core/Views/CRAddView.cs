@@ -1,3 +1,4 @@
+using BrivoVel.Custom;
 using System;
 using System.Data.SQLite;
 
@@ -13,7 +14,7 @@ namespace BrivoVel.Core.Views
 
         public CRAddView()
         {
-            Id = (uint)View.CRAdd;
+            Id = 18;
             Name = CRAddName;
         }
 
@@ -93,8 +94,8 @@ namespace BrivoVel.Core.Views
             {
                 using (SQLiteCommand statement = new SQLiteCommand(View.Connection))
                 {
-                    int[] targetNoActiveCRStatuses = { (int)Classes.CRStatus.Cancelled,
-                                               (int)Classes.CRStatus.Closed,
+                    int[] targetNoActiveCRStatuses = { (int)Classes.CRStatus.Archived,
+                                               (int)Classes.CRStatus.Rejected,
                                                (int)Classes.CRStatus.Deleted };
 
                     string noActiveCRStatuses = string.Join(",", targetNoActiveCRStatuses);
@@ -125,7 +126,7 @@ namespace BrivoVel.Core.Views
             }
             catch (Exception e)
             {
-                BrivoVel.LogFile.Write(e);
+                LogFile.Write(e);
                 return false;
             }
             finally
@@ -279,7 +280,7 @@ namespace BrivoVel.Core.Views
             catch (Exception e)
             {
                 transaction.Rollback();
-                BrivoVel.LogFile.Write(e);
+                LogFile.Write(e);
                 return false;
             }
             finally

@@ -23,10 +23,10 @@ namespace BrivoVel.Core.Views
         {
             this.Providers.Clear();
             // load providers
-            this.View.Connection.Open();
+            View.Connection.Open();
             try
             {
-                using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
                     command.CommandText = "SELECT id, name, price FROM provider WHERE status_id != @status_id ORDER BY name";
                     command.Parameters.AddWithValue("status_id", (int)ProviderStatus.Deleted);
@@ -50,7 +50,7 @@ namespace BrivoVel.Core.Views
             }
             finally
             {
-                this.View.Connection.Close();
+                View.Connection.Close();
             }
             return true;
         }
@@ -60,8 +60,8 @@ namespace BrivoVel.Core.Views
         /// </summary>
         protected bool ChangeStatus(CR cr)
         {
-            this.View.Connection.Open();
-            SQLiteTransaction transaction = this.View.Connection.BeginTransaction();
+            View.Connection.Open();
+            SQLiteTransaction transaction = View.Connection.BeginTransaction();
             // One timestamp is used for modify_date and for the history row, so the two always
             // match.
             DateTime date = DateTime.Now;
@@ -69,7 +69,7 @@ namespace BrivoVel.Core.Views
             {
                 bool changedStatus = false;
                 // set status
-                using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
                     command.Transaction = transaction;
                     // The status_id condition turns a same-status update into a no-op, which stops
@@ -86,7 +86,7 @@ namespace BrivoVel.Core.Views
                 // add status in history
                 if (changedStatus && cr.Status != CRStatus.Deleted)
                 {
-                    using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                    using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                     {
                         command.Transaction = transaction;
                         command.CommandText = "INSERT INTO cr_history (status_id, cr_id, user_id, date) VALUES (@status_id, @cr_id, @user_id, @date)";
@@ -107,7 +107,7 @@ namespace BrivoVel.Core.Views
             }
             finally
             {
-                this.View.Connection.Close();
+                View.Connection.Close();
             }
             return true;
         }
@@ -118,14 +118,14 @@ namespace BrivoVel.Core.Views
         /// </summary>
         protected bool ChangeStatusForRelated(CR cr)
         {
-            this.View.Connection.Open();
-            SQLiteTransaction transaction = this.View.Connection.BeginTransaction();
+            View.Connection.Open();
+            SQLiteTransaction transaction = View.Connection.BeginTransaction();
             DateTime date = DateTime.Now;
             try
             {
                 // get related CR ids
                 List<long> ids = new List<long>();
-                using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
                     // This select sets no transaction; rows that are already deleted are left out,
                     // so deleting does not revive them.
@@ -148,7 +148,7 @@ namespace BrivoVel.Core.Views
                 if (ids.Count > 0)
                 {
                     // set status
-                    using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                    using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                     {
                         command.Transaction = transaction;
                         command.CommandText = "UPDATE cr SET status_id=@status_id, modify_date=@modify_date WHERE id IN(" + String.Join(",", ids) + ")";
@@ -160,7 +160,7 @@ namespace BrivoVel.Core.Views
                     // add status in history
                     foreach (long id in ids)
                     {
-                        using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                        using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                         {
                             command.Transaction = transaction;
                             command.CommandText = "INSERT INTO cr_history (status_id, cr_id, user_id, date) VALUES (@status_id, @cr_id, @user_id, @date)";
@@ -182,7 +182,7 @@ namespace BrivoVel.Core.Views
             }
             finally
             {
-                this.View.Connection.Close();
+                View.Connection.Close();
             }
             return true;
         }

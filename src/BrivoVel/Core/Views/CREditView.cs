@@ -55,19 +55,19 @@ namespace BrivoVel.Core.Views
                 // Null if the request has no question, in which case saving an answer would throw
                 // inside the transaction and roll back.
                 ParentComment = GetLastQuestionComment(cr);
-                this.HTMLView.Document.GetElementById("end_row").Hide();
+                HTMLView.Document.GetElementById("end_row").Hide();
             }
             else
             {
-                this.HTMLView.Document.GetElementById("comment_row").Hide();
+                HTMLView.Document.GetElementById("comment_row").Hide();
             }
 
             // setup form
-            this.HTMLView.Document.GetElementById("title").InnerText = "Edit CR";
+            HTMLView.Document.GetElementById("title").InnerText = "Edit CR";
             this.FillFields(cr);
 
             // fill providers list
-            HtmlElement ProvidersSelectField = this.HTMLView.Document.GetElementById("provider");
+            HtmlElement ProvidersSelectField = HTMLView.Document.GetElementById("provider");
             for (int i = 0; i < this.Providers.Count; i++)
             {
                 // Option values are indexes into Providers; the request's current provider is
@@ -111,12 +111,12 @@ namespace BrivoVel.Core.Views
             comment = this.GetInputValueById("comment").Trim();
             
             // do validations
-            HtmlElement commentInput = this.HTMLView.Document.GetElementById("comment");
-            HtmlElement commentError = this.HTMLView.Document.GetElementById("comment_error");
+            HtmlElement commentInput = HTMLView.Document.GetElementById("comment");
+            HtmlElement commentError = HTMLView.Document.GetElementById("comment_error");
             if (comment.Length == 0)
             {
                 commentInput.AddClass("is-invalid");
-                commentError.InnerText = this.View.ResourceManager.GetString("requiredError");
+                commentError.InnerText = View.ResourceManager.GetString("requiredError");
                 isValid = false;
             }
             else
@@ -144,11 +144,11 @@ namespace BrivoVel.Core.Views
             CRComment comment = null;
 
             // load comment for edit
-            this.View.Connection.Open();
+            View.Connection.Open();
             try
             {
                 // get comment
-                using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
                     command.CommandText = "SELECT id, date, content FROM cr_comment WHERE cr_id = @cr_id AND type_id = @type_id ORDER BY date DESC LIMIT 0,1";
                     command.Parameters.AddWithValue("cr_id", cr.Id);
@@ -171,7 +171,7 @@ namespace BrivoVel.Core.Views
             }
             finally
             {
-                this.View.Connection.Close();
+                View.Connection.Close();
             }
             return comment;
         }
@@ -187,12 +187,12 @@ namespace BrivoVel.Core.Views
         /// </summary>
         private bool Save(CR cr, string comment)
         {
-            this.View.Connection.Open();
-            SQLiteTransaction transaction = this.View.Connection.BeginTransaction();
+            View.Connection.Open();
+            SQLiteTransaction transaction = View.Connection.BeginTransaction();
             try
             {
                 // set new status
-                using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
                     command.Transaction = transaction;
                     command.CommandText = "UPDATE cr SET status_id=@status_id, provider_id=@provider_id, modify_date=@modify_date, number=@number, name=@name, description=@description, reason=@reason, financial_sources=@financial_sources, risk=@risk WHERE id = @id";
@@ -210,7 +210,7 @@ namespace BrivoVel.Core.Views
                 }
 
                 // add status in history
-                using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
                     command.Transaction = transaction;
                     command.CommandText = "INSERT INTO cr_history (status_id, cr_id, user_id, date) VALUES (@status_id, @cr_id, @user_id, @date)";
@@ -224,14 +224,14 @@ namespace BrivoVel.Core.Views
 
                 if (comment != null)
                 {
-                    using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                    using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                     {
                         command.Transaction = transaction;
                         command.CommandText = "INSERT INTO cr_comment (cr_id, user_id, parent_id, status_id, type_id, can_delete, date, content) VALUES (@cr_id, @user_id, @parent_id, @status_id, @type_id, @can_delete, @date, @content)";
                         command.Parameters.AddWithValue("parent_id", this.ParentComment.Id);
                         command.Parameters.AddWithValue("cr_id", cr.Id);
                         command.Parameters.AddWithValue("user_id", LayoutView.LoggedUser.Id);
-                        command.Parameters.AddWithValue("status_id", (int)CRCommentStatus.Visible);
+                        command.Parameters.AddWithValue("status_id", (int)CRCommentStatus.Published);
                         command.Parameters.AddWithValue("type_id", (int)CRCommentType.Answer);
                         // Answers are stored with can_delete false and as visible.
                         command.Parameters.AddWithValue("can_delete", false);
@@ -251,7 +251,7 @@ namespace BrivoVel.Core.Views
             }
             finally
             {
-                this.View.Connection.Close();
+                View.Connection.Close();
             }
             return true;
         }

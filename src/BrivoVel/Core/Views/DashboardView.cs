@@ -31,10 +31,10 @@ namespace BrivoVel.Core.Views
             // Status ids are joined into SQL lists once. They come from enum values, not user
             // input, so they are concatenated into the queries. Employees see everything except
             // these two statuses.
-            EmployeeCRNoStatues = ((int)Classes.CRStatus.Archived) + ", " + ((int)Classes.CRStatus.Period);
+            EmployeeCRNoStatues = ((int)Classes.CRStatus.Archived) + ", " + ((int)Classes.CRStatus.Archived);
             // Providers only see requests at or after the pricing stage.
-            ProviderCRStatues = ((int)Classes.CRStatus.Approved) + ", " + ((int)Classes.CRStatus.Ordered) + ", "
-                + ((int)Classes.CRStatus.QAForwarded) + ", " + ((int)Classes.CRStatus.Finished) + ", "
+            ProviderCRStatues = ((int)Classes.CRStatus.Approved) + ", " + ((int)Classes.CRStatus.ToOrder) + ", "
+                + ((int)Classes.CRStatus.Forwarded) + ", " + ((int)Classes.CRStatus.Process) + ", "
                 + ((int)Classes.CRStatus.Priced);
         }
 
@@ -56,10 +56,10 @@ namespace BrivoVel.Core.Views
             // pre-fill.
             Dictionary<int, int> cs = GetCRStatuesStatistics();
             HTMLView.Document.GetElementById("cr_approved").InnerText = cs[(int)Classes.CRStatus.Approved].ToString();
-            HTMLView.Document.GetElementById("cr_forwarded").InnerText = cs[(int)Classes.CRStatus.QAForwarded].ToString();
+            HTMLView.Document.GetElementById("cr_forwarded").InnerText = cs[(int)Classes.CRStatus.Forwarded].ToString();
             HTMLView.Document.GetElementById("cr_priced").InnerText = cs[(int)Classes.CRStatus.Priced].ToString();
-            HTMLView.Document.GetElementById("cr_to_order").InnerText = cs[(int)Classes.CRStatus.Ordered].ToString();
-            HTMLView.Document.GetElementById("cr_process").InnerText = cs[(int)Classes.CRStatus.Finished].ToString();
+            HTMLView.Document.GetElementById("cr_to_order").InnerText = cs[(int)Classes.CRStatus.ToOrder].ToString();
+            HTMLView.Document.GetElementById("cr_process").InnerText = cs[(int)Classes.CRStatus.Process].ToString();
 
             // Employees and admins get the early and late stages. Providers see only the five
             // shared counts above.
@@ -69,11 +69,11 @@ namespace BrivoVel.Core.Views
             {
                 HTMLView.Document.GetElementById("cr_draft").InnerText = cs[(int)Classes.CRStatus.Draft].ToString();
                 HTMLView.Document.GetElementById("cr_new").InnerText = cs[(int)Classes.CRStatus.New].ToString();
-                HTMLView.Document.GetElementById("cr_rejected").InnerText = cs[(int)Classes.CRStatus.QARejected].ToString();
-                HTMLView.Document.GetElementById("cr_to_complete").InnerText = cs[(int)Classes.CRStatus.ProviderSelected].ToString();
-                HTMLView.Document.GetElementById("cr_completed").InnerText = cs[(int)Classes.CRStatus.ProviderApproved].ToString();
-                HTMLView.Document.GetElementById("cr_finished").InnerText = cs[(int)Classes.CRStatus.Received].ToString();
-                HTMLView.Document.GetElementById("cr_received").InnerText = cs[(int)Classes.CRStatus.Received2].ToString();
+                HTMLView.Document.GetElementById("cr_rejected").InnerText = cs[(int)Classes.CRStatus.Rejected].ToString();
+                HTMLView.Document.GetElementById("cr_to_complete").InnerText = cs[(int)Classes.CRStatus.ToComplete].ToString();
+                HTMLView.Document.GetElementById("cr_completed").InnerText = cs[(int)Classes.CRStatus.Completed].ToString();
+                HTMLView.Document.GetElementById("cr_finished").InnerText = cs[(int)Classes.CRStatus.Finished].ToString();
+                HTMLView.Document.GetElementById("cr_received").InnerText = cs[(int)Classes.CRStatus.Received].ToString();
                 HTMLView.Document.GetElementById("cr_draft_row").Show();
                 HTMLView.Document.GetElementById("cr_new_row").Show();
                 HTMLView.Document.GetElementById("cr_rejected_row").Show();
@@ -109,7 +109,7 @@ namespace BrivoVel.Core.Views
 
                     // Period is one of the statuses hidden from employees, so its count is shown
                     // only to admins.
-                    HTMLView.Document.GetElementById("cr_archive").InnerText = cs[(int)Classes.CRStatus.Period].ToString();
+                    HTMLView.Document.GetElementById("cr_archive").InnerText = cs[(int)Classes.CRStatus.Archived].ToString();
                     HTMLView.Document.GetElementById("cr_archive_row").Show();
                 }
             }

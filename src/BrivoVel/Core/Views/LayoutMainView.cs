@@ -1,3 +1,4 @@
+using BrivoVel.Custom;
 using System.Windows.Forms;
 
 namespace BrivoVel.Core.Views

@@ -11,7 +11,7 @@ namespace BrivoVel.Core.Views
     {
         public ProviderAddView()
         {
-            Id = (uint)View.ProviderAdd;
+            Id = 15;
             Name = ProviderAddName;
         }
 
@@ -84,7 +84,7 @@ namespace BrivoVel.Core.Views
             {
                 // Errors are logged rather than thrown; the caller only sees false.
                 transaction.Rollback();
-                BrivoVel.LogFile.Write(e);
+                LogFile.Write(e);
                 return false;
             }
             finally

@@ -11,7 +11,7 @@ namespace BrivoVel.Core.Views
     {
         public ProviderEditView()
         {
-            Id = (uint)View.ProviderEdit;
+            Id = 16;
             Name = ProviderEditName;
         }
 
@@ -85,7 +85,7 @@ namespace BrivoVel.Core.Views
             }
             catch (Exception e)
             {
-                BrivoVel.LogFile.Write(e);
+                LogFile.Write(e);
             }
             finally
             {
@@ -123,11 +123,11 @@ namespace BrivoVel.Core.Views
                 {
                     // Only requests in these statuses follow the new provider price. Requests in
                     // any other status keep the price they were saved with.
-                    int[] targetCRStatuses = { (int)Classes.CRStatus.Created,
-                                               (int)Classes.CRStatus.Edited,
+                    int[] targetCRStatuses = { (int)Classes.CRStatus.Draft,
+                                               (int)Classes.CRStatus.New,
                                                (int)Classes.CRStatus.Rejected,
-                                               (int)Classes.CRStatus.Returned,
-                                               (int)Classes.CRStatus.Cancelled };
+                                               (int)Classes.CRStatus.ToComplete,
+                                               (int)Classes.CRStatus.Approved };
 
                     statement.Transaction = transaction;
                     // The status list is concatenated into the SQL rather than passed as a
@@ -149,7 +149,7 @@ namespace BrivoVel.Core.Views
             catch (Exception e)
             {
                 transaction.Rollback();
-                BrivoVel.LogFile.Write(e);
+                LogFile.Write(e);
                 return false;
             }
             finally

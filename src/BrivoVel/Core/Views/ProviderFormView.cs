@@ -133,8 +133,8 @@ namespace BrivoVel.Core.Views
                 priceField.AddClass("is-invalid");
                 priceField_error.InnerText = string.Format(
                                                             View.ResourceManager.GetString("rangeOfNumbersError"),
-                                                            (0.01M).ToNumber(2),
-                                                            (9999999999.99M).ToNumber(2)
+                                                            ToNumber(0.01M, 2),
+                                                            ToNumber(9999999999.99M, 2)
                                                           );
                 valid = false;
             }

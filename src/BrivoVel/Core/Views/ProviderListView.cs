@@ -30,7 +30,7 @@ namespace BrivoVel.Core.Views
 
         public ProviderListView()
         {
-            Id = (uint)View.ProviderList;
+            Id = 14;
             Name = ProviderListName;
         }
 
@@ -75,7 +75,7 @@ namespace BrivoVel.Core.Views
                     System.Windows.Forms.HtmlElement row = HTMLView.Document.CreateElement("tr");
                     row.SetAttribute("id", "item_" + provider.Id);
                     AppendCell(row, provider.Name, "edit_" + provider.Id, "edit", Edit_Click);
-                    AppendCell(row, provider.Price.ToCurrency());
+                    AppendCell(row, ToCurrency(provider.Price));
                     AppendCell(row, provider.NumberOfUsers.ToString());
                     AppendCell(row, provider.NumberOfCRs.ToString());
                     System.Windows.Forms.HtmlElement actionCell = HTMLView.Document.CreateElement("td");
@@ -262,7 +262,7 @@ namespace BrivoVel.Core.Views
             }
             catch (Exception e)
             {
-                BrivoVel.LogFile.Write(e);
+                LogFile.Write(e);
                 return false;
             }
             finally
@@ -300,7 +300,7 @@ namespace BrivoVel.Core.Views
             catch (System.Exception e)
             {
                 transaction.Rollback();
-                BrivoVel.LogFile.Write(e);
+                LogFile.Write(e);
                 return false;
             }
             finally

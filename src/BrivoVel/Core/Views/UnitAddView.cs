@@ -10,7 +10,7 @@ namespace BrivoVel.Core.Views
     {
         public UnitAddView()
         {
-            Id = (uint)View.UnitAdd;
+            Id = 12;
             Name = UnitAddName;
         }
 
@@ -78,7 +78,7 @@ namespace BrivoVel.Core.Views
             {
                 // Rolls back, logs and reports false; no exception reaches the caller.
                 transaction.Rollback();
-                BrivoVel.LogFile.Write(e);
+                LogFile.Write(e);
                 return false;
             }
             finally

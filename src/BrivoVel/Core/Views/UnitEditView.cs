@@ -34,7 +34,7 @@ namespace BrivoVel.Core.Views
             this.LoadUnit(unit);
 
             // setup fields
-            this.HTMLView.Document.GetElementById("title").InnerText = "Edit unit";
+            HTMLView.Document.GetElementById("title").InnerText = "Edit unit";
             this.SetInputValueById("name", unit.Name);           
         }
 
@@ -60,10 +60,10 @@ namespace BrivoVel.Core.Views
         private bool LoadUnit(Unit unit)
         {
             bool found = false;
-            this.View.Connection.Open();
+            View.Connection.Open();
             try
             {
-                using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
                     command.CommandText = "SELECT status_id, name FROM unit WHERE id = @id";
                     command.Parameters.AddWithValue("id", unit.Id);
@@ -84,7 +84,7 @@ namespace BrivoVel.Core.Views
             }
             finally
             {
-                this.View.Connection.Close();
+                View.Connection.Close();
             }
             return found;
         }
@@ -94,12 +94,12 @@ namespace BrivoVel.Core.Views
         /// </summary>
         private bool Save(Unit unit)
         {
-            this.View.Connection.Open();
-            SQLiteTransaction transaction = this.View.Connection.BeginTransaction();
+            View.Connection.Open();
+            SQLiteTransaction transaction = View.Connection.BeginTransaction();
             try
             {
                 // set name
-                using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
                     command.Transaction = transaction;
                     command.CommandText = "UPDATE unit SET name=@name WHERE id = @id";
@@ -117,7 +117,7 @@ namespace BrivoVel.Core.Views
             }
             finally
             {
-                this.View.Connection.Close();
+                View.Connection.Close();
             }
             return true;
         }

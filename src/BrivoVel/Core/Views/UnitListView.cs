@@ -33,7 +33,7 @@ namespace BrivoVel.Core.Views
 
         public UnitListView()
         {
-            Id = (uint)ViewId.UnitList;
+            Id = 11;
             Name = UnitListName;
         }
 

@@ -40,17 +40,17 @@ namespace BrivoVel.Core.Views
             {
                 // Admins belong to neither a unit nor a provider, so both selector rows are
                 // hidden.
-                this.HTMLView.Document.GetElementById("title").InnerText = "Add admin";
-                this.HTMLView.Document.GetElementById("unit_row").Hide();
-                this.HTMLView.Document.GetElementById("provider_row").Hide();
+                HTMLView.Document.GetElementById("title").InnerText = "Add admin";
+                HTMLView.Document.GetElementById("unit_row").Hide();
+                HTMLView.Document.GetElementById("provider_row").Hide();
             }
             else if (role == UserRole.Employee)
             {
-                this.HTMLView.Document.GetElementById("title").InnerText = "Add employee";
-                this.HTMLView.Document.GetElementById("provider_row").Hide();
+                HTMLView.Document.GetElementById("title").InnerText = "Add employee";
+                HTMLView.Document.GetElementById("provider_row").Hide();
 
                 // setup units list
-                HtmlElement UnitsSelectField = this.HTMLView.Document.GetElementById("unit");
+                HtmlElement UnitsSelectField = HTMLView.Document.GetElementById("unit");
                 // Option values are list indexes, not database ids, so the Units order at save
                 // time must match the order used here.
                 for (int i = 0; i < this.Units.Count; i++)
@@ -60,11 +60,11 @@ namespace BrivoVel.Core.Views
             }
             else if (role == UserRole.Provider)
             {
-                this.HTMLView.Document.GetElementById("title").InnerText = "Add provider";
-                this.HTMLView.Document.GetElementById("unit_row").Hide();
+                HTMLView.Document.GetElementById("title").InnerText = "Add provider";
+                HTMLView.Document.GetElementById("unit_row").Hide();
 
                 // setup providers list
-                HtmlElement ProvidersListField = this.HTMLView.Document.GetElementById("provider");
+                HtmlElement ProvidersListField = HTMLView.Document.GetElementById("provider");
                 // As with units, each option value is the index into Providers, so that list must
                 // not be reloaded or reordered before saving.
                 for (int i = 0; i < this.Providers.Count; i++)
@@ -74,12 +74,12 @@ namespace BrivoVel.Core.Views
             }
 
             // setup status options
-            HtmlElement StatusSelectField = this.HTMLView.Document.GetElementById("status");
+            HtmlElement StatusSelectField = HTMLView.Document.GetElementById("status");
             // Status option values are indexes into User.StatusIds, while the label comes from the
             // resource "userStatus" plus the id at that index.
             for (int i = 0; i < User.StatusIds.Length; i++)
             {
-                this.AppendOption(StatusSelectField, this.View.ResourceManager.GetString("userStatus" + User.StatusIds[i]), i.ToString());
+                this.AppendOption(StatusSelectField, View.ResourceManager.GetString("userStatus" + User.StatusIds[i]), i.ToString());
             }
         }
 
@@ -110,11 +110,11 @@ namespace BrivoVel.Core.Views
         /// </summary>
         private bool Add(User user)
         {
-            this.View.Connection.Open();
-            SQLiteTransaction transaction = this.View.Connection.BeginTransaction();
+            View.Connection.Open();
+            SQLiteTransaction transaction = View.Connection.BeginTransaction();
             try
             {
-                using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
                     command.Transaction = transaction;
                     if (user.Role == UserRole.Employee)
@@ -145,7 +145,7 @@ namespace BrivoVel.Core.Views
                     command.ExecuteNonQuery();
                     // The new row id is read before the commit, while the connection is still
                     // open; the connection is closed once the method returns.
-                    user.Id = this.View.Connection.LastInsertRowId;
+                    user.Id = View.Connection.LastInsertRowId;
                 }
                 transaction.Commit();
             }
@@ -157,7 +157,7 @@ namespace BrivoVel.Core.Views
             }
             finally
             {
-                this.View.Connection.Close();
+                View.Connection.Close();
             }
             return true;
         }

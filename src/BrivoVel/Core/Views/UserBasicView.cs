@@ -24,10 +24,10 @@ namespace BrivoVel.Core.Views
         {
             this.Units.Clear();
             // load units
-            this.View.Connection.Open();
+            View.Connection.Open();
             try
             {
-                using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
                     command.CommandText = "SELECT id, name FROM unit WHERE status_id != @status_id ORDER BY name";
                     command.Parameters.AddWithValue("status_id", (int)UnitStatus.Deleted);
@@ -50,7 +50,7 @@ namespace BrivoVel.Core.Views
             }
             finally
             {
-                this.View.Connection.Close();
+                View.Connection.Close();
             }
             return true;
         }
@@ -62,10 +62,10 @@ namespace BrivoVel.Core.Views
         {
             this.Providers.Clear();
             // load providers
-            this.View.Connection.Open();
+            View.Connection.Open();
             try
             {
-                using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
                     command.CommandText = "SELECT id, name FROM provider WHERE status_id != @status_id ORDER BY name";
                     command.Parameters.AddWithValue("status_id", (int)ProviderStatus.Deleted);
@@ -88,7 +88,7 @@ namespace BrivoVel.Core.Views
             }
             finally
             {
-                this.View.Connection.Close();
+                View.Connection.Close();
             }
             return true;
         }
@@ -99,12 +99,12 @@ namespace BrivoVel.Core.Views
         /// </summary>
         protected bool ChangeStatus(User user)
         {
-            this.View.Connection.Open();
-            SQLiteTransaction transaction = this.View.Connection.BeginTransaction();
+            View.Connection.Open();
+            SQLiteTransaction transaction = View.Connection.BeginTransaction();
             try
             {
                 // set status
-                using (SQLiteCommand command = new SQLiteCommand(this.View.Connection))
+                using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
                     command.Transaction = transaction;
                     command.CommandText = "UPDATE user SET status_id=@status_id WHERE id = @id";
@@ -122,7 +122,7 @@ namespace BrivoVel.Core.Views
             }
             finally
             {
-                this.View.Connection.Close();
+                View.Connection.Close();
             }
             return true;
         }

@@ -14,7 +14,7 @@ namespace BrivoVel.Core.Views
     {
         public UserEditView()
         {
-            Id = (uint)ViewId.UserEdit;
+            Id = 9;
             Name = UserEditName;
         }
 

@@ -317,7 +317,7 @@ namespace BrivoVel.Core.Views
                 }
                 else
                 {
-                    user.Status = User.StatusIds[index];
+                    user.Status = (UserStatus)User.StatusIds[index];
                     statusInput.RemoveClass("is-invalid");
                 }
             }

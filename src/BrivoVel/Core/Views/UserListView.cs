@@ -170,9 +170,9 @@ namespace BrivoVel.Core.Views
                 string txt = FilterStatusSelect.GetAttribute("value").Trim();
                 // Empty selection means no status filter; otherwise the index selects from
                 // User.StatusIds, e.g. "1" gives StatusIds[1].
-                UserStatus status = txt.Length > 0 ? User.StatusIds[int.Parse(txt)] : UserStatus.None;
+                UserStatus status = txt.Length > 0 ? (UserStatus)User.StatusIds[int.Parse(txt)] : UserStatus.None;
                 txt = FilterRoleSelect.GetAttribute("value").Trim();
-                UserRole role = txt.Length > 0 ? User.RoleIds[int.Parse(txt)] : UserRole.None;
+                UserRole role = txt.Length > 0 ? (UserRole)User.RoleIds[int.Parse(txt)] : UserRole.None;
 
                 // The phrase is lowered here and the SQL side is lowered too, so matching ignores
                 // case.

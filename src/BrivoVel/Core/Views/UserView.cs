@@ -18,7 +18,7 @@ namespace BrivoVel.Core.Views
 
         public UserView()
         {
-            Id = (uint)ViewType.User;
+            Id = 10;
             Name = UserName;
         }
 

@@ -53,26 +53,26 @@ namespace BrivoVel.Core.Views.Classes
         public static int[] GetStatusIdsByUser(User user, bool forComment)
         {
             List<int> ids = new List<int>();
-            ids.Add((int)CRStatus.Analysis);
-            ids.Add((int)CRStatus.Reassigned);
-            ids.Add((int)CRStatus.Rejected);
-            ids.Add((int)CRStatus.Refused);
-            ids.Add((int)CRStatus.Reprocessing);
+            ids.Add((int)CRStatus.Approved);
+            ids.Add((int)CRStatus.Forwarded);
+            ids.Add((int)CRStatus.Priced);
+            ids.Add((int)CRStatus.ToOrder);
+            ids.Add((int)CRStatus.Process);
             if (user.Role == UserRole.Employee || user.Role == UserRole.Admin)
             {
                 if (!forComment)
                 {
-                    ids.Add((int)CRStatus.Revision);
-                    ids.Add((int)CRStatus.Suspended);
+                    ids.Add((int)CRStatus.Draft);
+                    ids.Add((int)CRStatus.New);
                 }
-                ids.Add((int)CRStatus.Qualification);
-                ids.Add((int)CRStatus.Assignment);
-                ids.Add((int)CRStatus.Assured);
-                ids.Add((int)CRStatus.Validation);
+                ids.Add((int)CRStatus.Rejected);
+                ids.Add((int)CRStatus.ToComplete);
+                ids.Add((int)CRStatus.Finished);
+                ids.Add((int)CRStatus.Received);
                 ids.Add((int)CRStatus.Completed);
                 if (user.Role == UserRole.Admin && !forComment)
                 {
-                    ids.Add((int)CRStatus.Cancelled);
+                    ids.Add((int)CRStatus.Archived);
                 }
             }
             return ids.ToArray();

@@ -279,8 +279,8 @@ namespace BrivoVel.Core.Views.Classes
                 using (var cmd = new System.Data.SQLite.SQLiteCommand(connection))
                 {
                     string statusIds =
-                        ((int)CRStatus.Qualification).ToString() +
-                        "," + ((int)CRStatus.Cancelled).ToString() +
+                        ((int)CRStatus.Rejected).ToString() +
+                        "," + ((int)CRStatus.Archived).ToString() +
                         "," + ((int)CRStatus.Deleted).ToString();
                     string subQuery = "SELECT COUNT(*) FROM cr WHERE cr.parent_id = @parent_id" +
                         " AND cr.provider_id = p.id AND cr.status_id NOT IN(" + statusIds + ")";
