@@ -13,7 +13,7 @@ if [ -n "$missing" ]; then
 fi
 
 npm ci --no-audit --no-fund
-dotnet build tests/BrivoVel.Tests
+dotnet build BrivoVel.slnx
 
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 cd tests/BrivoVel.Tests/bin/Debug/net48

@@ -74,7 +74,7 @@ namespace BrivoVel.Core
             PrepeareFont("datedropper.ttf", "datedropper_ttf");
             PrepeareFont("datedropper.svg", "datedropper_svg");
             PrepeareFont("rubik-bold-webfont.woff", "rubik_bold_webfont_woff");
-            PrepeareFont("rubik-bold-webfont.woff2", "datedropper_woff");
+            PrepeareFont("rubik-bold-webfont.woff2", "rubik_bold_webfont_woff2");
             PrepeareFont("rubik-medium-webfont.woff", "rubik_medium_webfont_woff");
             PrepeareFont("rubik-medium-webfont.woff2", "rubik_medium_webfont_woff2");
             PrepeareFont("rubik-regular-webfont.woff", "rubik_regular_webfont_woff");

@@ -71,6 +71,9 @@ namespace BrivoVel.Custom
                 }
             }
 
+            if (!styles.Contains(styleName + ":" + styleValue))
+                styles.Add(styleName + ":" + styleValue);
+
             element.Style = String.Join(";", styles);
         }
 
@@ -119,7 +122,15 @@ namespace BrivoVel.Custom
 
         public static void Remove(this HtmlElement element)
         {
-            ((element.Document.DomDocument as HTMLDocument).getElementById(element.Id) as IHTMLDOMNode).parentNode.parentNode.removeNode(true);
+            try
+            {
+                ((element.Document.DomDocument as HTMLDocument).getElementById(element.Id) as IHTMLDOMNode).parentNode.parentNode.removeNode(true);
+            }
+            catch (NotSupportedException)
+            {
+                // Mono's HtmlDocument gives no mshtml document; the row goes through its own DOM.
+                element.Parent.Parent.OuterHtml = string.Empty;
+            }
         }
     }
 }

@@ -1,5 +1,5 @@
-// Shows the yes/no popup that list and detail pages include in place of __popup__. The program
-// calls it through HtmlDocument.InvokeScript("showPopup").
+// Shows the yes/no popup (the element with the id "popup" in the main layout). The program calls
+// it through HtmlDocument.InvokeScript("showPopup").
 function showPopup() {
     var popup = document.getElementById('popup');
     if (popup) {
@@ -13,17 +13,4 @@ function hidePopup() {
     if (popup) {
         popup.style.display = 'none';
     }
-}
-
-// Selects with the class "select2" and inputs with the class "datedropper" get their widgets,
-// when the libraries are loaded.
-if (window.jQuery) {
-    jQuery(function ($) {
-        if ($.fn.select2) {
-            $('select.select2').select2({ width: '100%' });
-        }
-        if ($.fn.dateDropper) {
-            $('input.datedropper').dateDropper();
-        }
-    });
 }
