@@ -65,9 +65,17 @@ namespace BrivoVel.Tests
         /// </summary>
         public void Open(string id, string expectedId)
         {
+            Load(() => Click(id), expectedId);
+        }
+
+        /// <summary>
+        /// Does what changes the page and waits for the next page's Init.
+        /// </summary>
+        public void Load(System.Action action, string expectedId)
+        {
             int loaded = Loaded;
-            Click(id);
-            Assert.True(Pump.Until(() => Loaded > loaded && Has(expectedId)), "No element '" + expectedId + "' after clicking '" + id + "'.");
+            action();
+            Assert.True(Pump.Until(() => Loaded > loaded && Has(expectedId)), "No page with '" + expectedId + "' came.");
         }
 
         /// <summary>
