@@ -8,6 +8,9 @@ using BrivoVel.Core;
 using BrivoVel.Properties;
 using Xunit;
 
+// The pages share the program's static state (document, connection, signed-in user).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BrivoVel.Tests
 {
     /// <summary>
