@@ -94,10 +94,43 @@ namespace BrivoVel.Tests
         }
 
         [Fact]
+        public void OrderWaitsForAllRelatedRequestsToBePricedAndMovesThemTogether()
+        {
+            var app = new App().SignInAsFirstAdmin();
+            long root = Seed(app, CRStatus.Priced);
+            long clone = AddCR(app, CRStatus.Forwarded, DateTime.Now);
+            app.Scalar("UPDATE cr SET parent_id = @p0", root);
+
+            OpenCR(app, root, "reject");
+            Assert.False(Shown(app, "to_order"));
+
+            app.Scalar("UPDATE cr SET status_id = 8 WHERE id = @p0", clone);
+            Step(app, root, "to_order", CRStatus.ToOrder);
+            Assert.Equal((long)CRStatus.ToOrder, app.Scalar("SELECT status_id FROM cr WHERE id = @p0", clone));
+            Assert.Equal(1L, app.Scalar("SELECT COUNT(*) FROM cr_history WHERE cr_id = @p0 AND status_id = 9", clone));
+        }
+
+        [Fact]
+        public void ApprovedRequestGoesStraightToProcessForAProviderWhoProcessedItBefore()
+        {
+            var app = new App().SignInAsFirstAdmin();
+            long id = Seed(app, CRStatus.Approved);
+            app.Scalar("INSERT INTO cr_history (status_id, cr_id, user_id, date) VALUES (10, @p0, 3, @p1)", id, DateTime.Now.AddDays(-1));
+            SignInAs(app, "emp");
+            OpenCR(app, id, "edit");
+            Assert.False(Shown(app, "forward") || Shown(app, "process") || Shown(app, "approve"));
+
+            SignInAs(app, "prov");
+            OpenCR(app, id, "process");
+            Assert.False(Shown(app, "forward"));
+            Step(app, id, "process", CRStatus.Process);
+        }
+
+        [Fact]
         public void ArchivingTimesAreSavedInRangeAndTheTimerArchivesOlderRequests()
         {
             var app = new App().SignInAsFirstAdmin();
-            Seed(app, CRStatus.Draft);
+            long draft = Seed(app, CRStatus.Draft);
             app.Open("menu_cr_archiving", "status_draw");
             Assert.Equal("0", app.Value("status_rejected"));
 
@@ -119,7 +152,7 @@ namespace BrivoVel.Tests
             long recent = AddCR(app, CRStatus.Rejected, DateTime.Now.AddMinutes(-4));
             Assert.True(Pump.Until(() => (long)app.Scalar("SELECT status_id FROM cr WHERE id = @p0", old) == 12L, 12000), "The timer archived nothing.");
             Assert.Equal(4L, app.Scalar("SELECT status_id FROM cr WHERE id = @p0", recent));
-            Assert.Equal(1L, app.Scalar("SELECT status_id FROM cr WHERE status_id = 1"));
+            Assert.Equal(1L, app.Scalar("SELECT status_id FROM cr WHERE id = @p0", draft));
             Assert.Equal(DBNull.Value, app.Scalar("SELECT user_id FROM cr_history WHERE cr_id = @p0 AND status_id = 12", old));
         }
 
@@ -244,7 +277,7 @@ namespace BrivoVel.Tests
         private static void SignInAs(App app, string username)
         {
             app.Open("menu_logout", "login");
-            app.SignIn(username, username == "admin" ? "Secret1!" : Password);
+            app.SignIn(username, Password);
         }
 
         private static void OpenCR(App app, long id, string link)
