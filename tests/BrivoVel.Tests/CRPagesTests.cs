@@ -127,6 +127,10 @@ namespace BrivoVel.Tests
             Assert.Equal("1", app["item_" + approved].GetElementsByTagName("td")[4].InnerText);
             Assert.Contains("display:none", app["filter_employee_row"].Style);
             Assert.Null(app["new"].Style);
+            app.Scalar("UPDATE cr SET status_id = @p0 WHERE id = @p1", (int)CRStatus.Priced, draft);
+            app.Open("menu_crs", "filter");
+            Assert.Contains("bold", app["item_" + draft].GetElementsByTagName("td")[1].Style);
+            app.Scalar("UPDATE cr SET status_id = @p0 WHERE id = @p1", (int)CRStatus.Draft, draft);
 
             app.Open("menu_logout", "login");
             app.SignIn("acme", "Secret1!");

@@ -178,6 +178,7 @@ namespace BrivoVel.Core
         protected void AppendCell(HtmlElement tr, string text, string id, string className, HtmlElementEventHandler clickEvent, string style)
         {
             var td = Document.CreateElement("td");
+            td.Style = style;
             AppendButton(td, text, id, className, clickEvent);
             tr.AppendChild(td);
         }
