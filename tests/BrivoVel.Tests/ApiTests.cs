@@ -117,6 +117,86 @@ namespace BrivoVel.Tests
         }
 
         [Fact]
+        public void CRGoesFromDraftThroughPricingAndOrderToArchive()
+        {
+            var app = new App().SignInAsFirstAdmin();
+            var providers = MakePeople(app);
+            string worker = Auth("worker1"), seller = Auth("seller1");
+
+            var errors = (JArray)Call(app, worker, "POST", "cr", "number", "CR-1", "provider_id", "99")["Errors"];
+            Assert.Equal(new[] { "name", "description", "reason", "financial_sources", "provider_id" }, errors.Select(e => (string)e["Field"]));
+            Assert.Equal(Resources.providerNotExistsError, (string)errors[4]["Message"]);
+            long id = (long)Call(app, worker, "POST", "cr", Request("CR-1", providers[0]))["Data"]["Id"];
+            Assert.Equal(Resources.numberExistsError, (string)Call(app, worker, "POST", "cr", Request("cr-1", providers[0]))["Errors"].Single()["Message"]);
+            Assert.Equal(404, Send(app, Admin, "application/json", "POST", "cr", string.Join("&", Request("CR-2", providers[0]))).Item1);
+
+            Call(app, worker, "PUT", "cr/" + id, Request("CR-1", providers[0], "name", "Old invoices"));
+            var cr = Call(app, worker, "GET", "cr/" + id)["Data"];
+            Assert.Equal("Old invoices", (string)cr["Name"]);
+            Assert.Equal("Draft", (string)cr["Status"]);
+            Assert.Equal("CR-1", (string)Call(app, worker, "GET", "cr")["Data"].Single()["Number"]);
+            Assert.Empty(Call(app, seller, "GET", "cr")["Data"]);
+
+            Assert.Equal(404, Send(app, Admin, "application/json", "PUT", "cr/" + id + "/approved", null).Item1);
+            Assert.Equal("New", (string)Call(app, worker, "PUT", "cr/" + id + "/new")["Data"]["Status"]);
+            Call(app, Admin, "PUT", "cr/" + id + "/approved");
+            Assert.Equal(404, Send(app, Auth("seller2"), "application/json", "PUT", "cr/" + id + "/forwarded", null).Item1);
+            Call(app, seller, "PUT", "cr/" + id + "/forwarded");
+            Assert.Equal("man_days", (string)Call(app, seller, "PUT", "cr/" + id + "/valuation", "man_days", "0")["Errors"].Single()["Field"]);
+            var priced = Call(app, seller, "PUT", "cr/" + id + "/valuation", "man_days", "2.5")["Data"];
+            Assert.Equal("Priced", (string)priced["Status"]);
+            Assert.Equal(250m, (decimal)priced["Amount"]);
+
+            Call(app, Admin, "PUT", "cr/" + id + "/to-order");
+            Call(app, seller, "PUT", "cr/" + id + "/process");
+            // A question during processing sends the CR back for approval; then the provider resumes.
+            Call(app, seller, "PUT", "cr/" + id + "/to-clarify", "content", "Which printer?");
+            Call(app, worker, "PUT", "cr/" + id + "/complete", Request("CR-1", providers[0], "content", "Any"));
+            Call(app, Admin, "PUT", "cr/" + id + "/approved");
+            Assert.Equal(404, Send(app, seller, "application/json", "PUT", "cr/" + id + "/forwarded", null).Item1);
+            foreach (var step in new[] { Tuple.Create(seller, "process"), Tuple.Create(seller, "finished"), Tuple.Create(Admin, "received"), Tuple.Create(Admin, "archived") })
+                Call(app, step.Item1, "PUT", "cr/" + id + "/" + step.Item2);
+            Assert.Equal(12L, app.Scalar("SELECT status_id FROM cr WHERE id = @p0", id));
+            var history = Call(app, Admin, "GET", "cr/" + id + "/history")["Data"].Select(h => (string)h["Status"]);
+            Assert.Equal(new[] { "Draft", "Draft", "New", "Approved", "Forwarded", "Priced", "ToOrder", "Process", "ToComplete", "Completed", "Approved", "Process", "Finished", "Received", "Archived" }, history.Reverse());
+        }
+
+        [Fact]
+        public void CRIsClarifiedCommentedClonedRejectedAndDeleted()
+        {
+            var app = new App().SignInAsFirstAdmin();
+            var providers = MakePeople(app);
+            string worker = Auth("worker1");
+            long id = (long)Call(app, worker, "POST", "cr", Request("CR-1", providers[0]))["Data"]["Id"];
+            Call(app, worker, "PUT", "cr/" + id + "/new");
+
+            Assert.Equal("content", (string)Call(app, Admin, "PUT", "cr/" + id + "/to-clarify")["Errors"].Single()["Field"]);
+            Call(app, Admin, "PUT", "cr/" + id + "/to-clarify", "content", "Which format?");
+            Assert.Equal("PDF only", (string)Call(app, worker, "PUT", "cr/" + id + "/complete", Request("CR-1", providers[0], "content", "PDF only"))["Data"]["Content"]);
+            Call(app, Admin, "PUT", "cr/" + id + "/approved");
+
+            Call(app, Admin, "POST", "cr/" + id + "/comment", "content", "Check the price", "private", "true");
+            Assert.Equal(Resources.employeePrivateCommentError, (string)Call(app, worker, "POST", "cr/" + id + "/comment", "content", "Hidden?", "private", "true")["Errors"].Single()["Message"]);
+            Call(app, worker, "POST", "cr/" + id + "/comment", "content", "Thanks");
+            Assert.Equal(4, Call(app, Admin, "GET", "cr/" + id + "/comments")["Data"].Count());
+            Assert.DoesNotContain("Check the price", Call(app, worker, "GET", "cr/" + id + "/comments")["Data"].Select(c => (string)c["Content"]));
+
+            Assert.Equal(Resources.providerNotAvailableError, (string)Call(app, Admin, "POST", "cr/" + id + "/clone", Request("CR-2", providers[0]))["Errors"].Single()["Message"]);
+            long clone = (long)Call(app, Admin, "POST", "cr/" + id + "/clone", Request("CR-2", providers[1]))["Data"]["Id"];
+            Assert.Equal("CR-1", (string)Call(app, Admin, "GET", "cr/" + clone + "/related")["Data"].Single()["Number"]);
+            Assert.Equal("CR-2", (string)Call(app, Admin, "GET", "cr/" + id + "/related")["Data"].Single()["Number"]);
+
+            long other = (long)Call(app, worker, "POST", "cr", Request("CR-3", providers[0]))["Data"]["Id"];
+            Call(app, worker, "PUT", "cr/" + other + "/new");
+            Call(app, Admin, "PUT", "cr/" + other + "/reject", "content", "No budget");
+            Assert.Equal(4L, app.Scalar("SELECT status_id FROM cr WHERE id = @p0", other));
+            Assert.Equal(404, Send(app, worker, "application/json", "DELETE", "cr/" + other, null).Item1);
+
+            Assert.Equal("Deleted", (string)Call(app, worker, "DELETE", "cr/" + clone)["Data"]["Status"]);
+            Assert.Equal(404, Send(app, Admin, "application/json", "GET", "cr/" + clone, null).Item1);
+        }
+
+        [Fact]
         public void RefusesMissingOrUnknownCredentialsUnservedPathsAndNonJsonAccept()
         {
             var app = new App().SignInAsFirstAdmin();
@@ -129,6 +209,20 @@ namespace BrivoVel.Tests
             Assert.Equal(200, Send(app, Admin, null, "GET", "unit", null).Item1);
         }
 
+        /// <summary>
+        /// Makes a unit, providers at 100 and 200, the employee worker1 and the provider users
+        /// seller1 and seller2 of each; returns the providers' ids.
+        /// </summary>
+        private static string[] MakePeople(App app)
+        {
+            string unit = (string)Call(app, Admin, "POST", "unit", "name", "Sales")["Data"]["Id"];
+            var providers = new[] { "100", "200" }.Select(price => (string)Call(app, Admin, "POST", "provider", "name", "Firm " + price, "price", price)["Data"]["Id"]).ToArray();
+            Call(app, Admin, "POST", "user/employee", Person("worker1", "unit_id", unit));
+            Call(app, Admin, "POST", "user/provider", Person("seller1", "provider_id", providers[0]));
+            Call(app, Admin, "POST", "user/provider", Person("seller2", "provider_id", providers[1]));
+            return providers;
+        }
+
         private static string Auth(string username, string password = "Secret1!")
         {
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(username)) + ":" + Convert.ToBase64String(Encoding.UTF8.GetBytes(password));
@@ -139,16 +233,29 @@ namespace BrivoVel.Tests
         /// </summary>
         private static string[] Person(string username, params string[] fields)
         {
-            var person = new[] { "username", username, "first_name", "Ann", "last_name", "Lee", "email", username + "@example.com", "phone_number", "+40 721 000 111", "password", "Secret1!" }.ToList();
-            for (int i = 0; i < fields.Length; i += 2)
+            return With(new[] { "username", username, "first_name", "Ann", "last_name", "Lee", "email", username + "@example.com", "phone_number", "+40 721 000 111", "password", "Secret1!" }, fields);
+        }
+
+        /// <summary>
+        /// A valid CR's fields with the given number and provider id; later pairs override or add fields.
+        /// </summary>
+        private static string[] Request(string number, string provider, params string[] fields)
+        {
+            return With(new[] { "number", number, "name", "New invoices", "description", "Invoices in PDF", "reason", "Law", "financial_sources", "Budget 2024", "risk", "Low", "provider_id", provider }, fields);
+        }
+
+        private static string[] With(string[] fields, string[] changes)
+        {
+            var list = fields.ToList();
+            for (int i = 0; i < changes.Length; i += 2)
             {
-                int at = person.IndexOf(fields[i]);
+                int at = list.IndexOf(changes[i]);
                 if (at >= 0 && at % 2 == 0)
-                    person[at + 1] = fields[i + 1];
+                    list[at + 1] = changes[i + 1];
                 else
-                    person.AddRange(new[] { fields[i], fields[i + 1] });
+                    list.AddRange(new[] { changes[i], changes[i + 1] });
             }
-            return person.ToArray();
+            return list.ToArray();
         }
 
         /// <summary>

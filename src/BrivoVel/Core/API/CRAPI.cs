@@ -332,7 +332,7 @@ namespace BrivoVel.Core.API
 
                     command.CommandText = "SELECT cr.id, cr.parent_id, cr.status_id, cr.number, cr.name, cr.create_date, cr.modify_date, cr.price, cr.man_days, provider.id, provider.name, provider.price, (" + commentsCommand + "), (" + processCommand + "), (" + relatedCommand + "), (" + sameStatusCommand + ") FROM cr LEFT JOIN provider ON provider.id = cr.provider_id";
                     command.Parameters.AddWithValue("c_status_id", (int)CRCommentStatus.Deleted);
-                    command.Parameters.AddWithValue("ch_status_id", (int)CRStatus.Archived);
+                    command.Parameters.AddWithValue("ch_status_id", (int)CRStatus.Process);
 
                     where.Add("cr.status_id IN(" + String.Join(", ", CR.GetStatusIdsByUser(LoggedUser)) + ")");
                     command.CommandText += " WHERE cr.status_id != @status_id AND " + String.Join(" AND ", where);
@@ -412,7 +412,7 @@ namespace BrivoVel.Core.API
 
                     command.CommandText = "SELECT cr.status_id, cr.parent_id, cr.create_date, cr.modify_date, cr.number, cr.name, cr.description, cr.reason, cr.financial_sources, cr.risk, cr.man_days, cr.price, u.id, u.first_name, u.last_name, u.email, u.phone_number, u.role_id, u.status_id, uu.id, uu.name, provider.id, provider.name, provider.price, (" + commentsCommand + "), (" + processCommand + "), (" + relatedCommand + "), (" + sameStatusCommand + ") FROM cr INNER JOIN user AS u ON u.id = cr.employee_id INNER JOIN unit AS uu ON uu.id = u.unit_id INNER JOIN provider ON provider.id = cr.provider_id WHERE cr.id = @id AND cr.status_id != @status_id GROUP BY cr.id";
                     command.Parameters.AddWithValue("id", cr.Id);
-                    command.Parameters.AddWithValue("ch_status_id", (int)CRStatus.Archived);
+                    command.Parameters.AddWithValue("ch_status_id", (int)CRStatus.Process);
                     command.Parameters.AddWithValue("status_id", (int)CRStatus.Deleted);
                     command.Parameters.AddWithValue("c_status_id", (int)CRCommentStatus.Deleted);
 
@@ -812,7 +812,7 @@ namespace BrivoVel.Core.API
 
                     command.CommandText = "SELECT cr.status_id, (" + processCommand  + "), (" + relatedCommand + "), (" + sameStatusCommand  + ") FROM cr WHERE cr.id = @id AND cr.status_id != @status_id";
                     command.Parameters.AddWithValue("id", id);
-                    command.Parameters.AddWithValue("ch_status_id", (int)CRStatus.Archived);
+                    command.Parameters.AddWithValue("ch_status_id", (int)CRStatus.Process);
                     command.Parameters.AddWithValue("status_id", (int)CRStatus.Deleted);
 
                     using (SQLiteDataReader reader = command.ExecuteReader())
