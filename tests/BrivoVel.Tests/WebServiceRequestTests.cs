@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Custom.Net;
@@ -11,19 +10,10 @@ namespace BrivoVel.Tests
 {
     public class WebServiceRequestTests
     {
-        private static int FreePort()
-        {
-            var socket = new TcpListener(IPAddress.Loopback, 0);
-            socket.Start();
-            int port = ((IPEndPoint)socket.LocalEndpoint).Port;
-            socket.Stop();
-            return port;
-        }
-
         [Fact]
         public void PostsParametersWithCredentialsAndRepeatsUntilStopped()
         {
-            int port = FreePort();
+            int port = App.FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add("http://localhost:" + port + "/");
             listener.Start();
@@ -66,7 +56,7 @@ namespace BrivoVel.Tests
         [Fact]
         public void AnUnreachableServerCompletesWithAnError()
         {
-            var request = new WebServiceRequest("http://localhost:" + FreePort() + "/ping", 30);
+            var request = new WebServiceRequest("http://localhost:" + App.FreePort() + "/ping", 30);
             WebServiceRequestCompletedArgs result = null;
             request.Completed += (sender, e) => result = e;
 
