@@ -7,7 +7,8 @@
 #
 # POST /identify  (form: identifier, mac, phone_number) -> "ok|<full name>" for an identifier
 #                 in participants.json beside this file, otherwise "error|unknown".
-# POST /ping      (form: identifier) -> "pong|1" while the session runs, "pong|0" once ended.
+# POST /ping      (form: identifier) -> "pong|1" while the session runs, "pong|0" once ended;
+#                 "error|unknown" for an identifier it does not know.
 #                 Both need a Basic Authorization header (its values are not checked), else 401.
 # POST /end       ends the session:     curl -X POST http://127.0.0.1:8090/end
 # POST /start     restarts the session: curl -X POST http://127.0.0.1:8090/start
@@ -53,9 +54,10 @@ class Handler(BaseHTTPRequestHandler):
             self.answer(404, "not found")
         elif not (self.headers.get("Authorization") or "").startswith("Basic "):
             self.answer(401, "unauthorized", [("WWW-Authenticate", 'Basic realm="competition"')])
+        elif form.get("identifier", [""])[0] not in participants:
+            self.answer(200, "error|unknown")
         elif path == "/identify":
-            name = participants.get(form.get("identifier", [""])[0])
-            self.answer(200, "ok|" + name if name is not None else "error|unknown")
+            self.answer(200, "ok|" + participants[form["identifier"][0]])
         else:
             self.answer(200, "pong|%d" % (1 if session_running else 0))
 
