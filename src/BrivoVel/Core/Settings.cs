@@ -8,8 +8,8 @@ using System.Reflection;
 namespace BrivoVel.Core
 {
     /// <summary>
-    /// The program's settings, read from its settings file (BrivoVel.exe.config beside the exe). The participant
-    /// is null when the file names no identifier.
+    /// The program's settings, read from its settings file (BrivoVel.exe.config beside the exe).
+    /// The participant is null when the file names no identifier.
     /// </summary>
     public static class Settings
     {
