@@ -4,7 +4,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 missing=""
-for package in mono-complete xvfb libsqlite3-0; do
+for package in mono-complete xvfb xauth libsqlite3-0; do
     dpkg -s "$package" > /dev/null 2>&1 || missing="$missing $package"
 done
 if [ -n "$missing" ]; then
