@@ -182,9 +182,14 @@ namespace BrivoVel.Tests
             Assert.DoesNotContain("Check the price", Call(app, worker, "GET", "cr/" + id + "/comments")["Data"].Select(c => (string)c["Content"]));
 
             Assert.Equal(Resources.providerNotAvailableError, (string)Call(app, Admin, "POST", "cr/" + id + "/clone", Request("CR-2", providers[0]))["Errors"].Single()["Message"]);
-            long clone = (long)Call(app, Admin, "POST", "cr/" + id + "/clone", Request("CR-2", providers[1]))["Data"]["Id"];
+            var copy = Call(app, Admin, "POST", "cr/" + id + "/clone", Request("CR-2", providers[1]))["Data"];
+            long clone = (long)copy["Id"];
+            Assert.Equal(providers[1], (string)copy["Provider"]["Id"]);
             Assert.Equal("CR-1", (string)Call(app, Admin, "GET", "cr/" + clone + "/related")["Data"].Single()["Number"]);
-            Assert.Equal("CR-2", (string)Call(app, Admin, "GET", "cr/" + id + "/related")["Data"].Single()["Number"]);
+            var related = Call(app, Admin, "GET", "cr/" + id + "/related")["Data"].Single();
+            Assert.Equal("CR-2", (string)related["Number"]);
+            Assert.Equal(providers[1], (string)related["Provider"]["Id"]);
+            Assert.Equal(long.Parse(providers[1]), app.Scalar("SELECT provider_id FROM cr WHERE id = @p0", clone));
 
             long other = (long)Call(app, worker, "POST", "cr", Request("CR-3", providers[0]))["Data"]["Id"];
             Call(app, worker, "PUT", "cr/" + other + "/new");

@@ -262,7 +262,7 @@ namespace BrivoVel.Core.Views.Classes
         {
             if (clonedCR.Parent == null)
             {
-                provider = clonedCR.Provider;
+                IsProviderIdExists(connection, id, out provider);
                 return id != clonedCR.Provider.Id;
             }
             var usedProviders = GetUsedProviderIdsForClone(connection, clonedCR);
