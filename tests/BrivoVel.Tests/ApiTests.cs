@@ -214,6 +214,24 @@ namespace BrivoVel.Tests
             Assert.Equal(200, Send(app, Admin, null, "GET", "unit", null).Item1);
         }
 
+        [Fact]
+        public void PutWithoutContentLengthIsRefusedChangesNothingAndLaterCallsAreAnswered()
+        {
+            var app = new App().SignInAsFirstAdmin();
+            long id = (long)Call(app, Admin, "POST", "user/admin", Person("admin2"))["Data"]["Id"];
+
+            using (var client = new System.Net.Sockets.TcpClient("localhost", app.Port))
+            {
+                var stream = client.GetStream();
+                stream.ReadTimeout = 10000;
+                var head = Encoding.ASCII.GetBytes("PUT /user/" + id + "/block HTTP/1.1\r\nHost: localhost\r\nAuthorization: " + Admin + "\r\n\r\n");
+                stream.Write(head, 0, head.Length);
+                var buffer = new byte[1024];
+                Assert.StartsWith("HTTP/1.1 411", Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length)));
+            }
+            Assert.Equal("Active", (string)Call(app, Admin, "GET", "user/" + id)["Data"]["Status"]);
+        }
+
         /// <summary>
         /// Makes a unit, providers at 100 and 200, the employee worker1 and the provider users
         /// seller1 and seller2 of each; returns the providers' ids.

@@ -93,6 +93,18 @@ namespace Cutsom.Net
                     HttpListenerRequest request = context.Request;
                     HttpListenerResponse response = context.Response;
 
+                    // Mono answers some requests itself (411 for a PUT without Content-Length) and
+                    // still hands them on, their response already closed. Such a request is
+                    // skipped: setting StatusCode on its response throws ObjectDisposedException.
+                    try
+                    {
+                        response.StatusCode = 200;
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        continue;
+                    }
+
                     HttpServerReceivedArgs args = new HttpServerReceivedArgs(request);
 
                     // When the handler is posted, OnReceived returns before it runs. The wait
