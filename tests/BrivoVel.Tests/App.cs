@@ -3,6 +3,7 @@ using System.Data.SQLite;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
 using BrivoVel.Core;
 using BrivoVel.Properties;
@@ -24,6 +25,14 @@ namespace BrivoVel.Tests
         public readonly WebBrowser Browser;
         public readonly CompetitionManager Manager;
         private int Loaded;
+
+        static App()
+        {
+            // Each App's API server keeps a pool thread waiting for requests until the run ends.
+            // Mono adds a pool thread only every (busy threads x 1 s) while the CPU is busy, so on
+            // a loaded or cold run a later call could wait past the tests' 10 s for a thread.
+            ThreadPool.SetMinThreads(200, 200);
+        }
 
         public App()
         {
