@@ -47,7 +47,7 @@ namespace BrivoVel.Core.Views.Classes
 
         public static bool IsValidName(string name)
         {
-            return Regex.IsMatch(name, @"[-_\p{L}\d\s]+", RegexOptions.IgnoreCase);
+            return Regex.IsMatch(name, @"^[-_\p{L}\d\s]+$", RegexOptions.IgnoreCase);
         }
 
         public static bool IsUsernameExists(System.Data.SQLite.SQLiteConnection connection, User user)
@@ -262,8 +262,7 @@ namespace BrivoVel.Core.Views.Classes
         {
             if (clonedCR.Parent == null)
             {
-                IsProviderIdExists(connection, id, out provider);
-                return id != clonedCR.Provider.Id;
+                return IsProviderIdExists(connection, id, out provider) && id != clonedCR.Provider.Id;
             }
             var usedProviders = GetUsedProviderIdsForClone(connection, clonedCR);
             provider = usedProviders.FirstOrDefault(x => x.Id == id);
