@@ -111,6 +111,7 @@ namespace BrivoVel.Tests
 
             Call(app, worker, "PUT", "user/profile", Person("worker1", "unit_id", unit, "first_name", "Joan", "password", "Other22!"));
             Assert.Equal("Joan", app.Scalar("SELECT first_name FROM user WHERE username = 'worker1'"));
+            worker = Auth("worker1", "Other22!");
             Assert.Equal(404, Send(app, worker, "application/json", "GET", "user", null).Item1);
             Assert.Equal(404, Send(app, worker, "application/json", "GET", "unit", null).Item1);
             Assert.Equal(404, Send(app, worker, "application/json", "GET", "provider", null).Item1);
@@ -209,6 +210,7 @@ namespace BrivoVel.Tests
             Assert.Equal(401, Send(app, null, "application/json", "GET", "unit", null).Item1);
             Assert.Equal(401, Send(app, "admin:Secret1!", "application/json", "GET", "unit", null).Item1);
             Assert.Equal(401, Send(app, Auth("nobody"), "application/json", "GET", "unit", null).Item1);
+            Assert.Equal(401, Send(app, Auth("admin", "Wrong1!"), "application/json", "GET", "unit", null).Item1);
             Assert.Equal(404, Send(app, Admin, "application/json", "GET", "nothing", null).Item1);
             Assert.Equal(415, Send(app, Admin, "text/html", "GET", "unit", null).Item1);
             Assert.Equal(200, Send(app, Admin, null, "GET", "unit", null).Item1);

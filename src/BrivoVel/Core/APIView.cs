@@ -30,7 +30,7 @@ namespace BrivoVel.Core
         {
             User user = GetUserByUserame(username);
 
-            if (user != null && user.Status == UserStatus.Active)
+            if (user != null && user.Status == UserStatus.Active && user.Password == user.GetHashedPassword(password))
             {
                 LoggedUser = user;
                 return true;
