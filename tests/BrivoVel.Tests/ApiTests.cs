@@ -132,6 +132,8 @@ namespace BrivoVel.Tests
             Assert.Equal(404, Send(app, Admin, "application/json", "POST", "cr", string.Join("&", Request("CR-2", providers[0]))).Item1);
 
             Call(app, worker, "PUT", "cr/" + id, Request("CR-1", providers[0], "name", "Old invoices"));
+            Assert.Equal(404, Send(app, Auth("clerk1"), "application/json", "PUT", "cr/" + id, string.Join("&", Request("CR-1", providers[0]))).Item1);
+            Assert.Equal(404, Send(app, Auth("clerk1"), "application/json", "GET", "cr/" + id, null).Item1);
             var cr = Call(app, worker, "GET", "cr/" + id)["Data"];
             Assert.Equal("Old invoices", (string)cr["Name"]);
             Assert.Equal("Draft", (string)cr["Status"]);
@@ -139,9 +141,11 @@ namespace BrivoVel.Tests
             Assert.Empty(Call(app, seller, "GET", "cr")["Data"]);
 
             Assert.Equal(404, Send(app, Admin, "application/json", "PUT", "cr/" + id + "/approved", null).Item1);
+            Assert.Equal(404, Send(app, seller, "application/json", "PUT", "cr/" + id + "/forwarded", null).Item1);
             Assert.Equal("New", (string)Call(app, worker, "PUT", "cr/" + id + "/new")["Data"]["Status"]);
             Call(app, Admin, "PUT", "cr/" + id + "/approved");
             Assert.Equal(404, Send(app, Auth("seller2"), "application/json", "PUT", "cr/" + id + "/forwarded", null).Item1);
+            Assert.Equal(404, Send(app, Auth("seller2"), "application/json", "GET", "cr/" + id, null).Item1);
             Call(app, seller, "PUT", "cr/" + id + "/forwarded");
             Assert.Equal("man_days", (string)Call(app, seller, "PUT", "cr/" + id + "/valuation", "man_days", "0")["Errors"].Single()["Field"]);
             var priced = Call(app, seller, "PUT", "cr/" + id + "/valuation", "man_days", "2.5")["Data"];
@@ -173,6 +177,8 @@ namespace BrivoVel.Tests
 
             Assert.Equal("content", (string)Call(app, Admin, "PUT", "cr/" + id + "/to-clarify")["Errors"].Single()["Field"]);
             Call(app, Admin, "PUT", "cr/" + id + "/to-clarify", "content", "Which format?");
+            Assert.Equal(404, Send(app, Auth("clerk1"), "application/json", "PUT", "cr/" + id + "/complete", string.Join("&", Request("CR-1", providers[0], "content", "Mine"))).Item1);
+            Assert.Equal("name", (string)Call(app, worker, "PUT", "cr/" + id + "/complete", Request("CR-1", providers[0], "name", "", "content", "PDF only"))["Errors"].Single()["Field"]);
             Assert.Equal("PDF only", (string)Call(app, worker, "PUT", "cr/" + id + "/complete", Request("CR-1", providers[0], "content", "PDF only"))["Data"]["Content"]);
             Call(app, Admin, "PUT", "cr/" + id + "/approved");
 
@@ -181,6 +187,7 @@ namespace BrivoVel.Tests
             Call(app, worker, "POST", "cr/" + id + "/comment", "content", "Thanks");
             Assert.Equal(4, Call(app, Admin, "GET", "cr/" + id + "/comments")["Data"].Count());
             Assert.DoesNotContain("Check the price", Call(app, worker, "GET", "cr/" + id + "/comments")["Data"].Select(c => (string)c["Content"]));
+            Assert.Equal(404, Send(app, Auth("clerk1"), "application/json", "GET", "cr/" + id + "/comments", null).Item1);
 
             Assert.Equal(Resources.providerNotAvailableError, (string)Call(app, Admin, "POST", "cr/" + id + "/clone", Request("CR-2", providers[0]))["Errors"].Single()["Message"]);
             var copy = Call(app, Admin, "POST", "cr/" + id + "/clone", Request("CR-2", providers[1]))["Data"];
@@ -198,6 +205,7 @@ namespace BrivoVel.Tests
             Assert.Equal(4L, app.Scalar("SELECT status_id FROM cr WHERE id = @p0", other));
             Assert.Equal(404, Send(app, worker, "application/json", "DELETE", "cr/" + other, null).Item1);
 
+            Assert.Equal(404, Send(app, Auth("clerk1"), "application/json", "DELETE", "cr/" + clone, null).Item1);
             Assert.Equal("Deleted", (string)Call(app, worker, "DELETE", "cr/" + clone)["Data"]["Status"]);
             Assert.Equal(404, Send(app, Admin, "application/json", "GET", "cr/" + clone, null).Item1);
         }
@@ -235,14 +243,15 @@ namespace BrivoVel.Tests
         }
 
         /// <summary>
-        /// Makes a unit, providers at 100 and 200, the employee worker1 and the provider users
-        /// seller1 and seller2 of each; returns the providers' ids.
+        /// Makes a unit, providers at 100 and 200, the employees worker1 and clerk1 and the provider
+        /// users seller1 and seller2 of each; returns the providers' ids.
         /// </summary>
         private static string[] MakePeople(App app)
         {
             string unit = (string)Call(app, Admin, "POST", "unit", "name", "Sales")["Data"]["Id"];
             var providers = new[] { "100", "200" }.Select(price => (string)Call(app, Admin, "POST", "provider", "name", "Firm " + price, "price", price)["Data"]["Id"]).ToArray();
             Call(app, Admin, "POST", "user/employee", Person("worker1", "unit_id", unit));
+            Call(app, Admin, "POST", "user/employee", Person("clerk1", "unit_id", unit));
             Call(app, Admin, "POST", "user/provider", Person("seller1", "provider_id", providers[0]));
             Call(app, Admin, "POST", "user/provider", Person("seller2", "provider_id", providers[1]));
             return providers;

@@ -40,6 +40,13 @@ namespace BrivoVel.Core.API
                     {
                         CR cr = new CR() { Id = id };
 
+                        // A request and its comments, history and related requests are shown only to those
+                        // who see it in the list.
+                        if (!Load(cr) || !CR.GetStatusIdsByUser(LoggedUser).Contains((int)cr.Status) || !(LoggedUser.Role == UserRole.Admin || (LoggedUser.Role == UserRole.Provider && cr.Provider.Id == LoggedUser.Provider.Id) || (LoggedUser.Role == UserRole.Employee && cr.Employee.Id == LoggedUser.Id)))
+                        {
+                            return false;
+                        }
+
                         if (parts.Length == 3)
                         {
                             if (parts[2] == "comments")
@@ -69,9 +76,9 @@ namespace BrivoVel.Core.API
                         CR cr = null;
                         List<APIResponseError> errors = GetValidCR(args.Parameters, out cr, 0, CRStatus.Draft, LoggedUser, null);
 
-                        if (errors.Count == 0)
+                        if (errors.Count == 0 && !Add(cr, null))
                         {
-                            Add(cr, null);
+                            return false;
                         }
 
                         return SetResponse(cr, errors);
@@ -87,9 +94,9 @@ namespace BrivoVel.Core.API
                                 CR cr = null;
                                 List<APIResponseError> errors = GetValidCR(args.Parameters, out cr, 0, CRStatus.Draft, clonedCR.Employee, clonedCR);
 
-                                if (errors.Count == 0)
+                                if (errors.Count == 0 && !Add(cr, clonedCR))
                                 {
-                                    Add(cr, clonedCR);
+                                    return false;
                                 }
 
                                 return SetResponse(cr, errors);
@@ -110,9 +117,9 @@ namespace BrivoVel.Core.API
                                 comment.CanDelete = true;
                                 comment.Status = CRCommentStatus.Published;
 
-                                if (errors.Count == 0)
+                                if (errors.Count == 0 && !AddComment(comment))
                                 {
-                                    AddComment(comment);
+                                    return false;
                                 }
 
                                 return SetResponse(comment, errors);
@@ -150,7 +157,7 @@ namespace BrivoVel.Core.API
 
                                     if (questionComment != null)
                                     {
-                                        if (LoggedUser.Role == UserRole.Employee && cr.Status == CRStatus.ToComplete)
+                                        if (LoggedUser.Role == UserRole.Employee && cr.Employee.Id == LoggedUser.Id && cr.Status == CRStatus.ToComplete)
                                         {
                                             CR completedCR = null;
                                             List<APIResponseError> errors = GetValidCR(args.Parameters, out completedCR, id, CRStatus.Completed, cr.Employee, null);
@@ -173,11 +180,17 @@ namespace BrivoVel.Core.API
                                                     comment.CanDelete = false;
                                                     comment.Status = CRCommentStatus.Published;
                                                     comment.Type = CRCommentType.Answer;
-                                                    Save(completedCR, comment);
+
+                                                    if (!Save(completedCR, comment))
+                                                    {
+                                                        return false;
+                                                    }
                                                 }
 
                                                 return SetResponse(comment, errors);
                                             }
+
+                                            return SetResponse(completedCR, errors);
                                         }
                                     }
                                 }
@@ -193,7 +206,11 @@ namespace BrivoVel.Core.API
                                             cr.ManDays = cr2.ManDays;
                                             cr.Status = cr2.Status;
                                             cr.Price = cr2.Price;
-                                            SavePricedCR(cr);
+
+                                            if (!SavePricedCR(cr))
+                                            {
+                                                return false;
+                                            }
                                         }
 
                                         return SetResponse(cr, errors);
@@ -246,10 +263,15 @@ namespace BrivoVel.Core.API
                                         entity = cr;
                                     }
 
+                                    if (!statusChangedSuccessfull && (errors == null || errors.Count == 0))
+                                    {
+                                        return false;
+                                    }
+
                                     return SetResponse(entity, errors);
                                 }
                             }
-                            else if ((LoggedUser.Role == UserRole.Admin || LoggedUser.Role == UserRole.Employee) && (cr.Status == CRStatus.Draft || cr.Status == CRStatus.New || cr.Status == CRStatus.Approved))
+                            else if ((LoggedUser.Role == UserRole.Admin || (LoggedUser.Role == UserRole.Employee && cr.Employee.Id == LoggedUser.Id)) && (cr.Status == CRStatus.Draft || cr.Status == CRStatus.New || cr.Status == CRStatus.Approved))
                             {
                                 CR cr2 = null;
                                 List<APIResponseError> errors = GetValidCR(args.Parameters, out cr2, id, CRStatus.Draft, cr.Employee, null);
@@ -260,7 +282,11 @@ namespace BrivoVel.Core.API
                                     cr2.NumberOfComments = cr.NumberOfComments;
                                     cr2.ManDays = cr.ManDays;
                                     cr2.Price = cr.Price;
-                                    Save(cr2, null);
+
+                                    if (!Save(cr2, null))
+                                    {
+                                        return false;
+                                    }
                                 }
 
                                 return SetResponse(cr2, errors);
@@ -276,12 +302,16 @@ namespace BrivoVel.Core.API
 
                         if (cr != null)
                         {
-                            if (LoggedUser.Role == UserRole.Admin || LoggedUser.Role == UserRole.Employee)
+                            if (LoggedUser.Role == UserRole.Admin || (LoggedUser.Role == UserRole.Employee && cr.Employee.Id == LoggedUser.Id))
                             {
                                 if (cr.Status == CRStatus.Draft || cr.Status == CRStatus.New || cr.Status == CRStatus.Approved)
                                 {
                                     cr.Status = CRStatus.Deleted;
-                                    ChangeStatus(cr);
+
+                                    if (!ChangeStatus(cr))
+                                    {
+                                        return false;
+                                    }
 
                                     return SetResponse(cr);
                                 }
@@ -658,7 +688,7 @@ namespace BrivoVel.Core.API
             }
             else if (status == CRStatus.Forwarded)
             {
-                valid = LoggedUser.Role == UserRole.Provider && cr.Provider.Id == LoggedUser.Provider.Id && !cr.AlreadyProcess;
+                valid = LoggedUser.Role == UserRole.Provider && cr.Provider.Id == LoggedUser.Provider.Id && cr.Status == CRStatus.Approved && !cr.AlreadyProcess;
             }
             else if (status == CRStatus.ToOrder)
             {
@@ -810,7 +840,7 @@ namespace BrivoVel.Core.API
                     String sameStatusCommand =
                         "SELECT COUNT(*) FROM cr AS p WHERE p.parent_id = cr.parent_id AND p.status_id = cr.status_id";
 
-                    command.CommandText = "SELECT cr.status_id, (" + processCommand  + "), (" + relatedCommand + "), (" + sameStatusCommand  + ") FROM cr WHERE cr.id = @id AND cr.status_id != @status_id";
+                    command.CommandText = "SELECT cr.status_id, (" + processCommand  + "), (" + relatedCommand + "), (" + sameStatusCommand  + "), cr.employee_id FROM cr WHERE cr.id = @id AND cr.status_id != @status_id";
                     command.Parameters.AddWithValue("id", id);
                     command.Parameters.AddWithValue("ch_status_id", (int)CRStatus.Process);
                     command.Parameters.AddWithValue("status_id", (int)CRStatus.Deleted);
@@ -824,6 +854,7 @@ namespace BrivoVel.Core.API
                             cr.Status = (CRStatus)reader.GetInt32(0);
                             cr.AlreadyProcess = reader.GetInt32(1) > 0;
                             cr.RelatedStatusesAreTheSame = reader.GetInt32(2) == reader.GetInt32(3);
+                            cr.Employee = new User() { Id = reader.GetInt32(4) };
                         }
                     }
                 }
