@@ -17,7 +17,7 @@ namespace BrivoVel.Core
 
         void HttpServer_Received(object sender, Cutsom.Net.HttpServerReceivedArgs e)
         {
-            if (!e.Headers.AllKeys.Contains("Accept") || e.Headers["Accept"].Split(',').Contains("application/json"))
+            if (!e.Headers.AllKeys.Contains("Accept") || e.Headers["Accept"].Split(',').Select(type => type.Split(';')[0].Trim()).Contains("application/json"))
             {
                 if (e.Headers.AllKeys.Contains("Authorization"))
                 {

@@ -46,8 +46,8 @@ namespace BrivoVel.Core.API
                 // Id 0 marks a new provider. The response carries the provider plus any validation
                 // errors, and nothing is stored when errors exist.
                 List<APIResponseError> errors = GetValidProvider(args.Parameters, out provider, 0);
-                if (errors.Count == 0)
-                    Add(provider);
+                if (errors.Count == 0 && !Add(provider))
+                    return false;
 
                 return SetResponse(provider, errors);
             }
@@ -55,8 +55,8 @@ namespace BrivoVel.Core.API
             {
                 Provider provider;
                 List<APIResponseError> errors = GetValidProvider(args.Parameters, out provider, id);
-                if (errors.Count == 0)
-                    Save(provider);
+                if (errors.Count == 0 && !Save(provider))
+                    return false;
                 return SetResponse(provider, errors);
             }
             else if (args.HttpMethod == "DELETE" && subUrlParts.Length == 2 && long.TryParse(subUrlParts[1], out id))
@@ -70,7 +70,8 @@ namespace BrivoVel.Core.API
                     // The status is set on the object before the database update, so the response
                     // shows the provider as deleted.
                     provider.Status = ProviderStatus.Deleted;
-                    Delete(provider);
+                    if (!Delete(provider))
+                        return false;
                     return SetResponse(provider);
                 }
             }

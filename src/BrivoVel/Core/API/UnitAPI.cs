@@ -59,13 +59,13 @@ namespace BrivoVel.Core.API
                             out unit,
                             0
                         );
-                        if(errors.Count == 0)
+                        if(errors.Count == 0 && !Add(unit))
                         {
-                            Add(unit);
+                            return false;
                         }
                      
                         // The response is sent even when validation failed, carrying the errors
-                        // and the unsaved unit. The result of Add is not checked.
+                        // and the unsaved unit. A failed Add leaves the request unhandled.
                         return SetResponse(unit, errors);
                     }
                 }
@@ -86,9 +86,9 @@ namespace BrivoVel.Core.API
                                 out unit,
                                 id
                             );
-                            if(errors.Count == 0)
+                            if(errors.Count == 0 && !Save(unit))
                             {
-                                Save(unit);
+                                return false;
                             }
 
                             return SetResponse(unit, errors);
@@ -114,7 +114,10 @@ namespace BrivoVel.Core.API
                                 // active members, so deleting a unit that still has users falls
                                 // through and returns false.
                                 unit.Status = UnitStatus.Deleted;
-                                Delete(unit);
+                                if(!Delete(unit))
+                                {
+                                    return false;
+                                }
                                 return SetResponse(unit);
                             }
                         }
@@ -122,7 +125,7 @@ namespace BrivoVel.Core.API
                 }
             }
             // False means this view did not handle the request: wrong segment, method, role, id
-            // format, or a failed load.
+            // format, or a failed load or write.
             return false;
         }
 

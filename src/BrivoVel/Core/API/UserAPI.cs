@@ -30,8 +30,8 @@ namespace BrivoVel.Core.API
         #region Methods
 
         /// <summary>
-        /// Returns false when no route matches or a lookup fails, so the request is left unhandled
-        /// rather than answered.
+        /// Returns false when no route matches or a lookup or write fails, so the request is left
+        /// unhandled rather than answered.
         /// </summary>
         public override bool Proccess(HttpServerReceivedArgs args)
         {
@@ -73,9 +73,10 @@ namespace BrivoVel.Core.API
                             user.Unit = LoggedUser.Unit;
                         }
 
-                        // Save's result is ignored; the response is built from the validated user
-                        // even if the update failed.
-                        Save(user);
+                        if (!Save(user))
+                        {
+                            return false;
+                        }
                     }
 
                     return SetResponse(user, errors);
@@ -149,9 +150,9 @@ namespace BrivoVel.Core.API
                             // GetValidUser; new accounts always start Active.
                             List < APIResponseError > errors = GetValidUser(args.Parameters, out user, 0, role, UserStatus.Active, false);
 
-                            if (errors.Count == 0)
+                            if (errors.Count == 0 && !Add(user))
                             {
-                                Add(user);
+                                return false;
                             }
 
                             return SetResponse(user, errors);
@@ -178,9 +179,9 @@ namespace BrivoVel.Core.API
                                 // never changes them; only block, active and delete do.
                                 List<APIResponseError> errors = GetValidUser(args.Parameters, out user2, id, user.Role, user.Status, false);
 
-                                if (errors.Count == 0)
+                                if (errors.Count == 0 && !Save(user2))
                                 {
-                                    Save(user2);
+                                    return false;
                                 }
 
                                 return SetResponse(user2, errors);
@@ -192,7 +193,10 @@ namespace BrivoVel.Core.API
 
                                 user.Status = UserStatus.Active;
 
-                                ChangeStatus(user);
+                                if (!ChangeStatus(user))
+                                {
+                                    return false;
+                                }
 
                                 return SetResponse(user);
 
@@ -204,7 +208,10 @@ namespace BrivoVel.Core.API
 
                                 user.Status = UserStatus.Blocked;
 
-                                ChangeStatus(user);
+                                if (!ChangeStatus(user))
+                                {
+                                    return false;
+                                }
 
                                 return SetResponse(user);
 
@@ -226,7 +233,10 @@ namespace BrivoVel.Core.API
                         {
                             user.Status = UserStatus.Deleted;
 
-                            ChangeStatus(user);
+                            if (!ChangeStatus(user))
+                            {
+                                return false;
+                            }
 
                             return SetResponse(user);
                         }
@@ -331,15 +341,15 @@ private bool Load(User user)
                     user.Email = sqldr.GetString(5);
                     user.PhoneNumber = sqldr.GetString(6);
 
-                    // The unit or provider columns are read only for the matching role; a null
-                    // there makes GetInt32 throw, which the catch logs, and exists stays true.
-                    if (user.Role == UserRole.Employee)
+                    // The unit or provider columns are read only for the matching role, and only
+                    // when the joined unit or provider is not deleted.
+                    if (user.Role == UserRole.Employee && !sqldr.IsDBNull(7))
                     {
                         user.Unit = new Unit();
                         user.Unit.Id = sqldr.GetInt32(7);
                         user.Unit.Name = sqldr.GetString(8);
                     }
-                    else if(user.Role == UserRole.Provider)
+                    else if(user.Role == UserRole.Provider && !sqldr.IsDBNull(9))
                     {
                         user.Provider = new Provider();
                         user.Provider.Id = sqldr.GetInt32(9);
