@@ -99,8 +99,9 @@ namespace BrivoVel.Tests
         public void EditChangesFieldsStatusUnitAndPasswordAndGoesBackWhereItCameFrom()
         {
             var app = SignedInOnUserList();
-            app.Scalar("INSERT INTO unit (status_id, name) VALUES (1, 'Alpha'), (1, 'Beta')");
+            app.Scalar("INSERT INTO unit (status_id, name) VALUES (1, 'Alpha'), (1, 'Beta'), (2, 'Gone')");
             long ann = AddUser(app, "annjones", 3, 1, "Ann", "Jones", 1);
+            long carl = AddUser(app, "carlwest", 3, 1, "Carl", "West", 3);
             app.Open("menu_users", "filter_phrase");
 
             app.Open("edit_" + ann, "save");
@@ -121,6 +122,13 @@ namespace BrivoVel.Tests
             app.Type("confirm_password", "Newpass1!");
             app.Open("save", "back");
             Assert.Equal(Resources.userStatus1, app.Text("status"));
+
+            // An employee whose unit was deleted opens filled in and takes a unit of the list.
+            app.Open("menu_users", "filter_phrase");
+            app.Open("edit_" + carl, "save");
+            Assert.Equal("carlwest", app.Value("username"));
+            app.Open("save", "filter_phrase");
+            Assert.Equal(1L, app.Scalar("SELECT unit_id FROM user WHERE id = @p0", carl));
             app.Open("menu_logout", "login");
             app.SignIn("annjones", "Newpass1!");
         }

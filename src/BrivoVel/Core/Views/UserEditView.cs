@@ -30,9 +30,13 @@ namespace BrivoVel.Core.Views
             // Tag must hold a boxed long user id here; any other type throws on the cast.
             var user = new User { Id = (long)Tag };
 
-            LoadUser(user);
-            // Runs after LoadUser so the role it sets is the one read from the row; if no row was
-            // found the role keeps the User default.
+            // A user that cannot be read is not offered for editing; the page goes back instead.
+            if (!LoadUser(user))
+            {
+                RedirectAction();
+                return;
+            }
+            // Runs after LoadUser so the role it sets is the one read from the row.
             SetEmptyUser(user.Role);
 
             // Password fields are optional when editing; leaving them blank keeps the stored
@@ -63,7 +67,7 @@ namespace BrivoVel.Core.Views
                     {
                         // Option values are list indexes, not unit ids, so the form reads the
                         // choice back by position in Units.
-                        AppendOption(unitSelected, Units[i].Name, i.ToString(), user.Unit.Id == Units[i].Id);
+                        AppendOption(unitSelected, Units[i].Name, i.ToString(), user.Unit?.Id == Units[i].Id);
                     }
                     break;
 
@@ -76,7 +80,7 @@ namespace BrivoVel.Core.Views
                     {
                         // Same index scheme as units: the option value is the position in
                         // Providers.
-                        AppendOption(providerSelected, Providers[i].Name, i.ToString(), user.Provider.Id == Providers[i].Id);
+                        AppendOption(providerSelected, Providers[i].Name, i.ToString(), user.Provider?.Id == Providers[i].Id);
                     }
                     break;
             }
@@ -117,8 +121,8 @@ namespace BrivoVel.Core.Views
         }
 
         /// <summary>
-        /// Fills the passed user in place and returns whether a row with its id exists; on failure
-        /// the user keeps its defaults.
+        /// Fills the passed user in place and returns whether the row with its id was read; on
+        /// failure the user may be partly filled.
         /// </summary>
         private bool LoadUser(User user)
         {
@@ -144,14 +148,13 @@ namespace BrivoVel.Core.Views
 
                     if (user.Role == UserRole.Employee)
                     {
-                        // First throws if the unit id is absent from the Units list; the catch
-                        // below logs it and leaves the user half filled with returnValue already
-                        // true.
-                        user.Unit = Units.First(x => x.Id == reader.GetInt32(2));
+                        // A unit deleted or otherwise absent from the Units list leaves Unit null,
+                        // so no unit is preselected and the form asks for one of the list.
+                        user.Unit = Units.FirstOrDefault(x => x.Id == reader.GetInt32(2));
                     }
                     else if (user.Role == UserRole.Provider)
                     {
-                        user.Provider = Providers.First(x => x.Id == reader.GetInt32(3));
+                        user.Provider = Providers.FirstOrDefault(x => x.Id == reader.GetInt32(3));
                     }
 
                     user.Username = reader.GetString(4);
@@ -164,6 +167,7 @@ namespace BrivoVel.Core.Views
             catch (Exception exception)
             {
                 LogFile.Write(exception);
+                returnValue = false;
             }
             finally
             {
