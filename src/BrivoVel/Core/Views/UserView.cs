@@ -54,7 +54,11 @@ namespace BrivoVel.Core.Views
 
             User = new User();
             User.Id = (long)Tag;
-            LoadUser(User);
+            if (!LoadUser(User))
+            {
+                OnChangeView(UserListName);
+                return;
+            }
 
             HTMLView.Document.GetElementById("username").InnerText = User.Username;
             HTMLView.Document.GetElementById("name").InnerText = User.ToString();
@@ -65,13 +69,13 @@ namespace BrivoVel.Core.Views
 
             if (User.Role == UserRole.Employee)
             {
-                HTMLView.Document.GetElementById("unit").InnerText = User.Unit.Name;
+                HTMLView.Document.GetElementById("unit").InnerText = User.Unit?.Name;
                 HTMLView.Document.GetElementById("provider_row").Hide();
             }
             else if (User.Role == UserRole.Provider)
             {
                 HTMLView.Document.GetElementById("unit_row").Hide();
-                HTMLView.Document.GetElementById("provider").InnerText = User.Provider.Name;
+                HTMLView.Document.GetElementById("provider").InnerText = User.Provider?.Name;
             }
             else
             {
@@ -166,11 +170,11 @@ namespace BrivoVel.Core.Views
                             user.NumberOfCRs = reader.GetInt32(9);
                             if (user.Role == UserRole.Employee)
                             {
-                                user.Unit = Units.First(x => x.Id == reader.GetInt32(2));
+                                user.Unit = Units.FirstOrDefault(x => x.Id == reader.GetInt32(2));
                             }
                             else if (user.Role == UserRole.Provider)
                             {
-                                user.Provider = Providers.First(x => x.Id == reader.GetInt32(3));
+                                user.Provider = Providers.FirstOrDefault(x => x.Id == reader.GetInt32(3));
                             }
                         }
                     }
@@ -179,6 +183,7 @@ namespace BrivoVel.Core.Views
             catch (Exception e)
             {
                 LogFile.Write(e);
+                result = false;
             }
             finally
             {
