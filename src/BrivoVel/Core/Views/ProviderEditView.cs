@@ -22,14 +22,18 @@ namespace BrivoVel.Core.Views
 
         /// <summary>
         /// The fields are filled after base.Init so the document elements already exist. If the row
-        /// is missing, LoadProvider leaves the defaults in place and the form shows them.
+        /// cannot be read, the page goes back to the provider list instead.
         /// </summary>
         public override void Init()
         {
             base.Init();
             Classes.Provider provider = new Classes.Provider();
             provider.Id = (long)Tag;
-            LoadProvider(provider);
+            if (!LoadProvider(provider))
+            {
+                RedirectAction();
+                return;
+            }
             HTMLView.Document.GetElementById("title").InnerText = "Edit provider";
             SetInputValueById("name", provider.Name);
             SetInputValueById("price", provider.Price);
@@ -86,6 +90,7 @@ namespace BrivoVel.Core.Views
             catch (Exception e)
             {
                 LogFile.Write(e);
+                result = false;
             }
             finally
             {

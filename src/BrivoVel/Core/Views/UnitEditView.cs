@@ -30,8 +30,12 @@ namespace BrivoVel.Core.Views
             // Tag must be a long; a boxed int throws on this unbox.
             unit.Id = (long)this.Tag;
 
-            // get unit
-            this.LoadUnit(unit);
+            // get unit; one that cannot be read is not offered for editing
+            if (!this.LoadUnit(unit))
+            {
+                this.RedirectAction();
+                return;
+            }
 
             // setup fields
             HTMLView.Document.GetElementById("title").InnerText = "Edit unit";
@@ -81,6 +85,7 @@ namespace BrivoVel.Core.Views
             catch (Exception e)
             {
                 LogFile.Write(e);
+                found = false;
             }
             finally
             {
