@@ -68,6 +68,12 @@ namespace BrivoVel.Core.Views
         {
             if (Providers.Count > 0)
             {
+                // The old rows are dropped with their links, so the links' handlers go first.
+                foreach (System.Windows.Forms.HtmlElement link in Data.GetElementsByTagName("a"))
+                {
+                    link.Click -= Edit_Click;
+                    link.Click -= Delete_Click;
+                }
                 Data.InnerHtml = string.Empty;
 
                 foreach (Classes.Provider provider in Providers)
@@ -171,6 +177,7 @@ namespace BrivoVel.Core.Views
                 // it is expected to be there.
                 Classes.Provider toDelete = Providers.First(x => x.Id == id);
                 Providers.Remove(toDelete);
+                RowToDeleted.Click -= Delete_Click;
                 RowToDeleted.Remove();
                 RowToDeleted = null;
                 // Reloads with the current filter phrase after the row is removed.

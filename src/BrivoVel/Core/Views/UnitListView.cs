@@ -70,6 +70,12 @@ namespace BrivoVel.Core.Views
         {
             if (Units.Count > 0)
             {
+                // The old rows are dropped with their links, so the links' handlers go first.
+                foreach (HtmlElement item in Data.GetElementsByTagName("a"))
+                {
+                    item.Click -= new HtmlElementEventHandler(Edit_Click);
+                    item.Click -= new HtmlElementEventHandler(Delete_Click);
+                }
                 Data.InnerHtml = string.Empty;
 
                 foreach (var unit in Units)
@@ -180,6 +186,7 @@ namespace BrivoVel.Core.Views
                 var user = Units.First(x => x.Id == id);
                 Units.Remove(user);
 
+                RowToDeleted.Click -= new HtmlElementEventHandler(Delete_Click);
                 RowToDeleted.Remove();
                 RowToDeleted = null;
 

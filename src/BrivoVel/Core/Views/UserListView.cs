@@ -103,6 +103,15 @@ namespace BrivoVel.Core.Views
         {
             if (Users.Count > 0)
             {
+                // The old rows are dropped with their links, so the links' handlers go first.
+                foreach (HtmlElement link in Data.GetElementsByTagName("a"))
+                {
+                    link.Click -= View_Click;
+                    link.Click -= Edit_Click;
+                    link.Click -= Block_Click;
+                    link.Click -= Active_Click;
+                    link.Click -= Delete_Click;
+                }
                 // Clearing first keeps a refiltered list from appending below the previous rows.
                 Data.InnerHtml = string.Empty;
                 foreach (User user in Users)
@@ -293,6 +302,7 @@ namespace BrivoVel.Core.Views
                 // First throws if the id is no longer in Users.
                 User user = Users.First(x => x.Id == id);
                 Users.Remove(user);
+                RowToDeleted.Click -= Delete_Click;
                 RowToDeleted.Remove();
                 RowToDeleted = null;
                 // Reloads with the current filters, which rebuilds the table from the database.
