@@ -124,6 +124,10 @@ namespace BrivoVel.Core.Views
                     confirmPasswordAccError.InnerText = View.ResourceManager.GetString("differentRepeatedPasswordError");
                     isFormValid = false;
                 }
+                else
+                {
+                    confirmPasswordAcc.RemoveClass("is-invalid");
+                }
             }
 
             if (isFormValid)
@@ -132,12 +136,13 @@ namespace BrivoVel.Core.Views
                 admin.Username = username;
                 // SetPassword fills Password and Salt, which CreateUser writes to the row.
                 admin.SetPassword(password);
-                confirmPasswordAcc.RemoveClass("is-invalid");
-                CreateUser(admin);
 
                 // The new username goes to the sign-in screen as its Tag so the field is filled
-                // in.
-                OnChangeView(LoginName, username);
+                // in; if the insert fails the form stays open.
+                if (CreateUser(admin))
+                {
+                    OnChangeView(LoginName, username);
+                }
             }
         }
 
@@ -180,9 +185,9 @@ namespace BrivoVel.Core.Views
 
         /// <summary>
         /// Inserts an active Admin with fixed placeholder first and last names and empty phone and
-        /// email.
+        /// email; returns false if the insert fails.
         /// </summary>
-        private void CreateUser(User user)
+        private bool CreateUser(User user)
         {
             View.Connection.Open();
 
@@ -222,11 +227,13 @@ namespace BrivoVel.Core.Views
             catch (Exception e)
             {
                 LogFile.Write(e);
+                return false;
             }
             finally
             {
                 View.Connection.Close();
             }
+            return true;
         }
     }
 }
