@@ -19,8 +19,11 @@ namespace BrivoVel.Core.Views
         public LayoutView() : base()
         {
             // Creating a throwaway WebBrowser is how the installed Internet Explorer major version
-            // is read, since the embedded browser control is built on it.
-            IEVersion = new WebBrowser().Version.Major;
+            // is read, since the embedded browser control is built on it; it is disposed at once.
+            using (WebBrowser browser = new WebBrowser())
+            {
+                IEVersion = browser.Version.Major;
+            }
         }
 
         public override void Init()
