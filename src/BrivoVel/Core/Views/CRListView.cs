@@ -222,7 +222,7 @@ namespace BrivoVel.Core.Views
 
                                 case CRStatus.ToComplete:
 
-                                    AppendActionButton(actionCollumn, "To complete", "completed_" + cr.Id, "to_complete", Completed_Click);
+                                    AppendActionButton(actionCollumn, "To complete", "completed_" + cr.Id, "completed", Completed_Click);
                                     AppendActionButton(actionCollumn, "Reject", "reject_" + cr.Id, "reject", Reject_Click);
 
                                     break;
@@ -433,7 +433,7 @@ namespace BrivoVel.Core.Views
                 {
                     link.Click -= Reject_Click;
                 }
-                else if (link.GetAttribute("class").Contains("to_coplete"))
+                else if (link.GetAttribute("class").Contains("to_complete"))
                 {
                     link.Click -= ToComplete_Click;
                 }

@@ -335,6 +335,7 @@ namespace BrivoVel.Core.Views
             base.Release();
             BackLink.Click -= Back_Click;
             EditLink.Click -= Edit_Click;
+            CloneLink.Click -= Clone_Click;
             DeleteLink.Click -= Delete_Click;
             YesButton.Click -= Yes_Click;
             SendCommentButton.Click -= SendComment_Click;
@@ -348,7 +349,7 @@ namespace BrivoVel.Core.Views
             ForwardLink.Click -= Forward_Click;
             FinishLink.Click -= Finish_Click;
             ReceiveLink.Click -= Receive_Click;
-            CompletedLink.Click -= Completed_Click;
+            ArchiveLink.Click -= Archive_Click;
             // Related-request links are created in ShowRelated, so they are found by their class
             // instead of through a field.
             foreach (HtmlElement element in HTMLView.Document.GetElementsByTagName("a"))
