@@ -71,6 +71,9 @@ namespace BrivoVel.Tests
             app.Open("cancel", "filter");
             app.Open("clone_" + first, "save");
             Assert.Equal(new[] { "Select a provider", "Bolt", "Core" }, Options(app, "provider"));
+            app.Open("cancel", "filter");
+            app.Scalar("UPDATE provider SET status_id = 2 WHERE id = @p0", Acme);
+            app.Open("clone_" + first, "filter");
         }
 
         [Fact]
@@ -163,6 +166,9 @@ namespace BrivoVel.Tests
             app.Open("save", "filter");
             Assert.Equal("2 Quicker login Core", app.Scalar("SELECT cr.status_id || ' ' || cr.name || ' ' || p.name FROM cr JOIN provider p ON p.id = cr.provider_id"));
             Assert.Equal((long)CRStatus.New, app.Scalar("SELECT status_id FROM cr_history WHERE cr_id = @p0", id));
+
+            app.Scalar("UPDATE provider SET status_id = 2 WHERE id = @p0", Core);
+            app.Open("edit_" + id, "filter");
         }
 
         [Fact]
@@ -225,6 +231,10 @@ namespace BrivoVel.Tests
             Assert.Contains("Which browsers?", app.Text("comment_data"));
             Assert.DoesNotContain("Check the budget", app.Text("comment_data"));
             Assert.Contains("display:none", app["private_comment_row"].Style);
+
+            app.Open("menu_crs", "filter");
+            app.Scalar("UPDATE provider SET status_id = 2 WHERE id = @p0", Acme);
+            app.Open("view_" + id, "filter");
         }
 
         /// <summary>

@@ -91,6 +91,11 @@ namespace BrivoVel.Tests
             app.Type("man_days", "1000");
             app.Open("save", "status");
             Assert.Equal("1000 100 8", app.Scalar("SELECT man_days || ' ' || price || ' ' || status_id FROM cr WHERE id = @p0", id));
+
+            long gone = AddCR(app, CRStatus.Forwarded, DateTime.Now);
+            OpenCR(app, gone, "valuation");
+            app.Scalar("DELETE FROM cr WHERE id = @p0", gone);
+            app.Open("valuation", "data");
         }
 
         [Fact]

@@ -35,7 +35,12 @@ namespace BrivoVel.Core.Views
             {
                 ClonedCR = new Classes.CR();
                 ClonedCR.Id = (long)Tag;
-                LoadCR(ClonedCR);
+                if (!LoadCR(ClonedCR))
+                {
+                    // The source could not be read, so the view goes back instead of cloning it.
+                    RedirectAction();
+                    return;
+                }
                 FillFields(ClonedCR);
                 // If the source has no parent, it is the root, and only its own provider is
                 // excluded. Otherwise every provider that already has an active copy under the

@@ -44,7 +44,12 @@ namespace BrivoVel.Core.Views
             // get CR
             CR cr = new CR();
             cr.Id = (long)this.Tag;
-            this.LoadCR(cr);
+            if (!this.LoadCR(cr))
+            {
+                // The request could not be read, so the view goes back instead of showing it.
+                this.RedirectAction();
+                return;
+            }
 
             // config
             this.Config(cr.Employee, cr.Id);

@@ -297,7 +297,6 @@ namespace BrivoVel.Core.Views
                         // row, ret stays false and cr is left unchanged.
                         if (reader.Read())
                         {
-                            ret = true;
                             // The stored status_id is cast straight to CRStatus, so database
                             // values must match the enum's numeric values.
                             cr.Status = (CRStatus)reader.GetInt32(0);
@@ -308,7 +307,8 @@ namespace BrivoVel.Core.Views
                                 cr.Parent = new CR { Id = reader.GetInt32(1) };
                             }
                             // Providers must already hold the stored provider_id, or First throws
-                            // InvalidOperationException, which the catch below logs.
+                            // InvalidOperationException, which the catch below logs; ret then
+                            // stays false.
                             cr.Provider = Providers.First(x => x.Id == reader.GetInt32(2));
                             cr.CreateDate = reader.GetDateTime(3);
                             cr.ModifyDate = reader.GetDateTime(4);
@@ -327,6 +327,7 @@ namespace BrivoVel.Core.Views
                             cr.Employee.Unit = new Unit();
                             cr.Employee.Unit.Id = reader.GetInt32(16);
                             cr.Employee.Unit.Name = reader.GetString(17);
+                            ret = true;
                         }
                     }
                 }

@@ -45,9 +45,13 @@ namespace BrivoVel.Core.Views
             // price without another query.
             CR = new Classes.CR();
             CR.Id = (long)Tag;
-            // The result of LoadCR is not checked. If no row matches or the query fails, Employee
-            // and Provider stay unset and the lines below that read them fail.
-            LoadCR(CR);
+            // If no row matches or the query fails, Employee and Provider stay unset, so the view
+            // goes back instead of filling the form.
+            if (!LoadCR(CR))
+            {
+                Redirect();
+                return;
+            }
             HTMLView.Document.GetElementById("user_name").InnerText = CR.Employee.ToString();
             HTMLView.Document.GetElementById("email").InnerText = CR.Employee.Email;
             HTMLView.Document.GetElementById("phone_number").InnerText = CR.Employee.PhoneNumber;
@@ -195,7 +199,6 @@ namespace BrivoVel.Core.Views
                     {
                         if (reader.Read())
                         {
-                            result = true;
                             cr.Status = (Classes.CRStatus)reader.GetInt32(0);
                             cr.CreateDate = reader.GetDateTime(1);
                             cr.ModifyDate = reader.GetDateTime(2);
@@ -224,6 +227,7 @@ namespace BrivoVel.Core.Views
                             cr.Provider.Id = reader.GetInt32(17);
                             cr.Provider.Name = reader.GetString(18);
                             cr.Provider.Price = reader.GetDecimal(19);
+                            result = true;
                         }
                     }
                 }

@@ -77,9 +77,13 @@ namespace BrivoVel.Core.Views
             cr = new CR();
             // Tag must hold a boxed long; a boxed int or null makes this unboxing cast throw.
             cr.Id = (long)Tag;
-            // The result is ignored. If the read fails, Employee and Provider stay unset and the
-            // lines below that read them will throw.
-            LoadCR(cr);
+            // If the read fails, Employee and Provider stay unset, so the list opens again instead
+            // of this view.
+            if (!LoadCR(cr))
+            {
+                OnChangeView(CRListName);
+                return;
+            }
             HTMLView.Document.GetElementById("user_name").InnerText = cr.Employee.ToString();
             HTMLView.Document.GetElementById("email").InnerText = cr.Employee.Email;
             HTMLView.Document.GetElementById("phone_number").InnerText = cr.Employee.PhoneNumber;
@@ -583,7 +587,6 @@ namespace BrivoVel.Core.Views
                     {                        
                         if (reader.Read())
                         {
-                            loaded = true;
                             cr.Status = (CRStatus)reader.GetInt32(0);
                             // parent_id may be null; Parent then stays null and the request has no
                             // related requests.
@@ -591,9 +594,8 @@ namespace BrivoVel.Core.Views
                             {
                                 cr.Parent = new CR() { Id = reader.GetInt32(1) };
                             }                            
-                            // First throws if no loaded provider has this id; the catch below only
-                            // logs it, so the request comes back half filled and loaded stays
-                            // true.
+                            // First throws if no loaded provider has this id; the catch below logs
+                            // it and loaded stays false.
                             cr.Provider = Providers.First(x => x.Id == reader.GetInt32(2));
                             cr.CreateDate = reader.GetDateTime(3);
                             cr.ModifyDate = reader.GetDateTime(4);
@@ -626,6 +628,7 @@ namespace BrivoVel.Core.Views
                             // 3 and 3 gives true, 3 and 2 gives false. With no parent both counts
                             // are 0, so a request without a parent always gets true.
                             cr.RelatedStatusesAreTheSame = reader.GetInt32(21) == reader.GetInt32(22);
+                            loaded = true;
                         }
                     }
                 }
