@@ -168,9 +168,12 @@ namespace BrivoVel.Tests
             Seed(app, CRStatus.Approved);
             AddCR(app, CRStatus.New, DateTime.Now);
             app.Scalar("INSERT INTO provider (status_id, name, price) VALUES (1, 'Beta Ltd', 50)");
+            app.Scalar("INSERT INTO provider (status_id, name, price) VALUES (2, 'Gone', 70)");
+            app.Scalar("UPDATE cr SET provider_id = 3 WHERE id = @p0", AddCR(app, CRStatus.Approved, DateTime.Now));
             long ordered = AddCR(app, CRStatus.ToOrder, DateTime.Now);
-            app.Scalar("UPDATE cr SET provider_id = 2, man_days = 2, price = 50 WHERE id = @p0", ordered);
+            app.Scalar("UPDATE cr SET provider_id = 2, man_days = 2, price = 50, risk = @p1 WHERE id = @p0", ordered, "C:\\temp\tnew");
             app.Open("menu_crs", "data");
+            Assert.True(app.Has("item_1"));
             app.Open("export_json", "statuses");
 
             SelectAll(app, "statuses", "");
@@ -192,6 +195,14 @@ namespace BrivoVel.Tests
                 Assert.Equal("Beta Ltd", (string)beta.Single()["Provider"]);
                 Assert.Equal("€100.00", (string)beta.Single()["Amount"]);
                 Assert.Equal("emp", (string)beta.Single()["Employee"]["FirstName"]);
+                Assert.Equal("C:\\temp\tnew", (string)beta.Single()["RelatedProductionErrors"]);
+
+                app.Open("export_json", "statuses");
+                app["statuses"].Children[0].SetAttribute("selected", "");
+                Directory.Delete(folder, true);
+                folder = PickFolderWhenAsked();
+                app.Open("export", "data");
+                Assert.Empty(JArray.Parse(File.ReadAllText(Directory.GetFiles(folder, "*_Acme.json").Single())));
             }
             finally
             {

@@ -1,5 +1,6 @@
 using BrivoVel.Core.Views.Classes;
 using BrivoVel.Custom;
+using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
@@ -80,8 +81,12 @@ namespace BrivoVel.Core.Views
 
 			if (LayoutView.LoggedUser.Role == UserRole.Admin)
 			{
-				// load Providers
-				LoadProviders();
+				// load Providers; if the load fails, nothing is exported and the list opens again
+				if (!LoadProviders())
+				{
+					OnChangeView(CRListName);
+					return;
+				}
 
 				HtmlElement providers = HTMLView.Document.GetElementById("providers");
 				// The option value is the index into Providers, not the provider id, so
@@ -100,7 +105,11 @@ namespace BrivoVel.Core.Views
 				Providers.Add(LayoutView.LoggedUser.Provider);
 			}
 
-			LoadCRs();
+			// A failed load would export files with CRs missing, so the list opens again instead.
+			if (!LoadCRs())
+			{
+				OnChangeView(CRListName);
+			}
 		}
 		/// <summary>
 		/// Releases this instance.
@@ -196,9 +205,9 @@ namespace BrivoVel.Core.Views
 					foreach (Provider provider in providers)
 					{
 						f = false;
-                        // The timestamp uses a 12-hour "hh" with no AM/PM marker, so for example
-                        // 13:05:00 and 01:05:00 both give "010500".
-                        fileName = dialog.SelectedPath + "\\" + DateTime.Now.ToString("yyyyMMdd_hhmmss");
+                        // The timestamp uses the 24-hour "HH", so for example 13:05:00 gives "130500"
+                        // and 01:05:00 gives "010500".
+                        fileName = dialog.SelectedPath + "\\" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
                         if (LayoutView.LoggedUser.Role == UserRole.Admin)
                         {
                             // Only admins get the provider name in the file name. All files in one
@@ -234,6 +243,7 @@ namespace BrivoVel.Core.Views
 						MessageBox.Show(View.ResourceManager.GetString("writeToFileError"), View.ResourceManager.GetString("windowTitle"), MessageBoxButtons.OK, MessageBoxIcon.Error);
 					}
 				}
+				dialog.Dispose();
 
 			}
 		}
@@ -306,7 +316,8 @@ namespace BrivoVel.Core.Views
 		private bool LoadCRs()
 		{
 			// For admins, LoadProviders must run first: each CR's provider is looked up in
-			// Providers, and First throws if it is missing, which fails the whole load.
+			// Providers, and First throws if it is missing, which fails the whole load. So the
+			// admin query leaves out providers with status 2, as LoadProviders does.
 			CRs.Clear();
 
 			View.Connection.Open();
@@ -316,7 +327,8 @@ namespace BrivoVel.Core.Views
 				{
 					if(LayoutView.LoggedUser.Role == UserRole.Admin)
                     {
-						cmd.CommandText = @"SELECT cr.status_id, cr.provider_id, cr.number, cr.name, cr.description, cr.reason, cr.financial_sources, cr.risk, cr.man_days, cr.price, u.first_name, u.last_name, u.email, u.phone_number, uu.name FROM cr INNER JOIN user AS u ON u.id = cr.employee_id INNER JOIN unit AS uu ON uu.id = u.unit_id WHERE cr.status_id IN (3,9) GROUP BY cr.id";
+						cmd.CommandText = @"SELECT cr.status_id, cr.provider_id, cr.number, cr.name, cr.description, cr.reason, cr.financial_sources, cr.risk, cr.man_days, cr.price, u.first_name, u.last_name, u.email, u.phone_number, uu.name FROM cr INNER JOIN user AS u ON u.id = cr.employee_id INNER JOIN unit AS uu ON uu.id = u.unit_id INNER JOIN provider AS p ON p.id = cr.provider_id WHERE p.status_id != @status_id AND cr.status_id IN (3,9) GROUP BY cr.id";
+						cmd.Parameters.AddWithValue("status_id", 2);
 					} else
                     {
 						cmd.CommandText = @"SELECT cr.status_id, cr.provider_id, cr.number, cr.name, cr.description, cr.reason, cr.financial_sources, cr.risk, cr.man_days, cr.price, u.first_name, u.last_name, u.email, u.phone_number, uu.name FROM cr INNER JOIN user AS u ON u.id = cr.employee_id INNER JOIN unit AS uu ON uu.id = u.unit_id WHERE cr.provider_id = @provider_id AND cr.status_id IN (3,9) GROUP BY cr.id";
@@ -407,8 +419,8 @@ namespace BrivoVel.Core.Views
                 }
                 
                 // Objects are joined with a "}, {" separator, so n CRs produce n objects. With
-                // zero CRs the output is "[ { } ]", one empty object rather than an empty array.
-                File.WriteAllText(fileName, "[\r\n\t{\r\n" + string.Join("\r\n\t}, {\r\n", lines) + "\r\n\t}\r\n]");
+                // zero CRs the output is "[]", an empty array.
+                File.WriteAllText(fileName, lines.Count == 0 ? "[]" : "[\r\n\t{\r\n" + string.Join("\r\n\t}, {\r\n", lines) + "\r\n\t}\r\n]");
             }
             catch
             {
@@ -434,9 +446,9 @@ namespace BrivoVel.Core.Views
 		/// <returns>string</returns>
 		private string PrepeareJsonElement(string name, string value)
 		{
-			// Only double quotes are escaped here. Backslashes, tabs and other control characters
-			// are written unchanged, while newlines in the long text fields are handled in GetRow.
-			return "\"" + name + "\": \"" + (value ?? string.Empty).Replace("\"", "\\\"") + "\"";
+			// The value is written as a JSON string with quotes, backslashes, tabs and other control
+			// characters escaped; newlines in the long text fields are already handled in GetRow.
+			return "\"" + name + "\": " + JsonConvert.ToString(value ?? string.Empty);
 		}
         /// <summary>
         /// Exports the CRs to XML.

@@ -843,6 +843,11 @@ namespace BrivoVel.Core.Views
                         dbCommand.Parameters.AddWithValue("provider_id", LayoutView.LoggedUser.Provider.Id);
                     }
 
+                    // Each row's provider is looked up in Providers, which leaves out deleted
+                    // providers, so their requests are left out here as well.
+                    where.Add("cr.provider_id IN (SELECT id FROM provider WHERE status_id != @p_status_id)");
+                    dbCommand.Parameters.AddWithValue("p_status_id", (int)ProviderStatus.Deleted);
+
                     // GROUP BY cr.id together with ORDER BY cr.id DESC returns one row per
                     // request, newest id first. The four subqueries fill columns 6 to 9 in this
                     // order, and the reader below reads them by those positions.
