@@ -222,7 +222,7 @@ namespace BrivoVel.Core.Views
 
                                 case CRStatus.ToComplete:
 
-                                    AppendActionButton(actionCollumn, "To complete", "completed_" + cr.Id, "to_complete", Completed_Click);
+                                    AppendActionButton(actionCollumn, "To complete", "completed_" + cr.Id, "completed", Completed_Click);
                                     AppendActionButton(actionCollumn, "Reject", "reject_" + cr.Id, "reject", Reject_Click);
 
                                     break;
@@ -433,7 +433,7 @@ namespace BrivoVel.Core.Views
                 {
                     link.Click -= Reject_Click;
                 }
-                else if (link.GetAttribute("class").Contains("to_coplete"))
+                else if (link.GetAttribute("class").Contains("to_complete"))
                 {
                     link.Click -= ToComplete_Click;
                 }
@@ -842,6 +842,11 @@ namespace BrivoVel.Core.Views
                         where.Add("cr.provider_id = @provider_id");
                         dbCommand.Parameters.AddWithValue("provider_id", LayoutView.LoggedUser.Provider.Id);
                     }
+
+                    // Each row's provider is looked up in Providers, which leaves out deleted
+                    // providers, so their requests are left out here as well.
+                    where.Add("cr.provider_id IN (SELECT id FROM provider WHERE status_id != @p_status_id)");
+                    dbCommand.Parameters.AddWithValue("p_status_id", (int)ProviderStatus.Deleted);
 
                     // GROUP BY cr.id together with ORDER BY cr.id DESC returns one row per
                     // request, newest id first. The four subqueries fill columns 6 to 9 in this
