@@ -1,8 +1,11 @@
 using System;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using BrivoVel.Properties;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -230,6 +233,31 @@ namespace BrivoVel.Tests
                 Assert.StartsWith("HTTP/1.1 411", Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length)));
             }
             Assert.Equal("Active", (string)Call(app, Admin, "GET", "user/" + id)["Data"]["Status"]);
+        }
+
+        [Fact]
+        public void ServerAnswersWithoutAHandlerGoesOnAfterAFailingOneAndStopsQuietly()
+        {
+            // As in the program, handlers are posted to this thread's message loop.
+            var invoker = new Control();
+            invoker.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, invoker);
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            int port = App.FreePort();
+            var server = new Cutsom.Net.HttpServer("localhost", port, new[] { "http" });
+            Func<string, int> get = path =>
+            {
+                var task = Task.Run(() => Client.GetAsync("http://localhost:" + port + "/" + path));
+                Assert.True(Pump.Until(() => task.IsCompleted), path + " got no answer.");
+                return (int)task.Result.StatusCode;
+            };
+            server.Start();
+            Assert.Equal(200, get("none"));
+            server.Received += (sender, e) => e.StatusCode = e.SubUrl == "/fail" ? throw new InvalidOperationException() : 202;
+            get("fail");
+            Assert.Equal(202, get("next"));
+            server.Stop();
+            Assert.True(Pump.Until(() => !server.IsBusy));
         }
 
         /// <summary>

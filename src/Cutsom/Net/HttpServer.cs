@@ -64,8 +64,10 @@ namespace Cutsom.Net
         public void Stop()
         {
             if (!IsBusy) return;
-            Listener.Abort();
+            // Set first: Abort makes the waiting GetContext throw, and the loop ends on it quietly
+            // only when cancellation is pending.
             CancellationPending = true;
+            Listener.Abort();
         }
 
         #endregion
@@ -89,7 +91,15 @@ namespace Cutsom.Net
             {
                 while (!CancellationPending)
                 {
-                    HttpListenerContext context = Listener.GetContext();
+                    HttpListenerContext context;
+                    try
+                    {
+                        context = Listener.GetContext();
+                    }
+                    catch (Exception) when (CancellationPending)
+                    {
+                        break;
+                    }
                     HttpListenerRequest request = context.Request;
                     HttpListenerResponse response = context.Response;
 
@@ -138,13 +148,20 @@ namespace Cutsom.Net
             // handler runs inline there.
             if(_synchronizationContext == SynchronizationContext.Current)
             {
-                Received(this, args);
+                Received?.Invoke(this, args);
                 WaitingForResponse = false;
             }   
             else _synchronizationContext.Post(p =>
             {
-                Received(this, args);
-                WaitingForResponse = false;
+                // Cleared even when the handler throws, so the loop sends the reply and goes on.
+                try
+                {
+                    Received?.Invoke(this, args);
+                }
+                finally
+                {
+                    WaitingForResponse = false;
+                }
             }, null);
         }
         #endregion
@@ -159,8 +176,11 @@ namespace Cutsom.Net
  
         public void Dispose()
         {
+            // Abort disposes the listener, so it is followed by Close (which a closed listener
+            // ignores), not Stop (which throws on it).
+            CancellationPending = true;
             Listener.Abort();
-            Listener.Stop();
+            Listener.Close();
         }
         #endregion
     }
