@@ -167,13 +167,14 @@ namespace BrivoVel.Tests
         }
 
         [Fact]
-        public void ANonAdminSendsNoRequestsAndHasNoReporterHelpOrStatus()
+        public void ANonAdminIsIdentifiedButSendsNoPingAndHasNoReporterHelpOrStatus()
         {
             Settings.User.IsAdmin = false;
             var form = Start();
+            Assert.True(Pump.Until(() => Field<Label>(form, "lUserName").Text == "Anna Admin (admin01)"));
             Pump.Until(() => false, 1000);
 
-            Assert.Empty(requests);
+            Assert.Equal(new[] { "/identify" }, requests);
             Assert.True(form.Visible && Field<Control>(form, "bBase64").Visible);
             Assert.False(Field<Control>(form, "bRunReporter").Visible);
             Assert.False(Field<Control>(form, "bHelp").Visible);

@@ -170,22 +170,22 @@ namespace BrivoVel.Core
         }
 
         /// <summary>
-        /// Only admins start either request. For other users no identify or ping is sent.
+        /// Every user is identified; only admins, for whom InitWebServices set ping up, also ping.
         /// </summary>
         public void StartWebServices()
         {
+            wsrIdentify.Start();
             if (Settings.User.IsAdmin)
             {
-                wsrIdentify.Start();
                 wsrPing.Start();
             }
         }
 
         public void StopWebServices()
         {
+            wsrIdentify.Stop();
             if (Settings.User.IsAdmin)
             {
-                wsrIdentify.Stop();
                 wsrPing.Stop();
             }
         }
