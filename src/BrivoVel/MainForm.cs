@@ -56,9 +56,9 @@ namespace BrivoVel
                 // argument is given.
                 if (args.Length == 2)
                 {
-                    // TryParse overwrites port even when it fails, so a non-numeric argument gives
-                    // port 0, not 8080.
-                    int.TryParse(args[1], out port);
+                    // TryParse sets port to 0 when it fails, so a non-numeric argument is given the
+                    // 8080 default back.
+                    if (!int.TryParse(args[1], out port)) port = 8080;
                 }
 
                 Manager = new CompetitionManager(viewBox, Resources.ResourceManager, AppPath, port);
