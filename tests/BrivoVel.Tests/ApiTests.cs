@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using BrivoVel.Properties;
@@ -248,11 +246,9 @@ namespace BrivoVel.Tests
         [Fact]
         public void ServerAnswersWithoutAHandlerGoesOnAfterAFailingOneAndStopsQuietly()
         {
-            // As in the program, handlers are posted to this thread's message loop.
-            var invoker = new Control();
-            invoker.CreateControl();
-            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, invoker);
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            // A control makes this thread's WinForms context current, so, as in the program,
+            // handlers are posted to its message loop.
+            new Control().CreateControl();
             int port = App.FreePort();
             var server = new Cutsom.Net.HttpServer("localhost", port, new[] { "http" });
             Func<string, int> get = path =>
