@@ -59,11 +59,10 @@ namespace BrivoVel.Core.API
                             }
                             else if (parts[2] == "related")
                             {
-                                Load(cr);
                                 return SetResponse(GetRelated(cr));
                             }
                         }
-                        else if (Load(cr))
+                        else
                         {
                             return SetResponse(cr);
                         }
