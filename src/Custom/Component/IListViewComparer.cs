@@ -1,8 +1,7 @@
 using System.Windows.Forms;
 
 namespace Custom.Component
-{    
-    // IListViewComparer
+{
     public interface IListViewComparer
     {
         /// <summary>

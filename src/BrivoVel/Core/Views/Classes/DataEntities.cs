@@ -1,10 +1,5 @@
-using Custom.Net;
-using System.Net.Http;
-using System.Resources;
-
 namespace BrivoVel.Core.Views.Classes
-{    
-    // CRStatus
+{
     public enum CRStatus
     {
         // Niciun.
@@ -38,7 +33,6 @@ namespace BrivoVel.Core.Views.Classes
         // Recepționat.
         Received = 14
     }
-    // CRCommentType
     public enum CRCommentType
     {
         // Niciun.
@@ -52,7 +46,6 @@ namespace BrivoVel.Core.Views.Classes
         // Răspuns.
         Answer = 4
     }
-    // CRCommentStatus
     public enum CRCommentStatus
     {
         // Niciun.
@@ -65,7 +58,6 @@ namespace BrivoVel.Core.Views.Classes
         Deleted = 3
     }
 
-    // UserRole
     public enum UserRole
     {
         // Niciun.
@@ -77,7 +69,6 @@ namespace BrivoVel.Core.Views.Classes
         // Angajat.
         Employee = 3
     }
-    // UserStatus
     public enum UserStatus
     {
         // Niciun.
@@ -90,7 +81,6 @@ namespace BrivoVel.Core.Views.Classes
         Deleted = 3
     }
 
-    // UnitStatus
     public enum UnitStatus
     {
         // Niciun.
@@ -100,7 +90,6 @@ namespace BrivoVel.Core.Views.Classes
         // Șters.
         Deleted = 2
     }
-    // ProviderStatus
     public enum ProviderStatus
     {
         // Niciun.
