@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using BrivoVel.Properties;
+using Custom.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -250,7 +251,7 @@ namespace BrivoVel.Tests
             // handlers are posted to its message loop.
             new Control().CreateControl();
             int port = App.FreePort();
-            var server = new Cutsom.Net.HttpServer("localhost", port, new[] { "http" });
+            var server = new HttpServer("localhost", port, new[] { "http" });
             Func<string, int> get = path =>
             {
                 var task = Task.Run(() => Client.GetAsync("http://localhost:" + port + "/" + path));

@@ -1,3 +1,4 @@
+using Custom.Net;
 using System;
 using System.Linq;
 
@@ -5,17 +6,17 @@ namespace BrivoVel.Core
 {
     public class APIServer
     {
-        private Cutsom.Net.HttpServer HttpServer;
+        private HttpServer HttpServer;
         private APIView[] Views = new APIView[] { new API.CRAPI(), new API.UserAPI(), new API.ProviderAPI(), new API.UnitAPI() };
 
         public APIServer(int port)
         {
-            HttpServer = new Cutsom.Net.HttpServer("localhost", port, new string[] { "http" });
+            HttpServer = new HttpServer("localhost", port, new string[] { "http" });
             HttpServer.Received += HttpServer_Received;
             HttpServer.Start();
         }
 
-        void HttpServer_Received(object sender, Cutsom.Net.HttpServerReceivedArgs e)
+        void HttpServer_Received(object sender, HttpServerReceivedArgs e)
         {
             if (!e.Headers.AllKeys.Contains("Accept") || e.Headers["Accept"].Split(',').Select(type => type.Split(';')[0].Trim()).Contains("application/json"))
             {

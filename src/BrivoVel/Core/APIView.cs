@@ -1,3 +1,4 @@
+using Custom.Net;
 using BrivoVel.Core.Views.Classes;
 using Newtonsoft.Json;
 using System;
@@ -24,7 +25,7 @@ namespace BrivoVel.Core
         /**
          * Return true if process url otherwiser return false
          */
-        public abstract bool Proccess(Cutsom.Net.HttpServerReceivedArgs args);
+        public abstract bool Proccess(HttpServerReceivedArgs args);
 
         public static bool Authorization(string username, string password)
         {

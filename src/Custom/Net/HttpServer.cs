@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
 
-namespace Cutsom.Net
+namespace Custom.Net
 {
     /// <summary>
     /// Wraps an HttpListener that starts in the constructor. Start only begins the accept loop,

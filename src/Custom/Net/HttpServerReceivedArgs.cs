@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using System.Collections.Specialized;
 
-namespace Cutsom.Net
+namespace Custom.Net
 {
     /// <summary>
     /// Holds one request's data plus the reply fields for a Received handler. By default the reply

@@ -1,4 +1,4 @@
-namespace Cutsom.Net
+namespace Custom.Net
 {
     public delegate void HttpServerReceivedDelegate(object sender, HttpServerReceivedArgs e);
 }

@@ -1,4 +1,4 @@
-using Cutsom.Net;
+using Custom.Net;
 using BrivoVel.Core;
 using BrivoVel.Core.Views.Classes;
 using System;

@@ -4,7 +4,7 @@ using System.Collections.Specialized;
 using System.Data;
 using System.Linq;
 using System.Web;
-using Cutsom.Net;
+using Custom.Net;
 using BrivoVel.Core.Views.Classes;
 using Newtonsoft.Json.Linq;
 using System.Data.SQLite;
