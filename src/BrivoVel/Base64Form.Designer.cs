@@ -28,7 +28,7 @@ namespace BrivoVel
         private Label label2;
         private TextBox tbEncodedText;
         private Label label1;
-        private TextBox tbPlaneText;
+        private TextBox tbPlainText;
 
         protected override void Dispose(bool disposing)
         {
@@ -50,7 +50,7 @@ namespace BrivoVel
             label2 = new Label();
             tbEncodedText = new TextBox();
             label1 = new Label();
-            tbPlaneText = new TextBox();
+            tbPlainText = new TextBox();
             pNavigation = new Panel();
             label7 = new Label();
             pbLogo = new PictureBox();
@@ -77,7 +77,7 @@ namespace BrivoVel
             window.Controls.Add(label2);
             window.Controls.Add(tbEncodedText);
             window.Controls.Add(label1);
-            window.Controls.Add(tbPlaneText);
+            window.Controls.Add(tbPlainText);
             window.Controls.Add(pNavigation);
             window.Controls.Add(windowBar);
             window.Dock = DockStyle.Fill;
@@ -199,17 +199,17 @@ namespace BrivoVel
             label1.TabIndex = 38;
             label1.Text = "Plane text";
             // 
-            // tbPlaneText
+            // tbPlainText
             // 
-            tbPlaneText.BackColor = Color.White;
-            tbPlaneText.BorderStyle = BorderStyle.FixedSingle;
-            tbPlaneText.ForeColor = Color.Black;
-            tbPlaneText.Location = new Point(11, 132);
-            tbPlaneText.MaxLength = 20;
-            tbPlaneText.Name = "tbPlaneText";
-            tbPlaneText.Size = new Size(234, 26);
-            tbPlaneText.TabIndex = 37;
-            tbPlaneText.TextChanged += tbPlaneText_TextChanged;
+            tbPlainText.BackColor = Color.White;
+            tbPlainText.BorderStyle = BorderStyle.FixedSingle;
+            tbPlainText.ForeColor = Color.Black;
+            tbPlainText.Location = new Point(11, 132);
+            tbPlainText.MaxLength = 20;
+            tbPlainText.Name = "tbPlainText";
+            tbPlainText.Size = new Size(234, 26);
+            tbPlainText.TabIndex = 37;
+            tbPlainText.TextChanged += tbPlainText_TextChanged;
             // 
             // pNavigation
             // 

@@ -81,8 +81,8 @@ namespace BrivoVel
         private void bEncode_Click(object sender, EventArgs e)
         {
             // The trimmed text is written back so the box shows exactly what was encoded.
-            tbPlaneText.Text = tbPlaneText.Text.Trim();
-            tbEncodedText.Text = Custom.Text.Base64Encode(tbPlaneText.Text);
+            tbPlainText.Text = tbPlainText.Text.Trim();
+            tbEncodedText.Text = Custom.Text.Base64Encode(tbPlainText.Text);
         }
 
         private void bDecode_Click(object sender, EventArgs e)
@@ -102,10 +102,10 @@ namespace BrivoVel
 
         }
 
-        private void tbPlaneText_TextChanged(object sender, EventArgs e)
+        private void tbPlainText_TextChanged(object sender, EventArgs e)
         {
            // Whitespace-only input keeps the button disabled, as it starts in the designer.
-           bEncode.Enabled = tbPlaneText.Text.Trim().Length > 0;
+           bEncode.Enabled = tbPlainText.Text.Trim().Length > 0;
         }
 
         private void tbTextToDecode_TextChanged(object sender, EventArgs e)

@@ -106,14 +106,14 @@ namespace BrivoVel
             }
         }
 
-        private void Manager_ConnectionChangeStatus(object sender, ConnetcionStatus connectionStatus)
+        private void Manager_ConnectionChangeStatus(object sender, ConnectionStatus connectionStatus)
         {
-            if (connectionStatus == ConnetcionStatus.Online)
+            if (connectionStatus == ConnectionStatus.Online)
             {
                 status.Image = Resources.status_online;
                 toolTip.SetToolTip(status, "Server status: online");
             }
-            else if (connectionStatus == ConnetcionStatus.Busy)
+            else if (connectionStatus == ConnectionStatus.Busy)
             {
                 status.Image = Resources.status_busy;
                 toolTip.SetToolTip(status, "Server status: is busy");

@@ -71,7 +71,7 @@ namespace BrivoVel.Tests
             var errors = (JArray)Call(app, Admin, "POST", "user/employee", "username", "ad", "unit_id", "99", "password", "secret")["Errors"];
             Assert.Equal(new[] { "username", "first_name", "last_name", "email", "phone_number", "unit_id", "password" }, errors.Select(e => (string)e["Field"]));
             Assert.Equal(Resources.unitNotExistsError, (string)errors[5]["Message"]);
-            Assert.Equal(Resources.passwordIcorrectError, (string)errors[6]["Message"]);
+            Assert.Equal(Resources.passwordIncorrectError, (string)errors[6]["Message"]);
             Assert.Equal("provider_id", (string)Call(app, Admin, "POST", "user/provider", Person("seller1"))["Errors"].Single()["Field"]);
             Assert.Equal(404, Send(app, Admin, "application/json", "POST", "user/guest", "username=guest1").Item1);
 

@@ -27,7 +27,7 @@ namespace BrivoVel.Tests
             Fill(app, "CR-1", "Acme");
             app.Type("number", "CR-12345678");
             app.Click("save");
-            Assert.Equal(string.Format(Resources.toLongTextError, 10), app.Text("number_error"));
+            Assert.Equal(string.Format(Resources.tooLongTextError, 10), app.Text("number_error"));
             Assert.Equal(0L, app.Scalar("SELECT COUNT(*) FROM cr"));
 
             app.Type("number", "CR-1");

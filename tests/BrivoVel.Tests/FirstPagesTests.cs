@@ -21,7 +21,7 @@ namespace BrivoVel.Tests
             app.Type("username", "admin");
             app.Type("password", "secret");
             app.Click("save");
-            Assert.Equal(Resources.passwordIcorrectError, app.Text("password_error"));
+            Assert.Equal(Resources.passwordIncorrectError, app.Text("password_error"));
 
             app.Type("password", "Secret1!");
             app.Type("confirm_password", "Secret2!");

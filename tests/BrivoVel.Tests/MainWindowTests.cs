@@ -216,11 +216,11 @@ namespace BrivoVel.Tests
             var tool = Application.OpenForms.OfType<Base64Form>().Single();
             dialogs.Clear();
 
-            Field<TextBox>(tool, "tbPlaneText").Text = "   ";
+            Field<TextBox>(tool, "tbPlainText").Text = "   ";
             Assert.False(Field<Label>(tool, "bEncode").Enabled);
-            Field<TextBox>(tool, "tbPlaneText").Text = " Zażółć gęślą ";
+            Field<TextBox>(tool, "tbPlainText").Text = " Zażółć gęślą ";
             Raise(Field<Label>(tool, "bEncode"), "Click");
-            Assert.Equal("Zażółć gęślą", Field<TextBox>(tool, "tbPlaneText").Text);
+            Assert.Equal("Zażółć gęślą", Field<TextBox>(tool, "tbPlainText").Text);
             Assert.Equal("WmHFvMOzxYLEhyBnxJnFm2zEhQ==", Field<TextBox>(tool, "tbEncodedText").Text);
 
             Field<TextBox>(tool, "tbTextToDecode").Text = "QmFzZTY0IHdvcmtz";

@@ -80,7 +80,7 @@ namespace BrivoVel.Tests
             Assert.Equal(Resources.invalidFirstNameError, app.Text("first_name_error"));
             Assert.Equal(Resources.emailError, app.Text("email_error"));
             Assert.Equal(Resources.invalidPhoneNumberError, app.Text("phone_number_error"));
-            Assert.Equal(Resources.passwordIcorrectError, app.Text("password_error"));
+            Assert.Equal(Resources.passwordIncorrectError, app.Text("password_error"));
 
             Fill(app, "ADMIN");
             app.Type("confirm_password", "Other1!");

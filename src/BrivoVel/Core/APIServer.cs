@@ -42,7 +42,7 @@ namespace BrivoVel.Core
 
                 foreach (var view in Views)
                 {
-                    if (view.Proccess(e))
+                    if (view.Process(e))
                     {
                         e.StatusCode = 200;
                         e.ResponseBody = view.ResponseBody;

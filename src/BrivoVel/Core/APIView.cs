@@ -23,13 +23,13 @@ namespace BrivoVel.Core
         }
 
         /**
-         * Return true if process url otherwiser return false
+         * Return true if process url otherwise return false
          */
-        public abstract bool Proccess(HttpServerReceivedArgs args);
+        public abstract bool Process(HttpServerReceivedArgs args);
 
         public static bool Authorization(string username, string password)
         {
-            User user = GetUserByUserame(username);
+            User user = GetUserByUsername(username);
 
             if (user != null && user.Status == UserStatus.Active && user.Password == user.GetHashedPassword(password))
             {
@@ -67,7 +67,7 @@ namespace BrivoVel.Core
             return true;
         }
 
-        private static User GetUserByUserame(string username)
+        private static User GetUserByUsername(string username)
         {
             User user = null;
 

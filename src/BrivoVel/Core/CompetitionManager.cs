@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 namespace BrivoVel.Core
 {
-    public delegate void ManagerConnectionChangeStatusEvent(object sender, ConnetcionStatus connectionStatus);
+    public delegate void ManagerConnectionChangeStatusEvent(object sender, ConnectionStatus connectionStatus);
     public delegate void ManagerIdentifyCompletedEvent(object sender);
     public delegate void ManagerEndCompetitionEvent(object sender);
     /// <summary>
@@ -41,7 +41,7 @@ namespace BrivoVel.Core
         private int ConnectionCount;
 
         public event ManagerConnectionChangeStatusEvent ConnectionChangeStatus;
-        public ConnetcionStatus LastConnectionStatus { get; private set; }
+        public ConnectionStatus LastConnectionStatus { get; private set; }
         public event ManagerIdentifyCompletedEvent IdentifyCompleted;
         public event ManagerEndCompetitionEvent EndCompetition;
 
@@ -83,7 +83,7 @@ namespace BrivoVel.Core
             WebBrowser.DocumentText = CurrentView.GetContent();
             HTMLView.Document = webBrowser.Document;
 
-            LastConnectionStatus = ConnetcionStatus.Offilne;
+            LastConnectionStatus = ConnectionStatus.Offline;
 
             // If the API server cannot start, the error is logged and shown and start-up continues
             // with ApiServer left null.
@@ -205,7 +205,7 @@ namespace BrivoVel.Core
             EndCompetition(this);
         }
 
-        private void OnChangeConnectionStatus(ConnetcionStatus connectionStatus)
+        private void OnChangeConnectionStatus(ConnectionStatus connectionStatus)
         {
             // Updated before the event is raised so subscribers that read LastConnectionStatus see
             // the new value.
@@ -224,16 +224,16 @@ namespace BrivoVel.Core
             if (--ConnectionCount == 0)
             {
                 if (successful)
-                    OnChangeConnectionStatus(ConnetcionStatus.Online);
+                    OnChangeConnectionStatus(ConnectionStatus.Online);
                 else
-                    OnChangeConnectionStatus(ConnetcionStatus.Offilne);
+                    OnChangeConnectionStatus(ConnectionStatus.Offline);
             }
         }
 
         private void Request_BeforeSend(object sender)
         {
             if (ConnectionCount == 0)
-                OnChangeConnectionStatus(ConnetcionStatus.Busy);
+                OnChangeConnectionStatus(ConnectionStatus.Busy);
 
             ConnectionCount++;
         }

@@ -1,9 +1,9 @@
 namespace BrivoVel.Core
 {
-    public enum ConnetcionStatus
+    public enum ConnectionStatus
     {
         // Deconectat.
-        Offilne = 0,
+        Offline = 0,
         // Ocupat.
         Busy = 1,
         // Conectat.

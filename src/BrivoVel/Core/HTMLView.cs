@@ -69,23 +69,23 @@ namespace BrivoVel.Core
             if (!Directory.Exists(TempPath))
                 Directory.CreateDirectory(TempPath);
 
-            PrepeareFont("datedropper.eot", "datedropper_eot");
-            PrepeareFont("datedropper.woff", "datedropper_woff");
-            PrepeareFont("datedropper.ttf", "datedropper_ttf");
-            PrepeareFont("datedropper.svg", "datedropper_svg");
-            PrepeareFont("rubik-bold-webfont.woff", "rubik_bold_webfont_woff");
-            PrepeareFont("rubik-bold-webfont.woff2", "rubik_bold_webfont_woff2");
-            PrepeareFont("rubik-medium-webfont.woff", "rubik_medium_webfont_woff");
-            PrepeareFont("rubik-medium-webfont.woff2", "rubik_medium_webfont_woff2");
-            PrepeareFont("rubik-regular-webfont.woff", "rubik_regular_webfont_woff");
-            PrepeareFont("rubik-regular-webfont.woff2", "rubik_regular_webfont_woff2");
+            PrepareFont("datedropper.eot", "datedropper_eot");
+            PrepareFont("datedropper.woff", "datedropper_woff");
+            PrepareFont("datedropper.ttf", "datedropper_ttf");
+            PrepareFont("datedropper.svg", "datedropper_svg");
+            PrepareFont("rubik-bold-webfont.woff", "rubik_bold_webfont_woff");
+            PrepareFont("rubik-bold-webfont.woff2", "rubik_bold_webfont_woff2");
+            PrepareFont("rubik-medium-webfont.woff", "rubik_medium_webfont_woff");
+            PrepareFont("rubik-medium-webfont.woff2", "rubik_medium_webfont_woff2");
+            PrepareFont("rubik-regular-webfont.woff", "rubik_regular_webfont_woff");
+            PrepareFont("rubik-regular-webfont.woff2", "rubik_regular_webfont_woff2");
         }
 
         /// <summary>
         /// Copies an embedded font to disk only when the file is missing, so a changed resource is
         /// not picked up until the old file is deleted.
         /// </summary>
-        private static void PrepeareFont(string fileName, string resourceName)
+        private static void PrepareFont(string fileName, string resourceName)
         {
             string path = TempPath + fileName;
             if (!File.Exists(path))

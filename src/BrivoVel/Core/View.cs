@@ -79,7 +79,7 @@ namespace BrivoVel.Core
         {
             LoadCRsForArchiving();
 
-            if (CRIdsForArchiwing.Count > 0)
+            if (CRIdsForArchiving.Count > 0)
             {
                 Connection.Open();
 
@@ -93,7 +93,7 @@ namespace BrivoVel.Core
                         command.Transaction = transaction;
                         command.CommandText = "UPDATE cr " +
                             "SET status_id=@status_id, modify_date=@modify_date " +
-                            "WHERE id IN (" + String.Join(",", CRIdsForArchiwing) + ")";
+                            "WHERE id IN (" + String.Join(",", CRIdsForArchiving) + ")";
 
                         command.Parameters.AddWithValue("status_id", 12);
                         command.Parameters.AddWithValue("modify_date", now);
@@ -101,7 +101,7 @@ namespace BrivoVel.Core
                         command.ExecuteNonQuery();
                     }
 
-                    foreach (long id in CRIdsForArchiwing)
+                    foreach (long id in CRIdsForArchiving)
                     {
                         using (SQLiteCommand command = new SQLiteCommand(Connection))
                         {
@@ -130,7 +130,7 @@ namespace BrivoVel.Core
         }
 
         private static Timer Cron = null;
-        private static List<long> CRIdsForArchiwing = new List<long>();
+        private static List<long> CRIdsForArchiving = new List<long>();
         protected static Dictionary<Views.Classes.CRStatus, int> CrArchiving = new Dictionary<Views.Classes.CRStatus, int>();
 
         protected static bool LoadCRArchiving()
@@ -173,7 +173,7 @@ namespace BrivoVel.Core
         {
             bool result = false;
 
-            CRIdsForArchiwing.Clear();
+            CRIdsForArchiving.Clear();
 
             Connection.Open();
 
@@ -196,7 +196,7 @@ namespace BrivoVel.Core
                                 while (reader.Read())
                                 {
                                     result = true;
-                                    CRIdsForArchiwing.Add(reader.GetInt32(0));
+                                    CRIdsForArchiving.Add(reader.GetInt32(0));
                                 }
                             }
                         }

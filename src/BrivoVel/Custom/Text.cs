@@ -24,13 +24,13 @@ namespace BrivoVel.Custom
             return hash.ToString();
         }
 
-        public static string GetSh1Hash(this string input)
+        public static string GetSha1Hash(this string input)
         {
             StringBuilder hash = new StringBuilder();
 
-            using (SHA1 sh1Hash = SHA1.Create())
+            using (SHA1 sha1Hash = SHA1.Create())
             {
-                byte[] data = sh1Hash.ComputeHash(Encoding.UTF8.GetBytes(input));
+                byte[] data = sha1Hash.ComputeHash(Encoding.UTF8.GetBytes(input));
 
                 for (int i = 0; i < data.Length; i++)
                 {

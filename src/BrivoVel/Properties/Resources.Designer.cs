@@ -798,9 +798,9 @@ namespace BrivoVel.Properties {
         /// <summary>
         ///   Looks up a localized string.
         /// </summary>
-        internal static string passwordIcorrectError {
+        internal static string passwordIncorrectError {
             get {
-                return ResourceManager.GetString("passwordIcorrectError", resourceCulture);
+                return ResourceManager.GetString("passwordIncorrectError", resourceCulture);
             }
         }
         
@@ -944,9 +944,9 @@ namespace BrivoVel.Properties {
         /// <summary>
         ///   Looks up a localized string.
         /// </summary>
-        internal static string requierdField {
+        internal static string requiredField {
             get {
-                return ResourceManager.GetString("requierdField", resourceCulture);
+                return ResourceManager.GetString("requiredField", resourceCulture);
             }
         }
         
@@ -1147,9 +1147,9 @@ namespace BrivoVel.Properties {
         /// <summary>
         ///   Looks up a localized string.
         /// </summary>
-        internal static string toLongTextError {
+        internal static string tooLongTextError {
             get {
-                return ResourceManager.GetString("toLongTextError", resourceCulture);
+                return ResourceManager.GetString("tooLongTextError", resourceCulture);
             }
         }
         

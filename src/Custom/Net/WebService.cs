@@ -6,7 +6,7 @@ namespace Custom.Net
     {
         #region Static methods
 
-        public static string GetStringFormResponseData(byte[] data)
+        public static string GetStringFromResponseData(byte[] data)
         {
             // A leading UTF-8 byte order mark would otherwise decode as U+FEFF at the start of the
             // string.

@@ -30,7 +30,7 @@ namespace Custom.Net
             DequeueRequest = true;
             // args.Result throws on error or cancel, so it is read only on success. Otherwise
             // Result is empty, never null.
-            if(Error == null && !Cancelled) Result = WebService.GetStringFormResponseData(args.Result);
+            if(Error == null && !Cancelled) Result = WebService.GetStringFromResponseData(args.Result);
             else Result = string.Empty;
         }
 

@@ -21,7 +21,7 @@ namespace Custom.Net
             Cancelled = args.Cancelled;
             // args.Result throws after an error or cancel, so it is read only on success.
             // Otherwise Result is empty.
-            if(Error == null && !Cancelled) Result = WebService.GetStringFormResponseData(args.Result);
+            if(Error == null && !Cancelled) Result = WebService.GetStringFromResponseData(args.Result);
             else Result = string.Empty;
         }
 

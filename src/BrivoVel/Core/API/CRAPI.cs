@@ -17,7 +17,7 @@ namespace BrivoVel.Core.API
             Name = "cr";
         }
 
-        public override bool Proccess(HttpServerReceivedArgs args)
+        public override bool Process(HttpServerReceivedArgs args)
         {
             String[] parts = args.SubUrlParts;
 
@@ -217,7 +217,7 @@ namespace BrivoVel.Core.API
                                 }
                                 else if (allowedActions.ContainsKey(parts[2]) && SetIfValidStatus(cr, allowedActions[parts[2]]))
                                 {
-                                    bool statusChangedSuccessfull = false;
+                                    bool statusChangedSuccessfully = false;
                                     Object entity = null;
                                     List<APIResponseError> errors = null;
 
@@ -243,7 +243,7 @@ namespace BrivoVel.Core.API
 
                                         if (errors.Count == 0)
                                         {
-                                            statusChangedSuccessfull = ChangeStatusWithComment(comment);
+                                            statusChangedSuccessfully = ChangeStatusWithComment(comment);
                                         }
 
                                         entity = comment;
@@ -252,17 +252,17 @@ namespace BrivoVel.Core.API
                                     {
                                         if (cr.Parent != null && (cr.Status == CRStatus.ToOrder || cr.Status == CRStatus.Received))
                                         {
-                                            statusChangedSuccessfull = ChangeStatusForRelated(cr);
+                                            statusChangedSuccessfully = ChangeStatusForRelated(cr);
                                         }
                                         else
                                         {
-                                            statusChangedSuccessfull = ChangeStatus(cr);
+                                            statusChangedSuccessfully = ChangeStatus(cr);
                                         }
                                         
                                         entity = cr;
                                     }
 
-                                    if (!statusChangedSuccessfull && (errors == null || errors.Count == 0))
+                                    if (!statusChangedSuccessfully && (errors == null || errors.Count == 0))
                                     {
                                         return false;
                                     }
@@ -333,7 +333,7 @@ namespace BrivoVel.Core.API
                 using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
                     List<String> where = new List<string>();
-                    String relatedStatues = 
+                    String relatedStatuses = 
                         ((int)CRStatus.ToOrder) + "," +
                         ((int)CRStatus.Received) + "," +
                         ((int)CRStatus.Deleted);
@@ -342,7 +342,7 @@ namespace BrivoVel.Core.API
                     String processCommand =
                         "SELECT COUNT(*) FROM cr_history AS ch WHERE ch.cr_id = cr.id AND ch.status_id = @ch_status_id";
                     String relatedCommand =
-                        "SELECT COUNT(*) FROM cr AS r WHERE r.parent_id = cr.parent_id AND r.status_id NOT IN(" + relatedStatues + ")";
+                        "SELECT COUNT(*) FROM cr AS r WHERE r.parent_id = cr.parent_id AND r.status_id NOT IN(" + relatedStatuses + ")";
                     String sameStatusCommand =
                         "SELECT COUNT(*) FROM cr AS p WHERE p.parent_id = cr.parent_id AND p.status_id = cr.status_id";
 
@@ -426,7 +426,7 @@ namespace BrivoVel.Core.API
             {
                 using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
-                    String relatedStatues =
+                    String relatedStatuses =
                         ((int)CRStatus.ToOrder) + "," +
                         ((int)CRStatus.Received) + "," +
                         ((int)CRStatus.Deleted);
@@ -435,7 +435,7 @@ namespace BrivoVel.Core.API
                     String processCommand =
                         "SELECT COUNT(*) FROM cr_history AS ch WHERE ch.cr_id = cr.id AND ch.status_id = @ch_status_id";
                     String relatedCommand =
-                        "SELECT COUNT(*) FROM cr AS r WHERE r.parent_id = cr.parent_id AND r.status_id NOT IN(" + relatedStatues + ")";
+                        "SELECT COUNT(*) FROM cr AS r WHERE r.parent_id = cr.parent_id AND r.status_id NOT IN(" + relatedStatuses + ")";
                     String sameStatusCommand =
                         "SELECT COUNT(*) FROM cr AS p WHERE p.parent_id = cr.parent_id AND p.status_id = cr.status_id";
 
@@ -525,7 +525,7 @@ namespace BrivoVel.Core.API
             }
             else if (cr.Number.Length > 10)
             {
-                errors.Add(new APIResponseError("number", String.Format(View.ResourceManager.GetString("toLongTextError"), 10)));
+                errors.Add(new APIResponseError("number", String.Format(View.ResourceManager.GetString("tooLongTextError"), 10)));
             }
             else if (Validator.IsCRNumberExists(View.Connection, cr))
             {
@@ -538,7 +538,7 @@ namespace BrivoVel.Core.API
             }
             else if (cr.Name.Length > 40)
             {
-                errors.Add(new APIResponseError("name", String.Format(View.ResourceManager.GetString("toLongTextError"), 40)));
+                errors.Add(new APIResponseError("name", String.Format(View.ResourceManager.GetString("tooLongTextError"), 40)));
             }
             else if (!Validator.IsValidName(cr.Name))
             {
@@ -551,7 +551,7 @@ namespace BrivoVel.Core.API
             }
             else if (cr.Description.Length > 255)
             {
-                errors.Add(new APIResponseError("description", String.Format(View.ResourceManager.GetString("toLongTextError"), 255)));
+                errors.Add(new APIResponseError("description", String.Format(View.ResourceManager.GetString("tooLongTextError"), 255)));
             }
 
             if (cr.Reason.Length == 0)
@@ -560,7 +560,7 @@ namespace BrivoVel.Core.API
             }
             else if (cr.Reason.Length > 255)
             {
-                errors.Add(new APIResponseError("reason", String.Format(View.ResourceManager.GetString("toLongTextError"), 255)));
+                errors.Add(new APIResponseError("reason", String.Format(View.ResourceManager.GetString("tooLongTextError"), 255)));
             }
 
             if (cr.FinancialSources.Length == 0)
@@ -569,12 +569,12 @@ namespace BrivoVel.Core.API
             }
             else if (cr.FinancialSources.Length > 255)
             {
-                errors.Add(new APIResponseError("financial_sources", String.Format(View.ResourceManager.GetString("toLongTextError"), 255)));
+                errors.Add(new APIResponseError("financial_sources", String.Format(View.ResourceManager.GetString("tooLongTextError"), 255)));
             }
 
             if (cr.Risk.Length > 255)
             {
-                errors.Add(new APIResponseError("risk", String.Format(View.ResourceManager.GetString("toLongTextError"), 255)));
+                errors.Add(new APIResponseError("risk", String.Format(View.ResourceManager.GetString("tooLongTextError"), 255)));
             }
 
             Provider provider = null;
@@ -828,14 +828,14 @@ namespace BrivoVel.Core.API
             {
                 using (SQLiteCommand command = new SQLiteCommand(View.Connection))
                 {
-                    String relatedStatues =
+                    String relatedStatuses =
                         ((int)CRStatus.ToOrder) + "," +
                         ((int)CRStatus.Received) + "," +
                         ((int)CRStatus.Deleted);
                     String processCommand =
                         "SELECT COUNT(*) FROM cr_history AS ch WHERE ch.cr_id = cr.id AND ch.status_id = @ch_status_id";
                     String relatedCommand =
-                        "SELECT COUNT(*) FROM cr AS r WHERE r.parent_id = cr.parent_id AND r.status_id NOT IN(" + relatedStatues + ")";
+                        "SELECT COUNT(*) FROM cr AS r WHERE r.parent_id = cr.parent_id AND r.status_id NOT IN(" + relatedStatuses + ")";
                     String sameStatusCommand =
                         "SELECT COUNT(*) FROM cr AS p WHERE p.parent_id = cr.parent_id AND p.status_id = cr.status_id";
 

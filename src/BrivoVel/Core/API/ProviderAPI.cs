@@ -16,7 +16,7 @@ namespace BrivoVel.Core.API
             Name = "provider";
         }
 
-        public override bool Proccess(HttpServerReceivedArgs args)
+        public override bool Process(HttpServerReceivedArgs args)
         {
             string[] subUrlParts = args.SubUrlParts;
             // Returning false means the request is not handled here. Wrong path prefixes and
@@ -131,7 +131,7 @@ namespace BrivoVel.Core.API
         {
             // This stays false when the id is missing, the provider is deleted, or the query
             // throws. The GET for a single provider then returns false.
-            bool isloaded = false;
+            bool isLoaded = false;
             Connection.Open();
             try
             {
@@ -153,7 +153,7 @@ namespace BrivoVel.Core.API
                     {
                         if (r.Read())
                         {
-                            isloaded = true;
+                            isLoaded = true;
                             provider.Id = r.GetInt32(0);
                             provider.Name = r.GetString(1);
                             provider.Price = r.GetDecimal(2);
@@ -171,7 +171,7 @@ namespace BrivoVel.Core.API
             {
                 Connection.Close();
             }
-            return isloaded;
+            return isLoaded;
         }
 
         /// <summary>
@@ -192,7 +192,7 @@ namespace BrivoVel.Core.API
             if (provider.Name.Length == 0)
                 errors.Add(new APIResponseError("name", View.ResourceManager.GetString("requiredError")));
             else if (provider.Name.Length > 255)
-                errors.Add(new APIResponseError("name", string.Format(View.ResourceManager.GetString("toLongTextError"), 255)));
+                errors.Add(new APIResponseError("name", string.Format(View.ResourceManager.GetString("tooLongTextError"), 255)));
             else if (!Validator.IsValidName(provider.Name))
                 errors.Add(new APIResponseError("name", View.ResourceManager.GetString("invalidNameError")));
             else if (Validator.IsProviderNameExists(View.Connection, provider))

@@ -19,7 +19,7 @@ namespace BrivoVel.Core.API
             Name = "unit";
         }
         
-        public override bool Proccess(HttpServerReceivedArgs args)
+        public override bool Process(HttpServerReceivedArgs args)
         {
             String[] subUrlParts = args.SubUrlParts;
             // Only URLs whose first segment equals Name reach this view.
@@ -252,7 +252,7 @@ namespace BrivoVel.Core.API
                 errors.Add(new APIResponseError(
                     "name", 
                     string.Format(
-                        View.ResourceManager.GetString("toLongTextError"),
+                        View.ResourceManager.GetString("tooLongTextError"),
                         100
                     )
                 ));

@@ -33,7 +33,7 @@ namespace BrivoVel.Core.API
         /// Returns false when no route matches or a lookup or write fails, so the request is left
         /// unhandled rather than answered.
         /// </summary>
-        public override bool Proccess(HttpServerReceivedArgs args)
+        public override bool Process(HttpServerReceivedArgs args)
         {
             string[] parts = args.SubUrlParts;
 
@@ -423,7 +423,7 @@ private List<APIResponseError> GetValidUser(NameValueCollection parameters, out 
     }
     else if (user.FirstName.Length > 40)
     {
-        errors.Add(new APIResponseError("first_name", string.Format(View.ResourceManager.GetString("toLongTextError"), 40)));
+        errors.Add(new APIResponseError("first_name", string.Format(View.ResourceManager.GetString("tooLongTextError"), 40)));
     }
     else if (!Validator.IsValidFirstName(user.FirstName))
     {
@@ -436,7 +436,7 @@ private List<APIResponseError> GetValidUser(NameValueCollection parameters, out 
     }
     else if (user.LastName.Length > 40)
     {
-        errors.Add(new APIResponseError("last_name", string.Format(View.ResourceManager.GetString("toLongTextError"), 40)));
+        errors.Add(new APIResponseError("last_name", string.Format(View.ResourceManager.GetString("tooLongTextError"), 40)));
     }
     else if (!Validator.IsValidLastName(user.LastName))
     {
@@ -449,7 +449,7 @@ private List<APIResponseError> GetValidUser(NameValueCollection parameters, out 
     }
     else if (user.Email.Length > 255)
     {
-        errors.Add(new APIResponseError("email", string.Format(View.ResourceManager.GetString("toLongTextError"), 255)));
+        errors.Add(new APIResponseError("email", string.Format(View.ResourceManager.GetString("tooLongTextError"), 255)));
     }
     else if (!Validator.IsValidEmail(user.Email))
     {
@@ -535,7 +535,7 @@ private List<APIResponseError> GetValidUser(NameValueCollection parameters, out 
         }
         else if (!Regex.IsMatch(password, @"\d+") || !Regex.IsMatch(password, @"[\!\@\#\$\%\?\.]+"))
         {
-            errors.Add(new APIResponseError("password", View.ResourceManager.GetString("passwordIcorrectError")));
+            errors.Add(new APIResponseError("password", View.ResourceManager.GetString("passwordIncorrectError")));
         }
         else
         {

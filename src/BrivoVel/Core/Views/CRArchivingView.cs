@@ -86,8 +86,8 @@ namespace BrivoVel.Core.Views
             bool isFormValid = true;
             result = new Dictionary<CRStatus, int>();
             
-            HtmlElement statusDraw = HTMLView.Document.GetElementById("status_draw");
-            HtmlElement statusDrawError = HTMLView.Document.GetElementById("status_draw_error");
+            HtmlElement statusDraft = HTMLView.Document.GetElementById("status_draw");
+            HtmlElement statusDraftError = HTMLView.Document.GetElementById("status_draw_error");
 
             HtmlElement statusRejected = HTMLView.Document.GetElementById("status_rejected");
             HtmlElement statusRejectedError = HTMLView.Document.GetElementById("status_rejected_error");
@@ -104,14 +104,14 @@ namespace BrivoVel.Core.Views
 
             if (time.Length == 0)
             {
-                statusDraw.AddClass("is-invalid");
-                statusDrawError.InnerText = View.ResourceManager.GetString("requiredError");
+                statusDraft.AddClass("is-invalid");
+                statusDraftError.InnerText = View.ResourceManager.GetString("requiredError");
                 isFormValid = false;
             }
             else if (!int.TryParse(time, out cost) || cost < MinTime || cost > MaxTime)
             {
-                statusDraw.AddClass("is-invalid");
-                statusDrawError.InnerText = string.Format(View.ResourceManager.GetString("rangeOfNumbersError"), MinTime, MaxTime);
+                statusDraft.AddClass("is-invalid");
+                statusDraftError.InnerText = string.Format(View.ResourceManager.GetString("rangeOfNumbersError"), MinTime, MaxTime);
                 isFormValid = false;
             }
             else
@@ -119,7 +119,7 @@ namespace BrivoVel.Core.Views
                 result.Add(CRStatus.Draft, cost);
                 // Only the invalid class is removed; the error text stays in the element and is
                 // hidden by the markup's styling.
-                statusDraw.RemoveClass("is-invalid");
+                statusDraft.RemoveClass("is-invalid");
             }
 
             //Rejected

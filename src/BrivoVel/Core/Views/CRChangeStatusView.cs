@@ -33,7 +33,7 @@ namespace BrivoVel.Core.Views
         /// <summary>
         /// The status.
         /// </summary>
-        private CRStatus CRdstStatus;
+        private CRStatus TargetStatus;
         #endregion Attributes
 
         #region Constructors
@@ -81,16 +81,16 @@ namespace BrivoVel.Core.Views
             // Load CR
             LoadCR(CR);
 
-            // If Tag2 is not a CRStatus, CRdstStatus keeps its default value, and both the title
+            // If Tag2 is not a CRStatus, TargetStatus keeps its default value, and both the title
             // and the saved status use that default.
             if (Tag2 is CRStatus)
             {
-                CRdstStatus = (CRStatus)Tag2;
+                TargetStatus = (CRStatus)Tag2;
             }
             
             // The title text comes from the resource key "crStatus" plus the numeric status, so
             // every status that can be targeted needs a matching resource entry.
-            HTMLView.Document.GetElementById("title").InnerText = "Change status to " + View.ResourceManager.GetString("crStatus" +(int)CRdstStatus);
+            HTMLView.Document.GetElementById("title").InnerText = "Change status to " + View.ResourceManager.GetString("crStatus" +(int)TargetStatus);
         }
         /// <summary>
         /// Releases this instance.
@@ -122,12 +122,12 @@ namespace BrivoVel.Core.Views
                 comment.Status = CRCommentStatus.Published;
                 // Only ToComplete and Rejected set a type and lock deletion; for any other target
                 // status, Type and CanDelete keep the defaults of a new CRComment.
-                if(CRdstStatus == CRStatus.ToComplete)
+                if(TargetStatus == CRStatus.ToComplete)
                 {
                     comment.Type = CRCommentType.Question;
                     comment.CanDelete = false;
                 }
-                else if (CRdstStatus == CRStatus.Rejected)
+                else if (TargetStatus == CRStatus.Rejected)
                 {
                     comment.Type = CRCommentType.Public;
                     comment.CanDelete = false;
@@ -288,9 +288,9 @@ namespace BrivoVel.Core.Views
                 {
                     cmd.Transaction = transaction;
                     cmd.CommandText = @"UPDATE cr SET status_id = @status_id, modify_date = @modify_date WHERE id = @id";
-                    // The new status written here is the same CRdstStatus value that the history
+                    // The new status written here is the same TargetStatus value that the history
                     // row records below.
-                    cmd.Parameters.AddWithValue("status_id", (int)CRdstStatus);
+                    cmd.Parameters.AddWithValue("status_id", (int)TargetStatus);
                     cmd.Parameters.AddWithValue("modify_date", DateTime.Now);
                     cmd.Parameters.AddWithValue("id", CR.Id);
 
@@ -301,7 +301,7 @@ namespace BrivoVel.Core.Views
                 {
                     cmd.Transaction = transaction;
                     cmd.CommandText = @"INSERT INTO cr_history (status_id, cr_id, user_id, date) VALUES (@status_id, @cr_id, @user_id, @date)";
-                    cmd.Parameters.AddWithValue("status_id", (int)CRdstStatus);
+                    cmd.Parameters.AddWithValue("status_id", (int)TargetStatus);
                     cmd.Parameters.AddWithValue("cr_id", CR.Id);
                     // History records the logged-in user, which is the same user set on the
                     // comment in SaveLink_Click.

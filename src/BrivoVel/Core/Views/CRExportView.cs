@@ -406,13 +406,13 @@ namespace BrivoVel.Core.Views
                     l.Clear();
                     foreach (KeyValuePair<string, string> e in GetRow(cr))
                     {
-                        l.Add("\t\t" + PrepeareJsonElement(e));
+                        l.Add("\t\t" + PrepareJsonElement(e));
                     }
 
                     lll.Clear();
                     foreach (KeyValuePair<string, string> e in GetEmployeeData(cr.Employee))
                     {
-                        lll.Add("\t\t\t" + PrepeareJsonElement(e));
+                        lll.Add("\t\t\t" + PrepareJsonElement(e));
                     }
                     l.Add("\t\t\"Employee\": {\r\n" + string.Join(",\r\n", lll) + "\r\n\t\t}");
                     lines.Add(string.Join(",\r\n", l));
@@ -430,21 +430,21 @@ namespace BrivoVel.Core.Views
             return true;
         }
 		/// <summary>
-		/// Prepeares the json element.
+		/// Prepares the json element.
 		/// </summary>
 		/// <param name="pair">The pair.</param>
 		/// <returns>string</returns>
-		private string PrepeareJsonElement(KeyValuePair<string, string> pair)
+		private string PrepareJsonElement(KeyValuePair<string, string> pair)
 		{
-			return PrepeareJsonElement(pair.Key, pair.Value);
+			return PrepareJsonElement(pair.Key, pair.Value);
 		}
 		/// <summary>
-		/// Prepeares the json element.
+		/// Prepares the json element.
 		/// </summary>
 		/// <param name="name">The name.</param>
 		/// <param name="value">The value.</param>
 		/// <returns>string</returns>
-		private string PrepeareJsonElement(string name, string value)
+		private string PrepareJsonElement(string name, string value)
 		{
 			// The value is written as a JSON string with quotes, backslashes, tabs and other control
 			// characters escaped; newlines in the long text fields are already handled in GetRow.

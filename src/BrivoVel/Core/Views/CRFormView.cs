@@ -156,7 +156,7 @@ namespace BrivoVel.Core.Views
             else if (cr.Number.Length > 10)
             {
                 HtmlElementExtension.AddClass(number, "is-invalid");
-                numberError.InnerText = string.Format(View.ResourceManager.GetString("toLongTextError"), 10);
+                numberError.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 10);
                 ret = false;
             }
             else if (Validator.IsCRNumberExists(View.Connection, cr))
@@ -180,7 +180,7 @@ namespace BrivoVel.Core.Views
             else if (cr.Name.Length > 40)
             {
                 HtmlElementExtension.AddClass(name, "is-invalid");
-                nameError.InnerText = string.Format(View.ResourceManager.GetString("toLongTextError"), 40);
+                nameError.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 40);
                 ret = false;
             }
             else if(!Validator.IsValidName(cr.Name))
@@ -203,7 +203,7 @@ namespace BrivoVel.Core.Views
             else if (cr.Description.Length > 255)
             {
                 HtmlElementExtension.AddClass(description, "is-invalid");
-                descriptionError.InnerText = string.Format(View.ResourceManager.GetString("toLongTextError"), 255);
+                descriptionError.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 255);
                 ret = false;
             }
             else
@@ -220,7 +220,7 @@ namespace BrivoVel.Core.Views
             else if (cr.Reason.Length > 255)
             {
                 HtmlElementExtension.AddClass(reason, "is-invalid");
-                reasonError.InnerText = string.Format(View.ResourceManager.GetString("toLongTextError"), 255);
+                reasonError.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 255);
                 ret = false;
             }
             else
@@ -237,7 +237,7 @@ namespace BrivoVel.Core.Views
             else if (cr.FinancialSources.Length > 255)
             {
                 HtmlElementExtension.AddClass(fs, "is-invalid");
-                fsError.InnerText = string.Format(View.ResourceManager.GetString("toLongTextError"), 255);
+                fsError.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 255);
                 ret = false;
             }
             else

@@ -17,7 +17,7 @@ namespace BrivoVel.Core.Views
         private HtmlElement ClearButton, YesButton;
 
         private HtmlElement Filter, List, Data, FilterPhraseInput, FilterProviderSelect,
-            FilterEmployeeSelect, FilterStatusSelect, RowToDeleted;
+            FilterEmployeeSelect, FilterStatusSelect, RowToDelete;
 
         private List<CR> CRs = new List<CR>();
         private List<User> Employees = new List<User>();
@@ -93,7 +93,7 @@ namespace BrivoVel.Core.Views
                 FilterData(FilterEmployeeSelect, EventArgs.Empty);
             });
 
-            LoadEmployeess();
+            LoadEmployees();
 
             for (var i = 0; i < Employees.Count; i++)
             {
@@ -178,7 +178,7 @@ namespace BrivoVel.Core.Views
                     AppendCell(newRow, View.ResourceManager.GetString("crStatus" + (int)cr.Status), style);
                     AppendCell(newRow, cr.NumberOfComments.ToString(), style);
 
-                    var actionCollumn = HTMLView.Document.CreateElement("td");
+                    var actionColumn = HTMLView.Document.CreateElement("td");
 
                     switch (LayoutView.LoggedUser.Role)
                     {
@@ -188,62 +188,62 @@ namespace BrivoVel.Core.Views
                             {
                                 case CRStatus.Draft:
 
-                                    AppendActionButton(actionCollumn, "Edit", "edit_" + cr.Id, "edit", Edit_Click);
-                                    AppendActionButton(actionCollumn, "Delete", "delete_" + cr.Id, "delete", Delete_Click);
-                                    AppendActionButton(actionCollumn, "Archive", "archive_" + cr.Id, "archive", Archive_Click);
+                                    AppendActionButton(actionColumn, "Edit", "edit_" + cr.Id, "edit", Edit_Click);
+                                    AppendActionButton(actionColumn, "Delete", "delete_" + cr.Id, "delete", Delete_Click);
+                                    AppendActionButton(actionColumn, "Archive", "archive_" + cr.Id, "archive", Archive_Click);
 
                                     break;
 
                                 case CRStatus.New:
 
-                                    AppendActionButton(actionCollumn, "Edit", "edit_" + cr.Id, "edit", Edit_Click);
-                                    AppendActionButton(actionCollumn, "Delete", "delete_" + cr.Id, "delete", Delete_Click);
-                                    AppendActionButton(actionCollumn, "Clone", "clone_" + cr.Id, "clone", Clone_Click);
-                                    AppendActionButton(actionCollumn, "Approve", "approve_" + cr.Id, "approve", Approve_Click);
-                                    AppendActionButton(actionCollumn, "Reject", "reject_" + cr.Id, "reject", Reject_Click);
-                                    AppendActionButton(actionCollumn, "To clarify", "to_complete_" + cr.Id, "to_complete", ToComplete_Click);
+                                    AppendActionButton(actionColumn, "Edit", "edit_" + cr.Id, "edit", Edit_Click);
+                                    AppendActionButton(actionColumn, "Delete", "delete_" + cr.Id, "delete", Delete_Click);
+                                    AppendActionButton(actionColumn, "Clone", "clone_" + cr.Id, "clone", Clone_Click);
+                                    AppendActionButton(actionColumn, "Approve", "approve_" + cr.Id, "approve", Approve_Click);
+                                    AppendActionButton(actionColumn, "Reject", "reject_" + cr.Id, "reject", Reject_Click);
+                                    AppendActionButton(actionColumn, "To clarify", "to_complete_" + cr.Id, "to_complete", ToComplete_Click);
 
                                     break;
 
                                 case CRStatus.Approved:
 
-                                    AppendActionButton(actionCollumn, "Edit", "edit_" + cr.Id, "edit", Edit_Click);
-                                    AppendActionButton(actionCollumn, "Delete", "delete_" + cr.Id, "delete", Delete_Click);
-                                    AppendActionButton(actionCollumn, "Clone", "clone_" + cr.Id, "clone", Clone_Click);
+                                    AppendActionButton(actionColumn, "Edit", "edit_" + cr.Id, "edit", Edit_Click);
+                                    AppendActionButton(actionColumn, "Delete", "delete_" + cr.Id, "delete", Delete_Click);
+                                    AppendActionButton(actionColumn, "Clone", "clone_" + cr.Id, "clone", Clone_Click);
 
                                     break;
 
                                 case CRStatus.Rejected:
                                 case CRStatus.Received:
 
-                                    AppendActionButton(actionCollumn, "Archive", "archive_" + cr.Id, "archive", Archive_Click);
+                                    AppendActionButton(actionColumn, "Archive", "archive_" + cr.Id, "archive", Archive_Click);
 
                                     break;
 
                                 case CRStatus.ToComplete:
 
-                                    AppendActionButton(actionCollumn, "To complete", "completed_" + cr.Id, "completed", Completed_Click);
-                                    AppendActionButton(actionCollumn, "Reject", "reject_" + cr.Id, "reject", Reject_Click);
+                                    AppendActionButton(actionColumn, "To complete", "completed_" + cr.Id, "completed", Completed_Click);
+                                    AppendActionButton(actionColumn, "Reject", "reject_" + cr.Id, "reject", Reject_Click);
 
                                     break;
 
                                 case CRStatus.Completed:
 
-                                    AppendActionButton(actionCollumn, "Approve", "approve_" + cr.Id, "approve", Approve_Click);
-                                    AppendActionButton(actionCollumn, "To clarify", "to_complete_" + cr.Id, "to_complete", ToComplete_Click);
+                                    AppendActionButton(actionColumn, "Approve", "approve_" + cr.Id, "approve", Approve_Click);
+                                    AppendActionButton(actionColumn, "To clarify", "to_complete_" + cr.Id, "to_complete", ToComplete_Click);
 
                                     break;
 
                                 case CRStatus.Priced:
 
-                                    AppendActionButton(actionCollumn, "Reject", "reject_" + cr.Id, "reject", Reject_Click);
-                                    AppendActionButton(actionCollumn, "To clarify", "to_complete_" + cr.Id, "to_complete", ToComplete_Click);
+                                    AppendActionButton(actionColumn, "Reject", "reject_" + cr.Id, "reject", Reject_Click);
+                                    AppendActionButton(actionColumn, "To clarify", "to_complete_" + cr.Id, "to_complete", ToComplete_Click);
 
                                     // "To order" appears only once all counted siblings share this
                                     // request's status.
                                     if (cr.RelatedStatusesAreTheSame)
                                     {
-                                        AppendActionButton(actionCollumn, "To order", "to_order_" + cr.Id, "to_order", ToOrder_Click);
+                                        AppendActionButton(actionColumn, "To order", "to_order_" + cr.Id, "to_order", ToOrder_Click);
                                     }
 
                                     break;
@@ -254,7 +254,7 @@ namespace BrivoVel.Core.Views
                                     // the same status.
                                     if (cr.RelatedStatusesAreTheSame)
                                     {
-                                        AppendActionButton(actionCollumn, "Receive", "receive_" + cr.Id, "receive", Receive_Click);
+                                        AppendActionButton(actionColumn, "Receive", "receive_" + cr.Id, "receive", Receive_Click);
                                     }
 
                                     break;
@@ -270,8 +270,8 @@ namespace BrivoVel.Core.Views
                                 case CRStatus.New:
                                 case CRStatus.Approved:
 
-                                    AppendActionButton(actionCollumn, "Edit", "edit_" + cr.Id, "edit", Edit_Click);
-                                    AppendActionButton(actionCollumn, "Delete", "delete_" + cr.Id, "delete", Delete_Click);
+                                    AppendActionButton(actionColumn, "Edit", "edit_" + cr.Id, "edit", Edit_Click);
+                                    AppendActionButton(actionColumn, "Delete", "delete_" + cr.Id, "delete", Delete_Click);
 
                                     break;
                             }
@@ -295,32 +295,32 @@ namespace BrivoVel.Core.Views
                                     // only be forwarded.
                                     if (cr.AlreadyProcess)
                                     {
-                                        AppendActionButton(actionCollumn, "Process", "process_" + cr.Id, "process", Process_Click);
+                                        AppendActionButton(actionColumn, "Process", "process_" + cr.Id, "process", Process_Click);
                                     }
                                     else
                                     {
-                                        AppendActionButton(actionCollumn, "Forward", "forward_" + cr.Id, "forward", Forward_Click);
+                                        AppendActionButton(actionColumn, "Forward", "forward_" + cr.Id, "forward", Forward_Click);
                                     }
 
                                     break;
 
                                 case CRStatus.ToOrder:
 
-                                    AppendActionButton(actionCollumn, "Process", "process_" + cr.Id, "process", Process_Click);
+                                    AppendActionButton(actionColumn, "Process", "process_" + cr.Id, "process", Process_Click);
 
                                     break;
 
                                 case CRStatus.Forwarded:
 
-                                    AppendActionButton(actionCollumn, "To clarify", "to_complete_" + cr.Id, "to_complete", ToComplete_Click);
-                                    AppendActionButton(actionCollumn, "Valuation", "valuation_" + cr.Id, "valuation", Valuation_Click);
+                                    AppendActionButton(actionColumn, "To clarify", "to_complete_" + cr.Id, "to_complete", ToComplete_Click);
+                                    AppendActionButton(actionColumn, "Valuation", "valuation_" + cr.Id, "valuation", Valuation_Click);
 
                                     break;
 
                                 case CRStatus.Process:
 
-                                    AppendActionButton(actionCollumn, "To clarify", "to_complete_" + cr.Id, "to_complete", ToComplete_Click);
-                                    AppendActionButton(actionCollumn, "Finish", "finish_" + cr.Id, "finish", Finish_Click);
+                                    AppendActionButton(actionColumn, "To clarify", "to_complete_" + cr.Id, "to_complete", ToComplete_Click);
+                                    AppendActionButton(actionColumn, "Finish", "finish_" + cr.Id, "finish", Finish_Click);
                                     
                                     break;
                             }
@@ -329,7 +329,7 @@ namespace BrivoVel.Core.Views
                     }
 
                     // Выводим созданный ряд в таблицу
-                    newRow.AppendChild(actionCollumn);
+                    newRow.AppendChild(actionColumn);
                     Data.AppendChild(newRow);
                 }
 
@@ -380,7 +380,7 @@ namespace BrivoVel.Core.Views
 
                 var employeeSelectValue = FilterEmployeeSelect.GetAttribute("value").Trim();
                 // Employee option values are positions in Employees in the first_name, last_name
-                // order of LoadEmployeess. An empty value gives null and disables the employee
+                // order of LoadEmployees. An empty value gives null and disables the employee
                 // filter.
                 var filterEmployee = employeeSelectValue.Length > 0 ? Employees[int.Parse(employeeSelectValue)] : null;
 
@@ -665,7 +665,7 @@ namespace BrivoVel.Core.Views
             e.ReturnValue = false;
 
             // The clicked delete link is kept until the popup is confirmed with Yes.
-            RowToDeleted = sender as HtmlElement;
+            RowToDelete = sender as HtmlElement;
 
             HTMLView.Document.InvokeScript("showPopup");
         }
@@ -675,7 +675,7 @@ namespace BrivoVel.Core.Views
             e.ReturnValue = false;
 
             // Находим строку
-            var id = long.Parse(RowToDeleted.Id.Split('_')[1]);
+            var id = long.Parse(RowToDelete.Id.Split('_')[1]);
 
             if (Delete(id))
             {
@@ -683,8 +683,8 @@ namespace BrivoVel.Core.Views
                 // The popup is closed either way.
                 CRs.Remove(CRs.First(x => x.Id == id));
 
-                RowToDeleted.Remove();
-                RowToDeleted = null;
+                RowToDelete.Remove();
+                RowToDelete = null;
 
                 // Reloading applies the current filters to the list without the deleted request.
                 FilterData(sender, EventArgs.Empty);
@@ -700,7 +700,7 @@ namespace BrivoVel.Core.Views
 
         }
 
-        private bool LoadEmployeess()
+        private bool LoadEmployees()
         {
             // The list is cleared first, so a failed query leaves Employees empty and the employee
             // select without options.

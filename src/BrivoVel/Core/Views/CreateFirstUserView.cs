@@ -102,7 +102,7 @@ namespace BrivoVel.Core.Views
             else if (!Regex.IsMatch(password, "\\d+") || !Regex.IsMatch(password, "[\\!\\@\\#\\$\\%\\?\\.]+"))
             {
                 passwordAcc.AddClass("is-invalid");
-                passwordAccError.InnerText = View.ResourceManager.GetString("passwordIcorrectError");
+                passwordAccError.InnerText = View.ResourceManager.GetString("passwordIncorrectError");
                 isFormValid = false;
             }
             else

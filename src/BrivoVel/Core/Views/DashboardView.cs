@@ -20,9 +20,9 @@ namespace BrivoVel.Core.Views
 
         private HtmlElement UsersLink;
 
-        private string EmployeeCRNoStatues;
+        private string EmployeeCRNoStatuses;
 
-        private string ProviderCRStatues;
+        private string ProviderCRStatuses;
 
         public DashboardView() : base()
         {
@@ -31,9 +31,9 @@ namespace BrivoVel.Core.Views
             // Status ids are joined into SQL lists once. They come from enum values, not user
             // input, so they are concatenated into the queries. Employees see everything except
             // these two statuses.
-            EmployeeCRNoStatues = ((int)Classes.CRStatus.Archived) + ", " + ((int)Classes.CRStatus.Archived);
+            EmployeeCRNoStatuses = ((int)Classes.CRStatus.Archived) + ", " + ((int)Classes.CRStatus.Archived);
             // Providers only see requests at or after the pricing stage.
-            ProviderCRStatues = ((int)Classes.CRStatus.Approved) + ", " + ((int)Classes.CRStatus.ToOrder) + ", "
+            ProviderCRStatuses = ((int)Classes.CRStatus.Approved) + ", " + ((int)Classes.CRStatus.ToOrder) + ", "
                 + ((int)Classes.CRStatus.Forwarded) + ", " + ((int)Classes.CRStatus.Process) + ", "
                 + ((int)Classes.CRStatus.Priced);
         }
@@ -54,7 +54,7 @@ namespace BrivoVel.Core.Views
             // Every indexer below throws KeyNotFoundException if its status was not pre-filled by
             // GetStatusIdsByUser for this role. Statuses with no requests show 0 because of that
             // pre-fill.
-            Dictionary<int, int> cs = GetCRStatuesStatistics();
+            Dictionary<int, int> cs = GetCRStatusesStatistics();
             HTMLView.Document.GetElementById("cr_approved").InnerText = cs[(int)Classes.CRStatus.Approved].ToString();
             HTMLView.Document.GetElementById("cr_forwarded").InnerText = cs[(int)Classes.CRStatus.Forwarded].ToString();
             HTMLView.Document.GetElementById("cr_priced").InnerText = cs[(int)Classes.CRStatus.Priced].ToString();
@@ -173,13 +173,13 @@ namespace BrivoVel.Core.Views
                     if (LayoutView.LoggedUser.Role == Classes.UserRole.Employee)
                     {
                         cmd.CommandText = "" +
-                        "SELECT COUNT(*) FROM cr WHERE employee_id=@employee_id AND status_id NOT IN(" + EmployeeCRNoStatues + ")";
+                        "SELECT COUNT(*) FROM cr WHERE employee_id=@employee_id AND status_id NOT IN(" + EmployeeCRNoStatuses + ")";
                         cmd.Parameters.AddWithValue("employee_id", LayoutView.LoggedUser.Id);
                     }
                     else if (LayoutView.LoggedUser.Role == Classes.UserRole.Provider)
                     {
                         cmd.CommandText = "" +
-                        "SELECT COUNT(*) FROM cr WHERE provider_id=@provider_id AND status_id IN(" + ProviderCRStatues + ")";
+                        "SELECT COUNT(*) FROM cr WHERE provider_id=@provider_id AND status_id IN(" + ProviderCRStatuses + ")";
                         // Assumes a provider user has Provider set. The exception from a null
                         // Provider is caught and logged, and the count then shows 0.
                         cmd.Parameters.AddWithValue("provider_id", LayoutView.LoggedUser.Provider.Id);
@@ -216,7 +216,7 @@ namespace BrivoVel.Core.Views
         /// Maps status id to request count under the same role filters as CountCRs. Keys start from
         /// the statuses the role may see, each set to 0.
         /// </summary>
-        private Dictionary<int, int> GetCRStatuesStatistics()
+        private Dictionary<int, int> GetCRStatusesStatistics()
         {
             Dictionary<int, int> result = new Dictionary<int, int>();
             foreach (int key in Classes.CR.GetStatusIdsByUser(LayoutView.LoggedUser))
@@ -235,7 +235,7 @@ namespace BrivoVel.Core.Views
                         cmd.CommandText = "" +
                         "SELECT status_id, COUNT(*) FROM cr " +
                         "WHERE employee_id=@employee_id " +
-                        "AND status_id NOT IN(" + EmployeeCRNoStatues + ") " +
+                        "AND status_id NOT IN(" + EmployeeCRNoStatuses + ") " +
                         "GROUP BY status_id";
                         cmd.Parameters.AddWithValue("employee_id", LayoutView.LoggedUser.Id);
                     }
@@ -244,7 +244,7 @@ namespace BrivoVel.Core.Views
                         cmd.CommandText = "" +
                         "SELECT status_id, COUNT(*) FROM cr " +
                         "WHERE provider_id=@provider_id " +
-                        "AND status_id IN(" + ProviderCRStatues + ") " +
+                        "AND status_id IN(" + ProviderCRStatuses + ") " +
                         "GROUP BY status_id";
                         cmd.Parameters.AddWithValue("provider_id", LayoutView.LoggedUser.Provider.Id);
                     }

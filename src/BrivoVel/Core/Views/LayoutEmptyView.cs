@@ -15,7 +15,7 @@ namespace BrivoVel.Core.Views
         {
             // Id 0 and the layout name mark the layout itself; concrete views set their own Id and
             // Name in their constructors.
-            return base.PreapreCssAndJs(View.ResourceManager.GetString("layout_empty"));
+            return base.PrepareCssAndJs(View.ResourceManager.GetString("layout_empty"));
         }
     }
 }

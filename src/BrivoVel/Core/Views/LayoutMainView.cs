@@ -26,7 +26,7 @@ namespace BrivoVel.Core.Views
 
         public override string GetContent()
         {
-            return PreapreCssAndJs(View.ResourceManager.GetString("layout_main"));
+            return PrepareCssAndJs(View.ResourceManager.GetString("layout_main"));
         }
 
         public override void Init()

@@ -36,7 +36,7 @@ namespace BrivoVel.Core.Views
         /// the pages work without files or network access. A placeholder not listed here is left in
         /// the page as is.
         /// </summary>
-        protected string PreapreCssAndJs(string content)
+        protected string PrepareCssAndJs(string content)
         {
             content = content.Replace("__bootstrap_min_css__", View.ResourceManager.GetString("bootstrap_min_css"));
             content = content.Replace("__select2_min_css__", View.ResourceManager.GetString("select2_min_css"));

@@ -110,7 +110,7 @@ namespace BrivoVel.Core.Views
             {
                 // An empty username still reaches the lookup when a password was given, and then
                 // fails with the general sign-in error.
-                user = GetUserByUserame(username);
+                user = GetUserByUsername(username);
 
                 // Unknown user and wrong password give the same message, so the message doesn't
                 // show which usernames exist.
@@ -139,7 +139,7 @@ namespace BrivoVel.Core.Views
         /// Returns the first non-deleted user whose name matches without regard to case, or null if
         /// none is found or the query fails; failures are only logged.
         /// </summary>
-        private User GetUserByUserame(string username)
+        private User GetUserByUsername(string username)
         {
             User user = null;
             View.Connection.Open();

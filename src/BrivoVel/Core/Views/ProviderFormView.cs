@@ -83,7 +83,7 @@ namespace BrivoVel.Core.Views
             else if (provider.Name.Length > 100)
             {
                 nameField.AddClass("is-invalid");
-                nameField_error.InnerText = string.Format(View.ResourceManager.GetString("toLongTextError"), 100);
+                nameField_error.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 100);
                 valid = false;
             }
             else if (Classes.Validator.IsValidName(provider.Name) == false)

@@ -20,7 +20,7 @@ namespace BrivoVel.Core.Views
         private System.Windows.Forms.HtmlElement List;
         private System.Windows.Forms.HtmlElement Data;
         private System.Windows.Forms.HtmlElement FilterPhraseInput;
-        private System.Windows.Forms.HtmlElement RowToDeleted;
+        private System.Windows.Forms.HtmlElement RowToDelete;
         private List<Classes.Provider> Providers = new List<Classes.Provider>();
         /// <summary>
         /// Set while Clear_Click resets the input, so FilterData does not reload during the reset;
@@ -161,25 +161,25 @@ namespace BrivoVel.Core.Views
         private void Delete_Click(object sender, System.Windows.Forms.HtmlElementEventArgs e)
         {
             e.ReturnValue = false;
-            RowToDeleted = sender as System.Windows.Forms.HtmlElement;
+            RowToDelete = sender as System.Windows.Forms.HtmlElement;
             HTMLView.Document.InvokeScript("showPopup");
         }
 
         private void Yes_Click(object sender, System.Windows.Forms.HtmlElementEventArgs e)
         {
             e.ReturnValue = false;
-            // RowToDeleted holds the delete link saved by Delete_Click, and its id looks like
+            // RowToDelete holds the delete link saved by Delete_Click, and its id looks like
             // "delete_<id>".
-            long id = long.Parse(RowToDeleted.Id.Split('_')[1]);
+            long id = long.Parse(RowToDelete.Id.Split('_')[1]);
             if (Delete(id))
             {
                 // First throws if the id is not in Providers; the row was built from this list, so
                 // it is expected to be there.
                 Classes.Provider toDelete = Providers.First(x => x.Id == id);
                 Providers.Remove(toDelete);
-                RowToDeleted.Click -= Delete_Click;
-                RowToDeleted.Remove();
-                RowToDeleted = null;
+                RowToDelete.Click -= Delete_Click;
+                RowToDelete.Remove();
+                RowToDelete = null;
                 // Reloads with the current filter phrase after the row is removed.
                 FilterData(sender, EventArgs.Empty);
                 if (Providers.Count == 0)

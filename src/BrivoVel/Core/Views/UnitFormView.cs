@@ -88,7 +88,7 @@ namespace BrivoVel.Core.Views
             else if (unit.Name.Length > 100)
             {
                 unitName.AddClass("is-invalid");
-                unitNameError.InnerText = string.Format(View.ResourceManager.GetString("toLongTextError"), 100);
+                unitNameError.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 100);
                 returnValue = false;
             }
             else if (!Validator.IsValidName(unit.Name))

@@ -21,7 +21,7 @@ namespace BrivoVel.Core.Views
         private HtmlElement List;
         private HtmlElement Data;
         private HtmlElement FilterPhraseInput;
-        private HtmlElement RowToDeleted;
+        private HtmlElement RowToDelete;
 
         private List<Unit> Units = new List<Unit>();
 
@@ -169,7 +169,7 @@ namespace BrivoVel.Core.Views
             e.ReturnValue = false;
             // The clicked button is kept until the popup's Yes confirms; its id "delete_<id>"
             // gives the unit.
-            RowToDeleted = sender as HtmlElement;
+            RowToDelete = sender as HtmlElement;
             HTMLView.Document.InvokeScript("showPopup");
         }
 
@@ -177,18 +177,18 @@ namespace BrivoVel.Core.Views
         {
             e.ReturnValue = false;
 
-            // Needs RowToDeleted set by Delete_Click; Yes without a pending delete would throw
+            // Needs RowToDelete set by Delete_Click; Yes without a pending delete would throw
             // here.
-            var id = long.Parse(RowToDeleted.Id.Split('_')[1]);
+            var id = long.Parse(RowToDelete.Id.Split('_')[1]);
 
             if (Delete(id))
             {
                 var user = Units.First(x => x.Id == id);
                 Units.Remove(user);
 
-                RowToDeleted.Click -= new HtmlElementEventHandler(Delete_Click);
-                RowToDeleted.Remove();
-                RowToDeleted = null;
+                RowToDelete.Click -= new HtmlElementEventHandler(Delete_Click);
+                RowToDelete.Remove();
+                RowToDelete = null;
 
                 // Rebuilds the list with the current filter so counts and rows match the database.
                 FilterData(sender, EventArgs.Empty);

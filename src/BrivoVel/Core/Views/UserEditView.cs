@@ -132,12 +132,12 @@ namespace BrivoVel.Core.Views
 
             try
             {
-                using var commandLoadUSer = new SQLiteCommand(View.Connection)
+                using var commandLoadUser = new SQLiteCommand(View.Connection)
                 {
                     CommandText = "SELECT role_id, status_id, unit_id, provider_id, username, first_name, last_name, email, phone_number FROM user WHERE id = @id"
                 };
-                commandLoadUSer.Parameters.AddWithValue("id", user.Id);
-                using var reader = commandLoadUSer.ExecuteReader();
+                commandLoadUser.Parameters.AddWithValue("id", user.Id);
+                using var reader = commandLoadUser.ExecuteReader();
 
                 if (reader.Read())
                 {

@@ -182,7 +182,7 @@ namespace BrivoVel.Core.Views
             else if (user.FirstName.Length > 40)
             {
                 firstNameInput.AddClass("is-invalid");
-                firstNameMessage.InnerText = string.Format(View.ResourceManager.GetString("toLongTextError"), 40);
+                firstNameMessage.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 40);
                 valid = false;
             }
             else if (!Validator.IsValidFirstName(user.FirstName))
@@ -206,7 +206,7 @@ namespace BrivoVel.Core.Views
             else if (user.LastName.Length > 40)
             {
                 lastNameInput.AddClass("is-invalid");
-                lastNameMessage.InnerText = string.Format(View.ResourceManager.GetString("toLongTextError"), 40);
+                lastNameMessage.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 40);
                 valid = false;
             }
             else if (!Validator.IsValidLastName(user.LastName))
@@ -230,7 +230,7 @@ namespace BrivoVel.Core.Views
             else if (user.Email.Length > 255)
             {
                 emailInput.AddClass("is-invalid");
-                emailMessage.InnerText = string.Format(View.ResourceManager.GetString("toLongTextError"), 255);
+                emailMessage.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 255);
                 valid = false;
             }
             else if (!Validator.IsValidEmail(user.Email))
@@ -340,7 +340,7 @@ namespace BrivoVel.Core.Views
                 else if (!Regex.IsMatch(password, @"\d+") || !Regex.IsMatch(password, @"[\!\@\#\$\%\?\.]+"))
                 {
                     passwordInput.AddClass("is-invalid");
-                    passwordMessage.InnerText = View.ResourceManager.GetString("passwordIcorrectError");
+                    passwordMessage.InnerText = View.ResourceManager.GetString("passwordIncorrectError");
                     valid = false;
                 }
                 else

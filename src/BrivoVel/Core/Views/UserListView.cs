@@ -27,7 +27,7 @@ namespace BrivoVel.Core.Views
         /// <summary>
         /// Row link clicked for deletion, held until the popup's Yes button confirms it.
         /// </summary>
-        private HtmlElement RowToDeleted = null;
+        private HtmlElement RowToDelete = null;
 
         private List<User> Users = new List<User>();
 
@@ -287,24 +287,24 @@ namespace BrivoVel.Core.Views
         private void Delete_Click(object sender, HtmlElementEventArgs e)
         {
             e.ReturnValue = false;
-            RowToDeleted = sender as HtmlElement;
+            RowToDelete = sender as HtmlElement;
             HTMLView.Document.InvokeScript("showPopup");
         }
 
         private void Yes_Click(object sender, HtmlElementEventArgs e)
         {
             e.ReturnValue = false;
-            // RowToDeleted is set in Delete_Click before the popup opens; Yes without it would
+            // RowToDelete is set in Delete_Click before the popup opens; Yes without it would
             // throw.
-            long id = long.Parse(RowToDeleted.Id.Split('_')[1]);
+            long id = long.Parse(RowToDelete.Id.Split('_')[1]);
             if (Delete(id))
             {
                 // First throws if the id is no longer in Users.
                 User user = Users.First(x => x.Id == id);
                 Users.Remove(user);
-                RowToDeleted.Click -= Delete_Click;
-                RowToDeleted.Remove();
-                RowToDeleted = null;
+                RowToDelete.Click -= Delete_Click;
+                RowToDelete.Remove();
+                RowToDelete = null;
                 // Reloads with the current filters, which rebuilds the table from the database.
                 FilterData(sender, EventArgs.Empty);
                 if (Users.Count == 0)

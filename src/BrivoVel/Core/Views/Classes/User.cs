@@ -54,7 +54,7 @@ namespace BrivoVel.Core.Views.Classes
 
         public string GetHashedPassword(string password)
         {
-            return Text.GetSh1Hash(Text.GetMd5Hash(password + MainSalt) + Salt);
+            return Text.GetSha1Hash(Text.GetMd5Hash(password + MainSalt) + Salt);
         }
 
         public override string ToString()
