@@ -31,7 +31,7 @@ namespace BrivoVel.Core.Views
         /// </summary>
         private CR CR;
         /// <summary>
-        /// The status.
+        /// The status the CR is changed to.
         /// </summary>
         private CRStatus TargetStatus;
         #endregion Attributes
@@ -114,7 +114,7 @@ namespace BrivoVel.Core.Views
             // Setting ReturnValue to false stops the browser from following the link, so only this
             // handler runs.
             e.ReturnValue = false;
-            CRComment comment = new CRComment();
+            CRComment comment;
             if (GetValidComment(out comment))
             {
                 comment.User = LayoutView.LoggedUser;
@@ -172,27 +172,27 @@ namespace BrivoVel.Core.Views
         /// <param name="comment">The comment.</param>
         protected bool GetValidComment(out CRComment comment)
         {
-            bool flag = true;
+            bool isValid = true;
             comment = new CRComment();
             // Trimming first means a comment of only whitespace counts as empty and is rejected.
             comment.Content = GetInputValueById("comment").Trim();
 
-            HtmlElement div = HTMLView.Document.GetElementById("comment");
-            HtmlElement errorDiv = HTMLView.Document.GetElementById("comment_error");
+            HtmlElement commentInput = HTMLView.Document.GetElementById("comment");
+            HtmlElement commentError = HTMLView.Document.GetElementById("comment_error");
 
             if (comment.Content.Length == 0)
             {
-                div.AddClass("is-invalid");
-                errorDiv.InnerText = View.ResourceManager.GetString("requiredError");
+                commentInput.AddClass("is-invalid");
+                commentError.InnerText = View.ResourceManager.GetString("requiredError");
 				// The error text is set only when the comment is invalid; when it becomes valid,
 				// only the is-invalid class is removed.
-				flag = false;
+				isValid = false;
             } else
             {
-                div.RemoveClass("is-invalid");
+                commentInput.RemoveClass("is-invalid");
             }
 
-            return flag;
+            return isValid;
         }
         /// <summary>
         /// Loads the CR.
@@ -203,7 +203,7 @@ namespace BrivoVel.Core.Views
         /// </remarks>
         private bool LoadCR(CR cr)
         {
-            bool flag = false;
+            bool loaded = false;
             // The shared connection is opened for this read and always closed in the finally
             // block, so nothing else should hold it open at this point.
             View.Connection.Open();
@@ -215,11 +215,11 @@ namespace BrivoVel.Core.Views
                     cmd.Parameters.AddWithValue("id", cr.Id);
                     using (var reader = cmd.ExecuteReader())
                     {
-                        // If no row matches, flag stays false and the CR keeps only its Id; Init
+                        // If no row matches, loaded stays false and the CR keeps only its Id; Init
                         // ignores the return value.
                         if (reader.Read())
                         {
-                            flag = true;
+                            loaded = true;
                             cr.Status = (CRStatus)reader.GetInt32(0);
                             cr.Number = reader.GetString(1);
                             cr.Name = reader.GetString(2);
@@ -236,7 +236,7 @@ namespace BrivoVel.Core.Views
                 View.Connection.Close();
             }
 
-            return flag;
+            return loaded;
         }
         /// <summary>
         /// Saves the specified comment and changes the CR status.

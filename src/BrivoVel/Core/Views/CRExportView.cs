@@ -128,7 +128,7 @@ namespace BrivoVel.Core.Views
 		/// <param name="e">The <see cref="HtmlElementEventArgs" /> instance containing the event data.</param>
 		private void Export_Click(object sender, HtmlElementEventArgs e)
 		{
-			bool flag = true;
+			bool isValid = true;
 			List<int> statusIds = new List<int>();
 			List<Provider> providers = new List<Provider>();
 
@@ -144,42 +144,42 @@ namespace BrivoVel.Core.Views
 			}
 
 			// validate selection
-			HtmlElement statusesDiv = HTMLView.Document.GetElementById("statuses");
-			HtmlElement errorDiv = HTMLView.Document.GetElementById("statuses_error");
+			HtmlElement statusesSelect = HTMLView.Document.GetElementById("statuses");
+			HtmlElement errorElement = HTMLView.Document.GetElementById("statuses_error");
 			if (statusIds.Count == 0)
 			{
-				statusesDiv.AddClass("is-invalid");
-				errorDiv.InnerText = View.ResourceManager.GetString("noSelectionMultipleError");
-				flag = false;
+				statusesSelect.AddClass("is-invalid");
+				errorElement.InnerText = View.ResourceManager.GetString("noSelectionMultipleError");
+				isValid = false;
 			}
 			else
 			{
-				statusesDiv.RemoveClass("is-invalid");
+				statusesSelect.RemoveClass("is-invalid");
 			}
 
 			if (LayoutView.LoggedUser.Role == UserRole.Admin)
 			{
 				// get all selected providers
-				foreach (HtmlElement provider in HTMLView.Document.GetElementById("providers").Children)
+				foreach (HtmlElement option in HTMLView.Document.GetElementById("providers").Children)
 				{
-					if (bool.Parse(provider.GetAttribute("selected")))
+					if (bool.Parse(option.GetAttribute("selected")))
 					{
 						// The value is parsed as an index into Providers, as set up in Init.
-						providers.Add(Providers[int.Parse(provider.GetAttribute("value"))]);
+						providers.Add(Providers[int.Parse(option.GetAttribute("value"))]);
 					}
 				}
 				// validate selection
-				HtmlElement providersDiv = HTMLView.Document.GetElementById("providers");
-				errorDiv = HTMLView.Document.GetElementById("providers_error");
+				HtmlElement providersSelect = HTMLView.Document.GetElementById("providers");
+				errorElement = HTMLView.Document.GetElementById("providers_error");
 				if (providers.Count == 0)
 				{
-					providersDiv.AddClass("is-invalid");
-					errorDiv.InnerText = View.ResourceManager.GetString("noSelectionMultipleError");
-					flag = false;
+					providersSelect.AddClass("is-invalid");
+					errorElement.InnerText = View.ResourceManager.GetString("noSelectionMultipleError");
+					isValid = false;
 				}
 				else
 				{
-					providersDiv.RemoveClass("is-invalid");
+					providersSelect.RemoveClass("is-invalid");
 				}
 			}
 			else
@@ -190,7 +190,7 @@ namespace BrivoVel.Core.Views
 
 
 			// Both validations run before this check so that all errors are shown at once.
-			if (flag)
+			if (isValid)
 			{
 
 				
@@ -198,13 +198,13 @@ namespace BrivoVel.Core.Views
 				FolderBrowserDialog dialog = new FolderBrowserDialog();
 				if (dialog.ShowDialog() == DialogResult.OK)
 				{
-                    int c = 0;
-					bool f = true;
+                    int writtenCount = 0;
+					bool written = true;
 					string fileName = string.Empty;
 
 					foreach (Provider provider in providers)
 					{
-						f = false;
+						written = false;
                         // The timestamp uses the 24-hour "HH", so for example 13:05:00 gives "130500"
                         // and 01:05:00 gives "010500".
                         fileName = dialog.SelectedPath + "\\" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
@@ -221,20 +221,20 @@ namespace BrivoVel.Core.Views
 						
 						if (type == "json")
 						{
-							f = ExportToJson(fileName, filteredCRs);
+							written = ExportToJson(fileName, filteredCRs);
 						}
 						else
 						{
-							f = ExportToXml(fileName, filteredCRs);
+							written = ExportToXml(fileName, filteredCRs);
 						}
-						if (f)
+						if (written)
 						{
-							c++;
+							writtenCount++;
 						}
 					}
 					// The view closes only if every file was written; if any write fails, a single
 					// error is shown and the files that were written stay on disk.
-					if(c == providers.Count)
+					if(writtenCount == providers.Count)
 					{
 						OnChangeView(CRListName);
 					}
@@ -275,12 +275,12 @@ namespace BrivoVel.Core.Views
 				using (var cmd = new SQLiteCommand(View.Connection))
 				{
 					// The join with cr and GROUP BY p.id keep only providers that have at least
-					// one CR in status 3 or 9, listed once each and sorted by name. Providers with
-					// status 2 are left out.
+					// one CR in status 3 or 9, listed once each and sorted by name. Deleted providers
+					// are left out.
 					cmd.CommandText = @"SELECT p.id, p.name, p.price FROM provider AS p INNER JOIN cr ON cr.provider_id = p.id WHERE p.status_id != @status_id AND cr.status_id IN (3,9) GROUP BY p.id ORDER BY p.name";
-					// The value 2 is bound as a parameter rather than written into the SQL, unlike
-					// the CR status list.
-					cmd.Parameters.AddWithValue("status_id", 2);
+					// The provider status is bound as a parameter rather than written into the SQL,
+					// unlike the CR status list.
+					cmd.Parameters.AddWithValue("status_id", (int)ProviderStatus.Deleted);
 					using (var reader = cmd.ExecuteReader())
 					{
 						while (reader.Read())
@@ -317,7 +317,7 @@ namespace BrivoVel.Core.Views
 		{
 			// For admins, LoadProviders must run first: each CR's provider is looked up in
 			// Providers, and First throws if it is missing, which fails the whole load. So the
-			// admin query leaves out providers with status 2, as LoadProviders does.
+			// admin query leaves out deleted providers, as LoadProviders does.
 			CRs.Clear();
 
 			View.Connection.Open();
@@ -328,7 +328,7 @@ namespace BrivoVel.Core.Views
 					if(LayoutView.LoggedUser.Role == UserRole.Admin)
                     {
 						cmd.CommandText = @"SELECT cr.status_id, cr.provider_id, cr.number, cr.name, cr.description, cr.reason, cr.financial_sources, cr.risk, cr.man_days, cr.price, u.first_name, u.last_name, u.email, u.phone_number, uu.name FROM cr INNER JOIN user AS u ON u.id = cr.employee_id INNER JOIN unit AS uu ON uu.id = u.unit_id INNER JOIN provider AS p ON p.id = cr.provider_id WHERE p.status_id != @status_id AND cr.status_id IN (3,9) GROUP BY cr.id";
-						cmd.Parameters.AddWithValue("status_id", 2);
+						cmd.Parameters.AddWithValue("status_id", (int)ProviderStatus.Deleted);
 					} else
                     {
 						cmd.CommandText = @"SELECT cr.status_id, cr.provider_id, cr.number, cr.name, cr.description, cr.reason, cr.financial_sources, cr.risk, cr.man_days, cr.price, u.first_name, u.last_name, u.email, u.phone_number, uu.name FROM cr INNER JOIN user AS u ON u.id = cr.employee_id INNER JOIN unit AS uu ON uu.id = u.unit_id WHERE cr.provider_id = @provider_id AND cr.status_id IN (3,9) GROUP BY cr.id";
@@ -397,25 +397,25 @@ namespace BrivoVel.Core.Views
             try
             {
                 List<string> lines = new List<string>();
-                List<string> l = new List<string>();
-                List<string> lll = new List<string>();
+                List<string> fields = new List<string>();
+                List<string> employeeFields = new List<string>();
                 foreach (CR cr in crs)
                 {
-                    // The l and lll lists are reused for every CR and cleared here, because their
-                    // contents have already been joined into lines.
-                    l.Clear();
+                    // The fields and employeeFields lists are reused for every CR and cleared here,
+                    // because their contents have already been joined into lines.
+                    fields.Clear();
                     foreach (KeyValuePair<string, string> e in GetRow(cr))
                     {
-                        l.Add("\t\t" + PrepareJsonElement(e));
+                        fields.Add("\t\t" + PrepareJsonElement(e));
                     }
 
-                    lll.Clear();
+                    employeeFields.Clear();
                     foreach (KeyValuePair<string, string> e in GetEmployeeData(cr.Employee))
                     {
-                        lll.Add("\t\t\t" + PrepareJsonElement(e));
+                        employeeFields.Add("\t\t\t" + PrepareJsonElement(e));
                     }
-                    l.Add("\t\t\"Employee\": {\r\n" + string.Join(",\r\n", lll) + "\r\n\t\t}");
-                    lines.Add(string.Join(",\r\n", l));
+                    fields.Add("\t\t\"Employee\": {\r\n" + string.Join(",\r\n", employeeFields) + "\r\n\t\t}");
+                    lines.Add(string.Join(",\r\n", fields));
                 }
                 
                 // Objects are joined with a "}, {" separator, so n CRs produce n objects. With
@@ -523,7 +523,7 @@ namespace BrivoVel.Core.Views
 			row.Add("Name", cr.Name);
 			// Dictionary insertion order decides the field order in both JSON and XML output; Add
 			// throws if a key is added twice.
-			row.Add("Status", View.ResourceManager.GetString("crStatus" + ((int)cr.Status).ToString()));
+			row.Add("Status", View.ResourceManager.GetString("crStatus" + (int)cr.Status));
 			if (LayoutView.LoggedUser.Role == UserRole.Admin)
 			{
 				row.Add("Provider", cr.Provider.Name);

@@ -107,7 +107,7 @@ namespace BrivoVel.Core.Views
         {
             // The result accumulates instead of returning early, so every invalid field is marked
             // in one pass and the user sees all errors at once.
-            bool ret = true;
+            bool isValid = true;
             cr = new CR();
             cr.Employee = Employee;
             cr.Id = CrId;
@@ -141,8 +141,8 @@ namespace BrivoVel.Core.Views
             HtmlElement reason = HTMLView.Document.GetElementById("reason");
             HtmlElement reasonError = HTMLView.Document.GetElementById("reason_error");
 
-            HtmlElement fs = HTMLView.Document.GetElementById("financial_sources");
-            HtmlElement fsError = HTMLView.Document.GetElementById("financial_sources_error");
+            HtmlElement financialSources = HTMLView.Document.GetElementById("financial_sources");
+            HtmlElement financialSourcesError = HTMLView.Document.GetElementById("financial_sources_error");
 
             HtmlElement provider = HTMLView.Document.GetElementById("provider");
             HtmlElement providerError = HTMLView.Document.GetElementById("provider_error");
@@ -151,19 +151,19 @@ namespace BrivoVel.Core.Views
             {
                 HtmlElementExtension.AddClass(number, "is-invalid");
                 numberError.InnerText = View.ResourceManager.GetString("requiredError");
-                ret = false;
+                isValid = false;
             }
             else if (cr.Number.Length > 10)
             {
                 HtmlElementExtension.AddClass(number, "is-invalid");
                 numberError.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 10);
-                ret = false;
+                isValid = false;
             }
             else if (Validator.IsCRNumberExists(View.Connection, cr))
             {
                 HtmlElementExtension.AddClass(number, "is-invalid");
                 numberError.InnerText = View.ResourceManager.GetString("numberExistsError");
-                ret = false;
+                isValid = false;
             }
             else
             {
@@ -175,19 +175,19 @@ namespace BrivoVel.Core.Views
             {
                 HtmlElementExtension.AddClass(name, "is-invalid");
                 nameError.InnerText = View.ResourceManager.GetString("requiredError");
-                ret = false;
+                isValid = false;
             }
             else if (cr.Name.Length > 40)
             {
                 HtmlElementExtension.AddClass(name, "is-invalid");
                 nameError.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 40);
-                ret = false;
+                isValid = false;
             }
             else if(!Validator.IsValidName(cr.Name))
             {
                 HtmlElementExtension.AddClass(name, "is-invalid");
                 nameError.InnerText = View.ResourceManager.GetString("invalidNameError");
-                ret = false;
+                isValid = false;
             }
             else
             {
@@ -198,13 +198,13 @@ namespace BrivoVel.Core.Views
             {
                 HtmlElementExtension.AddClass(description, "is-invalid");
                 descriptionError.InnerText = View.ResourceManager.GetString("requiredError");
-                ret = false;
+                isValid = false;
             }
             else if (cr.Description.Length > 255)
             {
                 HtmlElementExtension.AddClass(description, "is-invalid");
                 descriptionError.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 255);
-                ret = false;
+                isValid = false;
             }
             else
             {
@@ -215,13 +215,13 @@ namespace BrivoVel.Core.Views
             {
                 HtmlElementExtension.AddClass(reason, "is-invalid");
                 reasonError.InnerText = View.ResourceManager.GetString("requiredError");
-                ret = false;
+                isValid = false;
             }
             else if (cr.Reason.Length > 255)
             {
                 HtmlElementExtension.AddClass(reason, "is-invalid");
                 reasonError.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 255);
-                ret = false;
+                isValid = false;
             }
             else
             {
@@ -230,51 +230,51 @@ namespace BrivoVel.Core.Views
 
             if (cr.FinancialSources.Length == 0)
             {
-                HtmlElementExtension.AddClass(fs, "is-invalid");
-                fsError.InnerText = View.ResourceManager.GetString("requiredError");
-                ret = false;
+                HtmlElementExtension.AddClass(financialSources, "is-invalid");
+                financialSourcesError.InnerText = View.ResourceManager.GetString("requiredError");
+                isValid = false;
             }
             else if (cr.FinancialSources.Length > 255)
             {
-                HtmlElementExtension.AddClass(fs, "is-invalid");
-                fsError.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 255);
-                ret = false;
+                HtmlElementExtension.AddClass(financialSources, "is-invalid");
+                financialSourcesError.InnerText = string.Format(View.ResourceManager.GetString("tooLongTextError"), 255);
+                isValid = false;
             }
             else
             {
-                HtmlElementExtension.RemoveClass(fs, "is-invalid");
+                HtmlElementExtension.RemoveClass(financialSources, "is-invalid");
             }
 
-            // providersId starts at -1 so that it is out of range if parsing is skipped.
-            string provId = GetInputValueById("provider").Trim();
-            Int32 providersId = -1;
+            // providerIndex starts at -1 so that it is out of range if parsing is skipped.
+            string providerText = GetInputValueById("provider").Trim();
+            Int32 providerIndex = -1;
 
             // The provider field holds a position in Providers, not a provider Id. With three
             // providers loaded, "2" selects the third and "3" is rejected. The conditions
             // short-circuit, so the range checks run only on a value that parsed.
-            if (provId.Length == 0
-                || !Int32.TryParse(provId, out providersId)
-                || providersId < 0
-                || providersId >= Providers.Count)
+            if (providerText.Length == 0
+                || !Int32.TryParse(providerText, out providerIndex)
+                || providerIndex < 0
+                || providerIndex >= Providers.Count)
             {
                 HtmlElementExtension.AddClass(provider, "is-invalid");
                 providerError.InnerText = View.ResourceManager.GetString("noSelectionError");
-                ret = false;
+                isValid = false;
             }
             else
             {
                 // Provider is set only on a valid selection; otherwise it keeps the default of a
                 // new CR.
-                cr.Provider = Providers[providersId];
+                cr.Provider = Providers[providerIndex];
                 HtmlElementExtension.RemoveClass(provider, "is-invalid");
             }
 
-            return ret;
+            return isValid;
         }
 
         protected bool LoadCR(CR cr)
         {
-            bool ret = false;
+            bool loaded = false;
             // Open sits outside the try, so a failure to open propagates to the caller and the
             // finally does not run.
             View.Connection.Open();
@@ -294,7 +294,7 @@ namespace BrivoVel.Core.Views
                     using (SQLiteDataReader reader = comm.ExecuteReader())
                     {
                         // At most one row is read, since cr.id selects a single request; with no
-                        // row, ret stays false and cr is left unchanged.
+                        // row, loaded stays false and cr is left unchanged.
                         if (reader.Read())
                         {
                             // The stored status_id is cast straight to CRStatus, so database
@@ -307,7 +307,7 @@ namespace BrivoVel.Core.Views
                                 cr.Parent = new CR { Id = reader.GetInt32(1) };
                             }
                             // Providers must already hold the stored provider_id, or First throws
-                            // InvalidOperationException, which the catch below logs; ret then
+                            // InvalidOperationException, which the catch below logs; loaded then
                             // stays false.
                             cr.Provider = Providers.First(x => x.Id == reader.GetInt32(2));
                             cr.CreateDate = reader.GetDateTime(3);
@@ -327,7 +327,7 @@ namespace BrivoVel.Core.Views
                             cr.Employee.Unit = new Unit();
                             cr.Employee.Unit.Id = reader.GetInt32(16);
                             cr.Employee.Unit.Name = reader.GetString(17);
-                            ret = true;
+                            loaded = true;
                         }
                     }
                 }
@@ -340,7 +340,7 @@ namespace BrivoVel.Core.Views
             {
                 View.Connection.Close();
             }
-            return ret;
+            return loaded;
         }
     }
 }
