@@ -10,10 +10,10 @@ namespace BrivoVel.Core.Views
 {
     public class CRListView : CRBasicView
     {
-        // Ссылки
+        // Links
         private HtmlElement NewLink, ExportJsonLink, ExportXmlLink;
 
-        // Кнопки
+        // Buttons
         private HtmlElement ClearButton, YesButton;
 
         private HtmlElement Filter, List, Data, FilterPhraseInput, FilterProviderSelect,
@@ -32,7 +32,7 @@ namespace BrivoVel.Core.Views
 
         public override string GetContent()
         {
-            // Подготавливаем контент и выводим
+            // Prepares the content and shows it
             return PrepareContentWithPopup(base.GetContent());
         }
 
@@ -44,7 +44,7 @@ namespace BrivoVel.Core.Views
             // which resolves each row's provider from this list.
             LoadProviders();
 
-            // Ссылки
+            // Links
             NewLink = HTMLView.Document.GetElementById("new");
             NewLink.Click += New_Click;
 
@@ -54,26 +54,26 @@ namespace BrivoVel.Core.Views
             ExportXmlLink = HTMLView.Document.GetElementById("export_xml");
             ExportXmlLink.Click += ExportXml_Click;
 
-            // Кнопки
+            // Buttons
             ClearButton = HTMLView.Document.GetElementById("clear");
             ClearButton.Click += Clear_Click;
 
             YesButton = HTMLView.Document.GetElementById("yes");
             YesButton.Click += Yes_Click;
 
-            // Основные элементы
+            // Main elements
             Filter = HTMLView.Document.GetElementById("filter");
             Data = HTMLView.Document.GetElementById("data");
             List = HTMLView.Document.GetElementById("list");
 
-            // Поле фильтра по номеру заявки
+            // Filter field for the request number
             FilterPhraseInput = HTMLView.Document.GetElementById("filter_phrase");
             FilterPhraseInput.AttachEventHandler("onkeyup", (e, p) =>
             {
                 FilterData(FilterPhraseInput, EventArgs.Empty);
             });
 
-            // Фильтр по поставщику
+            // Provider filter
             FilterProviderSelect = HTMLView.Document.GetElementById("filter_provider");
             FilterProviderSelect.AttachEventHandler("onchange", (e, p) =>
             {
@@ -86,7 +86,7 @@ namespace BrivoVel.Core.Views
                 AppendOption(FilterProviderSelect, Providers[i].Name, Convert.ToString(i));
             }
 
-            // Фильтр по сотруднику
+            // Employee filter
             FilterEmployeeSelect = HTMLView.Document.GetElementById("filter_employee");
             FilterEmployeeSelect.AttachEventHandler("onchange", (e, p) =>
             {
@@ -101,7 +101,7 @@ namespace BrivoVel.Core.Views
                 AppendOption(FilterEmployeeSelect, Employees[i].ToString(), Convert.ToString(i));
             }
 
-            // Список статусов
+            // Status list
             FilterStatusSelect = HTMLView.Document.GetElementById("filter_status");
             FilterStatusSelect.AttachEventHandler("onchange", (e, p) =>
             {
@@ -135,7 +135,7 @@ namespace BrivoVel.Core.Views
                 HTMLView.Document.GetElementById("filter_employee_row").Show();
             }
 
-            // Загружаем заявки
+            // Loads the requests
             LoadCRs();
             ShowList();
         }
@@ -145,12 +145,12 @@ namespace BrivoVel.Core.Views
             // With no requests the table is hidden and its old rows are left in place.
             if (CRs.Count > 0)
             {
-                // Очищаем список
+                // Clears the list
                 Data.InnerHtml = string.Empty;
 
                 foreach (var cr in CRs)
                 {
-                    // Если роль пользователя - сотрудник и заявка в статусе выполнена или посчитана, выводим полужирным
+                    // Employees see requests that are to complete or priced in bold
                     var style = LayoutView.LoggedUser.Role == UserRole.Employee
                                 && (cr.Status == CRStatus.ToComplete || cr.Status == CRStatus.Priced)
                         ? "font-weight:bold;"
@@ -182,7 +182,7 @@ namespace BrivoVel.Core.Views
 
                     switch (LayoutView.LoggedUser.Role)
                     {
-                        // Роль - администратор
+                        // Role: admin
                         case UserRole.Admin:
                             switch (cr.Status)
                             {
@@ -262,7 +262,7 @@ namespace BrivoVel.Core.Views
 
                             break;
 
-                        // Роль - сотрудник
+                        // Role: employee
                         case UserRole.Employee:
                             switch (cr.Status)
                             {
@@ -284,7 +284,7 @@ namespace BrivoVel.Core.Views
                     // switches.
                     switch (LayoutView.LoggedUser.Role)
                     {
-                        // Роль - поставщик
+                        // Role: provider
                         case UserRole.Provider:
                             switch (cr.Status)
                             {
@@ -328,18 +328,18 @@ namespace BrivoVel.Core.Views
                             break;
                     }
 
-                    // Выводим созданный ряд в таблицу
+                    // Adds the new row to the table
                     newRow.AppendChild(actionColumn);
                     Data.AppendChild(newRow);
                 }
 
-                // Выводим список
+                // Shows the list
                 List.Show();
 
                 return;
             }
 
-            // Скрываем список
+            // Hides the list
             List.Hide();
         }
 
@@ -393,22 +393,20 @@ namespace BrivoVel.Core.Views
         {
             base.Release();
 
-            // Ссылки
+            // Links
             NewLink.Click -= New_Click;
             ExportJsonLink.Click -= ExportJson_Click;
             ExportXmlLink.Click -= ExportXml_Click;
 
 
-            // Кнопки
+            // Buttons
             ClearButton.Click -= Clear_Click;
             YesButton.Click -= Yes_Click;
 
-            // Ряды
+            // Rows
             foreach (HtmlElement link in HTMLView.Document.GetElementsByTagName("a"))
             {
                 // Handlers are detached according to the class names that AppendActionButton set.
-                // The order matters because the checks use Contains; for example "to_complete"
-                // contains "complete", so it must be tested before "completed".
                 if (link.GetAttribute("class").Contains("view"))
                 {
                     link.Click -= View_Click;
@@ -520,10 +518,10 @@ namespace BrivoVel.Core.Views
         {
             e.ReturnValue = false;
 
-            // Находим заявку
+            // Finds the request
             var cr = CRs.First(x => x.Id == GetRowId(sender));
 
-            // Изменяем статус
+            // Changes the status
             cr.Status = CRStatus.Approved;
             ChangeStatus(cr);
 
@@ -564,10 +562,10 @@ namespace BrivoVel.Core.Views
         {
             e.ReturnValue = false;
 
-            // Находим заявку
+            // Finds the request
             var cr = CRs.First(x => x.Id == GetRowId(sender, 3));
 
-            // Изменяем статус
+            // Changes the status
             cr.Status = CRStatus.ToOrder;
             // A request without a parent changes only itself. One with a parent goes through
             // ChangeStatusForRelated.
@@ -587,10 +585,10 @@ namespace BrivoVel.Core.Views
         {
             e.ReturnValue = false;
 
-            // Находим заявку
+            // Finds the request
             var cr = CRs.First(x => x.Id == GetRowId(sender));
 
-            // Изменяем статус
+            // Changes the status
             cr.Status = CRStatus.Process;
             ChangeStatus(cr);
 
@@ -601,10 +599,10 @@ namespace BrivoVel.Core.Views
         {
             e.ReturnValue = false;
 
-            // Находим заявку
+            // Finds the request
             var cr = CRs.First(x => x.Id == GetRowId(sender));
 
-            // Изменяем статус
+            // Changes the status
             cr.Status = CRStatus.Forwarded;
             ChangeStatus(cr);
             
@@ -615,10 +613,10 @@ namespace BrivoVel.Core.Views
         {
             e.ReturnValue = false;
 
-            // Находим заявку
+            // Finds the request
             var cr = CRs.First(x => x.Id == GetRowId(sender));
 
-            // Изменяем статус
+            // Changes the status
             cr.Status = CRStatus.Finished;
             ChangeStatus(cr);
 
@@ -629,10 +627,10 @@ namespace BrivoVel.Core.Views
         {
             e.ReturnValue = false;
 
-            // Находим заявку
+            // Finds the request
             var cr = CRs.First(x => x.Id == GetRowId(sender));
 
-            // Изменяем статус
+            // Changes the status
             cr.Status = CRStatus.Received;
             if (cr.Parent == null)
             {
@@ -650,10 +648,10 @@ namespace BrivoVel.Core.Views
         {
             e.ReturnValue = false;
 
-            // Находим заявку
+            // Finds the request
             var cr = CRs.First(x => x.Id == GetRowId(sender));
 
-            // Изменяем статус
+            // Changes the status
             cr.Status = CRStatus.Archived;
             ChangeStatus(cr);
 
@@ -674,7 +672,7 @@ namespace BrivoVel.Core.Views
         {
             e.ReturnValue = false;
 
-            // Находим строку
+            // Finds the row
             var id = long.Parse(RowToDelete.Id.Split('_')[1]);
 
             if (Delete(id))
@@ -689,7 +687,7 @@ namespace BrivoVel.Core.Views
                 // Reloading applies the current filters to the list without the deleted request.
                 FilterData(sender, EventArgs.Empty);
 
-                // Скрываем список, если нет данных
+                // Hides the list when no rows are left
                 if (CRs.Count == 0)
                 {
                     List.Hide();
@@ -716,9 +714,9 @@ namespace BrivoVel.Core.Views
                                             " WHERE role_id = @role_id AND status_id != @status_id" +
                                             " ORDER BY first_name, last_name";
 
-                    // Only users with role id 3 and without status id 3 are listed as employees.
-                    dbCommand.Parameters.AddWithValue("role_id", 3);
-                    dbCommand.Parameters.AddWithValue("status_id", 3);
+                    // Only employees that are not deleted are listed.
+                    dbCommand.Parameters.AddWithValue("role_id", (int)UserRole.Employee);
+                    dbCommand.Parameters.AddWithValue("status_id", (int)UserStatus.Deleted);
 
                     using (var reader = dbCommand.ExecuteReader())
                     {
@@ -768,25 +766,25 @@ namespace BrivoVel.Core.Views
                 {
                     var where = new List<string>();
 
-                    string cRWithoutTheRightStatuses = "4,12,13";
+                    string relatedStatusIds = string.Join(",", (int)CRStatus.Rejected, (int)CRStatus.Archived, (int)CRStatus.Deleted);
 
-                    string notReadCommentsQuery = "SELECT COUNT(*) FROM cr_comment AS c" +
-                                                  " WHERE c.cr_id = cr.id AND c.status_id != @c_status_id";
+                    string commentsCountQuery = "SELECT COUNT(*) FROM cr_comment AS c" +
+                                                " WHERE c.cr_id = cr.id AND c.status_id != @c_status_id";
 
                     string processCrQuery = "SELECT COUNT(*) FROM cr_history AS ch" +
                                             " WHERE ch.cr_id = cr.id AND ch.status_id = @ch_status_id";
 
-                    string calendarCountAllRelatedQuery = "SELECT COUNT(*) FROM cr AS r" +
-                                                          " WHERE r.parent_id = cr.parent_id"
-                                                          + $" AND r.status_id NOT IN({cRWithoutTheRightStatuses})";
+                    string relatedCountQuery = "SELECT COUNT(*) FROM cr AS r" +
+                                               " WHERE r.parent_id = cr.parent_id"
+                                               + $" AND r.status_id NOT IN({relatedStatusIds})";
 
-                    string calendarCountAvailableRelatedQuery = "SELECT COUNT(*) FROM cr AS p" +
-                                                                " WHERE p.parent_id = cr.parent_id AND p.status_id = cr.status_id";
+                    string sameStatusCountQuery = "SELECT COUNT(*) FROM cr AS p" +
+                                                  " WHERE p.parent_id = cr.parent_id AND p.status_id = cr.status_id";
 
 
                     if (phrase.Length > 0)
                     {
-                        // Фильтр по строке запроса
+                        // Filter by the search phrase
                         where.Add("LOWER(cr.number || cr.name) LIKE @phrase");
                         // The phrase has already been lowered and trimmed by the caller, and it is
                         // matched against the lowered concatenation of number and name. For
@@ -797,26 +795,26 @@ namespace BrivoVel.Core.Views
 
                     if (status != CRStatus.None)
                     {
-                        // Фильтр по статусу
+                        // Filter by status
                         where.Add("cr.status_id = @status_id");
                         dbCommand.Parameters.AddWithValue("status_id", (int)status);
                     }
                     else
                     {
-                        // Фильтр по статусам в соответствии с ролью
+                        // Filter by the statuses the role may see
                         where.Add("cr.status_id IN(" + string.Join(", ", CR.GetStatusIdsByUser(LayoutView.LoggedUser)) + ")");
                     }
 
                     if (LayoutView.LoggedUser.Role != UserRole.Provider && provider != null)
                     {
-                        // Фильтр по поставщику (если пользователь - сотрудник или администатор)
+                        // Filter by provider (for an employee or admin)
                         where.Add("cr.provider_id = @provider_id");
                         dbCommand.Parameters.AddWithValue("provider_id", provider.Id);
                     }
 
                     if (LayoutView.LoggedUser.Role != UserRole.Employee && employee != null)
                     {
-                        // Фильтр по сотруднику (если пользователь - поставщик или администатор)
+                        // Filter by employee (for a provider or admin)
                         where.Add("cr.employee_id = @employee_id");
                         dbCommand.Parameters.AddWithValue("employee_id", employee.Id);
                     }
@@ -827,18 +825,18 @@ namespace BrivoVel.Core.Views
                     // @provider_id are each bound at most once.
                     if (LayoutView.LoggedUser.Role == UserRole.Employee)
                     {
-                        // Фильтр по сотруднику (если пользователь - сотрудник)
+                        // Filter by employee (for an employee)
                         where.Add("cr.employee_id = @employee_id");
                         dbCommand.Parameters.AddWithValue("employee_id", LayoutView.LoggedUser.Id);
 
-                        // For employees, the comment count leaves out comments whose type is 1, in
-                        // addition to the status filter that applies to every role.
-                        notReadCommentsQuery += " AND c.type_id != @c_type_id";
-                        dbCommand.Parameters.AddWithValue("c_type_id", 1);
+                        // For employees, the comment count leaves out private comments, in addition
+                        // to the status filter that applies to every role.
+                        commentsCountQuery += " AND c.type_id != @c_type_id";
+                        dbCommand.Parameters.AddWithValue("c_type_id", (int)CRCommentType.Private);
                     }
                     else if (LayoutView.LoggedUser.Role == UserRole.Provider)
                     {
-                        // Фильтр по поставщику (если пользователь - поставщик)
+                        // Filter by provider (for a provider)
                         where.Add("cr.provider_id = @provider_id");
                         dbCommand.Parameters.AddWithValue("provider_id", LayoutView.LoggedUser.Provider.Id);
                     }
@@ -852,16 +850,16 @@ namespace BrivoVel.Core.Views
                     // request, newest id first. The four subqueries fill columns 6 to 9 in this
                     // order, and the reader below reads them by those positions.
                     dbCommand.CommandText = "SELECT cr.id, cr.parent_id, cr.status_id, cr.provider_id, cr.number, cr.name, " +
-                                            $"({notReadCommentsQuery}), " +
+                                            $"({commentsCountQuery}), " +
                                             $"({processCrQuery}), " +
-                                            $"({calendarCountAllRelatedQuery}), " +
-                                            $"({calendarCountAvailableRelatedQuery}) " +
+                                            $"({relatedCountQuery}), " +
+                                            $"({sameStatusCountQuery}) " +
                                             "FROM cr WHERE " + string.Join(" AND ", where) + " GROUP BY cr.id ORDER BY cr.id DESC";
 
                     // These two parameters are used by the subqueries, so they are bound on every
                     // call, even when no filter is set.
-                    dbCommand.Parameters.AddWithValue("c_status_id", 3);
-                    dbCommand.Parameters.AddWithValue("ch_status_id", 10);
+                    dbCommand.Parameters.AddWithValue("c_status_id", (int)CRCommentStatus.Deleted);
+                    dbCommand.Parameters.AddWithValue("ch_status_id", (int)CRStatus.Process);
 
                     using (var reader = dbCommand.ExecuteReader())
                     {

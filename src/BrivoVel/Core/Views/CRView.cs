@@ -232,28 +232,28 @@ namespace BrivoVel.Core.Views
                 List<CR> crs = GetRelated();
                 if (crs.Count > 0)
                 {                    
-                    foreach (CR r in crs)
+                    foreach (CR relatedCR in crs)
                     {
                         HtmlElement tr = HTMLView.Document.CreateElement("tr");
-                        tr.SetAttribute("id", "item_" + r.Id);
-                        AppendCell(tr, r.Number);
+                        tr.SetAttribute("id", "item_" + relatedCR.Id);
+                        AppendCell(tr, relatedCR.Number);
                         // The name links to the related request only when that request's status is
                         // one the current user may open; otherwise it is plain text.
-                        if (CR.GetStatusIdsByUser(LoggedUser).Contains((int)r.Status))
+                        if (CR.GetStatusIdsByUser(LoggedUser).Contains((int)relatedCR.Status))
                         {
                             // The "view" class set here is what Release matches to detach
                             // View_Click from these links.
-                            AppendCell(tr, r.Name, "view_" + r.Id, "view", View_Click);
+                            AppendCell(tr, relatedCR.Name, "view_" + relatedCR.Id, "view", View_Click);
                         }
                         else
                         {
-                            AppendCell(tr, r.Name);
+                            AppendCell(tr, relatedCR.Name);
                         }
-                        AppendCell(tr, r.Provider.Name);
-                        AppendCell(tr, ResourceManager.GetString("crStatus" + (int)r.Status));
-                        AppendCell(tr, ToNumber(r.ManDays));
-                        AppendCell(tr, ToCurrency(r.Price));
-                        AppendCell(tr, ToCurrency(r.Amount));
+                        AppendCell(tr, relatedCR.Provider.Name);
+                        AppendCell(tr, ResourceManager.GetString("crStatus" + (int)relatedCR.Status));
+                        AppendCell(tr, ToNumber(relatedCR.ManDays));
+                        AppendCell(tr, ToCurrency(relatedCR.Price));
+                        AppendCell(tr, ToCurrency(relatedCR.Amount));
                         relatedData.AppendChild(tr);
                     }
                     HTMLView.Document.GetElementById("related_row").Show();
@@ -569,20 +569,17 @@ namespace BrivoVel.Core.Views
             {
                 using (SQLiteCommand command = new SQLiteCommand(Connection))
                 {
-                    // Status ids 4, 12 and 13 are compared as raw numbers in SQL, so they must
-                    // match the CRStatus values stored in status_id.
-                    string relatedStatusIds = string.Join(",", 4, 12, 13);
+                    string relatedStatusIds = string.Join(",", (int)CRStatus.Rejected, (int)CRStatus.Archived, (int)CRStatus.Deleted);
                     string sqlAlreadyProcess = "SELECT COUNT(*) FROM cr_history AS ch WHERE ch.cr_id = cr.id AND ch.status_id = @ch_status_id";
                     string sqlRelatedStatusesAreTheSame = "SELECT COUNT(*) FROM cr AS r WHERE r.parent_id = cr.parent_id AND r.status_id NOT IN(" + relatedStatusIds + ")";
                     string sqlRelatedApprovedStatuses = "SELECT COUNT(*) FROM cr AS p WHERE p.parent_id = cr.parent_id AND p.status_id = cr.status_id";
                     // GROUP BY cr.id keeps this to one row per request. The three subqueries feed
-                    // AlreadyProcess (history entries with status 10) and
-                    // RelatedStatusesAreTheSame (siblings outside statuses 4, 12 and 13 compared
-                    // with siblings in the same status as this one).
+                    // AlreadyProcess (history entries with the Process status) and
+                    // RelatedStatusesAreTheSame (siblings outside the Rejected, Archived and Deleted
+                    // statuses compared with siblings in the same status as this one).
                     command.CommandText = "SELECT cr.status_id, cr.parent_id, cr.provider_id, cr.create_date, cr.modify_date, cr.number, cr.name, cr.description, cr.reason, cr.financial_sources, cr.risk, cr.man_days, cr.price, u.id, u.first_name, u.last_name, u.email, u.phone_number, uu.id, uu.name, (" + sqlAlreadyProcess + "), (" + sqlRelatedStatusesAreTheSame + "), (" + sqlRelatedApprovedStatuses + ") FROM cr INNER JOIN user AS u ON u.id = cr.employee_id INNER JOIN unit AS uu ON uu.id = u.unit_id WHERE cr.id = @id GROUP BY cr.id";
                     command.Parameters.AddWithValue("id", cr.Id);
-                    // AlreadyProcess counts history entries with status id 10.
-                    command.Parameters.AddWithValue("ch_status_id", 10);
+                    command.Parameters.AddWithValue("ch_status_id", (int)CRStatus.Process);
                     using (SQLiteDataReader reader = command.ExecuteReader())
                     {                        
                         if (reader.Read())
@@ -653,30 +650,30 @@ namespace BrivoVel.Core.Views
                 using (SQLiteCommand command = new SQLiteCommand(Connection))
                 {
                     // Lists the siblings under the same parent, newest first, leaving out this
-                    // request and any in status 13.
+                    // request and any deleted ones.
                     command.CommandText = "SELECT cr.id, cr.status_id, cr.number, cr.name, cr.man_days, cr.price, p.id, p.name, p.price FROM cr INNER JOIN provider AS p ON p.id = cr.provider_id WHERE cr.parent_id = @parent_id AND cr.status_id != @status_id AND cr.id != @id ORDER BY cr.id DESC";
                     command.Parameters.AddWithValue("parent_id", cr.Parent.Id);
-                    command.Parameters.AddWithValue("status_id", 13);
+                    command.Parameters.AddWithValue("status_id", (int)CRStatus.Deleted);
                     command.Parameters.AddWithValue("id", cr.Id);
                     using (SQLiteDataReader reader = command.ExecuteReader())
                     {
                         while (reader.Read())
                         {                            
-                            CR r = new CR();
-                            r.Id = reader.GetInt32(0);
-                            r.Status = (CRStatus)reader.GetInt32(1);
-                            r.Number = reader.GetString(2);
-                            r.Name = reader.GetString(3);
+                            CR relatedCR = new CR();
+                            relatedCR.Id = reader.GetInt32(0);
+                            relatedCR.Status = (CRStatus)reader.GetInt32(1);
+                            relatedCR.Number = reader.GetString(2);
+                            relatedCR.Name = reader.GetString(3);
                             // A null man_days column is shown as 0.
-                            r.ManDays = reader.IsDBNull(4) ? 0 : reader.GetDecimal(4);
+                            relatedCR.ManDays = reader.IsDBNull(4) ? 0 : reader.GetDecimal(4);
                             // A null price on the request falls back to the provider's price. For
                             // example, a null cr.price with p.price 500 shows 500.
-                            r.Price = reader.IsDBNull(5) ? reader.GetDecimal(8) : reader.GetDecimal(5);
-                            r.Provider = new Provider();
-                            r.Provider.Id = reader.GetInt32(6);
-                            r.Provider.Name = reader.GetString(7);
-                            r.Provider.Price = reader.GetDecimal(8);
-                            crs.Add(r);
+                            relatedCR.Price = reader.IsDBNull(5) ? reader.GetDecimal(8) : reader.GetDecimal(5);
+                            relatedCR.Provider = new Provider();
+                            relatedCR.Provider.Id = reader.GetInt32(6);
+                            relatedCR.Provider.Name = reader.GetString(7);
+                            relatedCR.Provider.Price = reader.GetDecimal(8);
+                            crs.Add(relatedCR);
                         }
                     }
                 }
@@ -700,19 +697,19 @@ namespace BrivoVel.Core.Views
             {
                 using (SQLiteCommand command = new SQLiteCommand(Connection))
                 {
-                    // Employees never get type 1 comments; this filters the private ones out on
-                    // the database side.
+                    // Employees never get private comments; this filters them out on the database
+                    // side.
                     if (LoggedUser.Role == UserRole.Employee)
                     {
                         command.CommandText = "SELECT c.id, c.parent_id, c.status_id, c.type_id, c.can_delete, c.date, c.content, u.id, u.first_name, u.last_name FROM cr_comment AS c INNER JOIN user AS u ON u.id = c.user_id WHERE c.status_id != @status_id AND c.cr_id = @cr_id AND c.type_id != @type_id ORDER BY c.date DESC";
-                        command.Parameters.AddWithValue("type_id", 1);
+                        command.Parameters.AddWithValue("type_id", (int)CRCommentType.Private);
                     }
                     else
                     {
                         command.CommandText = "SELECT c.id, c.parent_id, c.status_id, c.type_id, c.can_delete, c.date, c.content, u.id, u.first_name, u.last_name FROM cr_comment AS c INNER JOIN user AS u ON u.id = c.user_id WHERE c.status_id != @status_id AND c.cr_id = @cr_id ORDER BY c.date DESC";
                     }
-                    // Comments with status 3 are left out for every role.
-                    command.Parameters.AddWithValue("status_id", 3);
+                    // Deleted comments are left out for every role.
+                    command.Parameters.AddWithValue("status_id", (int)CRCommentStatus.Deleted);
                     command.Parameters.AddWithValue("cr_id", cr.Id);
                     using (SQLiteDataReader reader = command.ExecuteReader())
                     {
