@@ -197,14 +197,14 @@ namespace BrivoVel.Core.API
                                 {
                                     if (LoggedUser.Role == UserRole.Provider && cr.Provider.Id == LoggedUser.Provider.Id && cr.Status == CRStatus.Forwarded)
                                     {
-                                        CR cr2 = null;
-                                        List<APIResponseError> errors = GetValidCRForValuation(args.Parameters, out cr2, cr);
+                                        CR valuedCR = null;
+                                        List<APIResponseError> errors = GetValidCRForValuation(args.Parameters, out valuedCR, cr);
 
                                         if (errors.Count == 0)
                                         {
-                                            cr.ManDays = cr2.ManDays;
-                                            cr.Status = cr2.Status;
-                                            cr.Price = cr2.Price;
+                                            cr.ManDays = valuedCR.ManDays;
+                                            cr.Status = valuedCR.Status;
+                                            cr.Price = valuedCR.Price;
 
                                             if (!SavePricedCR(cr))
                                             {
@@ -272,23 +272,23 @@ namespace BrivoVel.Core.API
                             }
                             else if ((LoggedUser.Role == UserRole.Admin || (LoggedUser.Role == UserRole.Employee && cr.Employee.Id == LoggedUser.Id)) && (cr.Status == CRStatus.Draft || cr.Status == CRStatus.New || cr.Status == CRStatus.Approved))
                             {
-                                CR cr2 = null;
-                                List<APIResponseError> errors = GetValidCR(args.Parameters, out cr2, id, CRStatus.Draft, cr.Employee, null);
+                                CR editedCR = null;
+                                List<APIResponseError> errors = GetValidCR(args.Parameters, out editedCR, id, CRStatus.Draft, cr.Employee, null);
 
                                 if (errors.Count == 0)
                                 {
-                                    cr2.CreateDate = cr.CreateDate;
-                                    cr2.NumberOfComments = cr.NumberOfComments;
-                                    cr2.ManDays = cr.ManDays;
-                                    cr2.Price = cr.Price;
+                                    editedCR.CreateDate = cr.CreateDate;
+                                    editedCR.NumberOfComments = cr.NumberOfComments;
+                                    editedCR.ManDays = cr.ManDays;
+                                    editedCR.Price = cr.Price;
 
-                                    if (!Save(cr2, null))
+                                    if (!Save(editedCR, null))
                                     {
                                         return false;
                                     }
                                 }
 
-                                return SetResponse(cr2, errors);
+                                return SetResponse(editedCR, errors);
                             }
                         }
                     }
@@ -1269,18 +1269,18 @@ namespace BrivoVel.Core.API
                     {
                         while (reader.Read())
                         {
-                            CR cr2 = new CR();
-                            cr2.Id = reader.GetInt32(0);
-                            cr2.Status = (CRStatus)reader.GetInt32(1);
-                            cr2.Number = reader.GetString(2);
-                            cr2.Name = reader.GetString(3);
-                            cr2.ManDays = reader.IsDBNull(4) ? 0.00m : reader.GetDecimal(4);
-                            cr2.Price = reader.IsDBNull(5) ? reader.GetDecimal(8) : reader.GetDecimal(5);
-                            cr2.Provider = new Provider();
-                            cr2.Provider.Id = reader.GetInt32(6);
-                            cr2.Provider.Name = reader.GetString(7);
-                            cr2.Provider.Price = reader.GetDecimal(8);
-                            related.Add(cr2);
+                            CR relatedCR = new CR();
+                            relatedCR.Id = reader.GetInt32(0);
+                            relatedCR.Status = (CRStatus)reader.GetInt32(1);
+                            relatedCR.Number = reader.GetString(2);
+                            relatedCR.Name = reader.GetString(3);
+                            relatedCR.ManDays = reader.IsDBNull(4) ? 0.00m : reader.GetDecimal(4);
+                            relatedCR.Price = reader.IsDBNull(5) ? reader.GetDecimal(8) : reader.GetDecimal(5);
+                            relatedCR.Provider = new Provider();
+                            relatedCR.Provider.Id = reader.GetInt32(6);
+                            relatedCR.Provider.Name = reader.GetString(7);
+                            relatedCR.Provider.Price = reader.GetDecimal(8);
+                            related.Add(relatedCR);
                         }
                     }
                 }
@@ -1372,20 +1372,20 @@ namespace BrivoVel.Core.API
                     {
                         while (reader.Read())
                         {
-                            CRHistory historyComment = new CRHistory();
-                            historyComment.Id = reader.GetInt32(0);
-                            historyComment.Status = (CRStatus)reader.GetInt32(1);
-                            historyComment.Date = reader.GetDateTime(2);
+                            CRHistory historyEntry = new CRHistory();
+                            historyEntry.Id = reader.GetInt32(0);
+                            historyEntry.Status = (CRStatus)reader.GetInt32(1);
+                            historyEntry.Date = reader.GetDateTime(2);
 
                             if (!reader.IsDBNull(3))
                             {
-                                historyComment.User = new User();
-                                historyComment.User.Id = reader.GetInt32(3);
-                                historyComment.User.FirstName = reader.GetString(4);
-                                historyComment.User.LastName = reader.GetString(5);
+                                historyEntry.User = new User();
+                                historyEntry.User.Id = reader.GetInt32(3);
+                                historyEntry.User.FirstName = reader.GetString(4);
+                                historyEntry.User.LastName = reader.GetString(5);
                             }
 
-                            history.Add(historyComment);
+                            history.Add(historyEntry);
                         }
                     }
                 }

@@ -28,13 +28,13 @@ namespace BrivoVel.Core.API
                 if(args.HttpMethod == "GET")
                 {
                     if(subUrlParts.Length == 1){
-                        List<Unit> users = null;
+                        List<Unit> units = null;
                         if(
                             LoggedUser.Role == UserRole.Admin
                             && 
-                            LoadList(out users)
+                            LoadList(out units)
                         ){
-                            return SetResponse(users);
+                            return SetResponse(units);
                         }
                     }else if(subUrlParts.Length == 2
                         && long.TryParse(subUrlParts[1], out long id)

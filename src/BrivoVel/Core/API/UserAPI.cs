@@ -37,15 +37,14 @@ namespace BrivoVel.Core.API
         {
             string[] parts = args.SubUrlParts;
 
-            // user
             if (parts.Length > 0 && parts[0] == Name)
             {
-                #region user
+                #region Profile
                 // The profile routes come before the admin check, so every role reaches them with
                 // exactly two parts, "user/profile".
                 if (args.HttpMethod == "GET" && parts.Length == 2 && parts[1] == "profile")
                 {
-                    #region GET - profil
+                    #region GET - profile
 
                     return SetResponse(LoggedUser);
 
@@ -53,7 +52,7 @@ namespace BrivoVel.Core.API
                 }
                 else if (args.HttpMethod == "PUT" && parts.Length == 2 && parts[1] == "profile")
                 {
-                    #region PUT - profil
+                    #region PUT - profile
 
                     User user;
                     // Id, role and status come from the signed-in account, not from the request,
@@ -96,7 +95,7 @@ namespace BrivoVel.Core.API
                         // return false and drop to the unhandled return.
                         if(parts.Length == 1)
                         {
-                            #region GET - lista
+                            #region GET - list
 
                             List<User> list;
                             if (LoadList(out list))
@@ -108,7 +107,7 @@ namespace BrivoVel.Core.API
                         }
                         else if(parts.Length == 2 && long.TryParse(parts[1], out id))
                         {
-                            #region GET - detalii
+                            #region GET - details
 
                             User user = new User() { Id = id };
 
@@ -124,7 +123,7 @@ namespace BrivoVel.Core.API
                     #region POST
                     else if (args.HttpMethod == "POST" && parts.Length == 2)
                     {
-                        #region POST - adaugare
+                        #region POST - add
 
                         // Only the path segments "admin", "employee" and "provider" map to a role;
                         // any other leaves None and the request falls through unhandled.
@@ -174,22 +173,22 @@ namespace BrivoVel.Core.API
                             {
                                 #region PUT - edit
 
-                                User user2;
+                                User editedUser;
                                 // Role and status are taken from the stored account, so an edit
                                 // never changes them; only block, active and delete do.
-                                List<APIResponseError> errors = GetValidUser(args.Parameters, out user2, id, user.Role, user.Status, false);
+                                List<APIResponseError> errors = GetValidUser(args.Parameters, out editedUser, id, user.Role, user.Status, false);
 
-                                if (errors.Count == 0 && !Save(user2))
+                                if (errors.Count == 0 && !Save(editedUser))
                                 {
                                     return false;
                                 }
 
-                                return SetResponse(user2, errors);
+                                return SetResponse(editedUser, errors);
                                 #endregion
                             }
                             else if (parts[2] == "active" && user.Status == UserStatus.Blocked)
                             {
-                                #region PUT - activ
+                                #region PUT - active
 
                                 user.Status = UserStatus.Active;
 
@@ -204,7 +203,7 @@ namespace BrivoVel.Core.API
                             }
                             else if (parts[2] == "block" && user.Status == UserStatus.Active)
                             {
-                                #region PUT - blochează
+                                #region PUT - block
 
                                 user.Status = UserStatus.Blocked;
 
@@ -223,7 +222,7 @@ namespace BrivoVel.Core.API
                     #region DELETE
                     else if (args.HttpMethod == "DELETE" && parts.Length == 2 && long.TryParse(parts[1], out id))
                     {
-                        #region DELETE - șterge
+                        #region DELETE - delete
 
                         User user = GetUserById(id);
 
@@ -306,8 +305,6 @@ private bool LoadList(out List<User> list)
 /// </summary>
 private bool Load(User user)
 {
-    #region Source
-
     bool exists = false;
 
     View.Connection.Open();
@@ -370,8 +367,6 @@ private bool Load(User user)
     }
 
     return exists;
-
-    #endregion
 }
 
 /// <summary>
@@ -465,51 +460,51 @@ private List<APIResponseError> GetValidUser(NameValueCollection parameters, out 
         errors.Add(new APIResponseError("phone_number", View.ResourceManager.GetString("invalidPhoneNumberError")));
     }
 
-    string numberStr = string.Empty;
+    string idText = string.Empty;
 
     // Employees must always name an existing unit, even on a profile edit, though the profile
     // route then replaces it with the stored unit.
     if (userRole == UserRole.Employee)
     {
-        numberStr = parameters.AllKeys.Contains("unit_id") ? parameters["unit_id"].Trim() : string.Empty;
+        idText = parameters.AllKeys.Contains("unit_id") ? parameters["unit_id"].Trim() : string.Empty;
 
-        long number = -1;
+        long unitId = -1;
 
-        if (numberStr.Length == 0)
+        if (idText.Length == 0)
         {
             errors.Add(new APIResponseError("unit_id", View.ResourceManager.GetString("requiredError")));
         }
-        else if (!long.TryParse(numberStr, out number))
+        else if (!long.TryParse(idText, out unitId))
         {
             errors.Add(new APIResponseError("unit_id", View.ResourceManager.GetString("incorrectIdError")));
         }
-        else if (!Validator.IsUnitIdExists(View.Connection, number))
+        else if (!Validator.IsUnitIdExists(View.Connection, unitId))
         {
             errors.Add(new APIResponseError("unit_id", View.ResourceManager.GetString("unitNotExistsError")));
         }
         else
         {
-            user.Unit = new Unit() { Id = number };
+            user.Unit = new Unit() { Id = unitId };
         }
     }
     else if (userRole == UserRole.Provider && !basicEdit)
     {
-        numberStr = parameters.AllKeys.Contains("provider_id") ? parameters["provider_id"].Trim() : string.Empty;
+        idText = parameters.AllKeys.Contains("provider_id") ? parameters["provider_id"].Trim() : string.Empty;
 
-        long number = -1;
+        long providerId = -1;
 
-        if (numberStr.Length == 0)
+        if (idText.Length == 0)
         {
             errors.Add(new APIResponseError("provider_id", View.ResourceManager.GetString("requiredError")));
         }
-        else if (!long.TryParse(numberStr, out number))
+        else if (!long.TryParse(idText, out providerId))
         {
             errors.Add(new APIResponseError("provider_id", View.ResourceManager.GetString("incorrectIdError")));
         }
         else
         {
             Provider provider;
-            if (!Validator.IsProviderIdExists(View.Connection, number, out provider))
+            if (!Validator.IsProviderIdExists(View.Connection, providerId, out provider))
             {
                 errors.Add(new APIResponseError("provider_id", View.ResourceManager.GetString("providerNotExistsError")));
             }
@@ -632,9 +627,9 @@ private User GetUserById(long id)
     {
         using (SQLiteCommand command = new SQLiteCommand(View.Connection))
         {
-            string sbSelect = "SELECT COUNT(*) FROM cr AS c WHERE c.employee_id = u.id AND c.status_id != @c_status_id";
+            string crCountQuery = "SELECT COUNT(*) FROM cr AS c WHERE c.employee_id = u.id AND c.status_id != @c_status_id";
 
-            command.CommandText = @"SELECT u.role_id, u.status_id, (" + sbSelect + @")
+            command.CommandText = @"SELECT u.role_id, u.status_id, (" + crCountQuery + @")
 FROM user AS u WHERE u.id = @id AND u.status_id != @status_id";
 
             command.Parameters.AddWithValue("id", id);
