@@ -95,7 +95,7 @@ namespace BrivoVel.Core
                             "SET status_id=@status_id, modify_date=@modify_date " +
                             "WHERE id IN (" + String.Join(",", CRIdsForArchiving) + ")";
 
-                        command.Parameters.AddWithValue("status_id", 12);
+                        command.Parameters.AddWithValue("status_id", (int)Views.Classes.CRStatus.Archived);
                         command.Parameters.AddWithValue("modify_date", now);
 
                         command.ExecuteNonQuery();
@@ -107,7 +107,7 @@ namespace BrivoVel.Core
                         {
                             command.Transaction = transaction;
                             command.CommandText = "INSERT INTO cr_history (status_id, cr_id, date) VALUES (@status_id, @cr_id, @date)";
-                            command.Parameters.AddWithValue("status_id", 12);
+                            command.Parameters.AddWithValue("status_id", (int)Views.Classes.CRStatus.Archived);
                             command.Parameters.AddWithValue("cr_id", id);
                             command.Parameters.AddWithValue("date", now);
 

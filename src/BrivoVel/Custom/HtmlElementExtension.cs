@@ -51,22 +51,22 @@ namespace BrivoVel.Custom
             }
 
             List<string> styles = new List<string>();
-            string[] styles2 = element.Style.Trim().Split(';');
+            string[] currentStyles = element.Style.Trim().Split(';');
 
-            for (int i = 0; i < styles2.Length; i++)
+            for (int i = 0; i < currentStyles.Length; i++)
             {
-                styles2[i] = styles2[i].Trim();
+                currentStyles[i] = currentStyles[i].Trim();
 
-                if (styles2[i].Length > 0)
+                if (currentStyles[i].Length > 0)
                 {
 
-                    if (styles2[i].Split(':')[0] == styleName)
+                    if (currentStyles[i].Split(':')[0] == styleName)
                     {
                         styles.Add(styleName + ":" + styleValue);
                     }
                     else
                     {
-                        styles.Add(styles2[i]);
+                        styles.Add(currentStyles[i]);
                     }
                 }
             }
@@ -83,15 +83,15 @@ namespace BrivoVel.Custom
             {
                 styleName = styleName.Trim();
                 List<string> styles = new List<string>();
-                string[] styles2 = element.Style.Trim().Split(';');
+                string[] currentStyles = element.Style.Trim().Split(';');
 
-                for (int i = 0; i < styles2.Length; i++)
+                for (int i = 0; i < currentStyles.Length; i++)
                 {
-                    styles2[i] = styles2[i].Trim();
+                    currentStyles[i] = currentStyles[i].Trim();
 
-                    if (styles2[i].Length > 0 && styles2[i].Split(':')[0] != styleName)
+                    if (currentStyles[i].Length > 0 && currentStyles[i].Split(':')[0] != styleName)
                     {
-                        styles.Add(styles2[i]);
+                        styles.Add(currentStyles[i]);
                     }
                 }
 

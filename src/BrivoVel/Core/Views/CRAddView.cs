@@ -88,7 +88,7 @@ namespace BrivoVel.Core.Views
 
         /// <summary>
         /// Removes from Providers every non-deleted provider that already has a request under
-        /// ClonedCR.Parent in a status other than Cancelled, Closed or Deleted. Requires
+        /// ClonedCR.Parent in a status other than Archived, Rejected or Deleted. Requires
         /// ClonedCR.Parent to be set.
         /// </summary>
         private bool ExcludeProvidersForClone()

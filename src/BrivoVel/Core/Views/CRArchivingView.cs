@@ -8,8 +8,8 @@ using System.Windows.Forms;
 namespace BrivoVel.Core.Views
 {
     /// <summary>
-    /// Screen where an administrator sets, for each request status, how many days requests are kept
-    /// before archiving; each value must lie in MinTime..MaxTime.
+    /// Screen where an administrator sets, for each request status, how many minutes requests are
+    /// kept before archiving; each value must lie in MinTime..MaxTime.
     /// </summary>
     public class CRArchivingView : LayoutMainView
     {
@@ -41,7 +41,7 @@ namespace BrivoVel.Core.Views
             SaveLink.Click += SaveLink_Click;
 
             // The input ids are status_draw, status_rejected and status_received, and the markup
-            // and GetValidCR use the same ids.
+            // and GetValidTimes use the same ids.
             SetInputValueById("status_draw", View.CrArchiving[CRStatus.Draft]);
             SetInputValueById("status_rejected", View.CrArchiving[CRStatus.Rejected]);
             SetInputValueById("status_received", View.CrArchiving[CRStatus.Received]);
@@ -65,7 +65,7 @@ namespace BrivoVel.Core.Views
 
             // Save runs only when all three fields are valid, because && short-circuits; on a
             // database failure the view stays open with the entered values.
-            if (GetValidCR(out data) && Save(data))
+            if (GetValidTimes(out data) && Save(data))
             {
                 OnChangeView(this);
             }
@@ -81,7 +81,7 @@ namespace BrivoVel.Core.Views
         /// Checks every field even after one fails, so all errors show at once; result holds only
         /// the fields that passed and is complete only when true is returned.
         /// </summary>
-        protected bool GetValidCR(out Dictionary<CRStatus, int> result)
+        protected bool GetValidTimes(out Dictionary<CRStatus, int> result)
         {
             bool isFormValid = true;
             result = new Dictionary<CRStatus, int>();
@@ -100,7 +100,7 @@ namespace BrivoVel.Core.Views
 
             // Reset before each field so a value parsed for an earlier field never leaks into the
             // next; TryParse overwrites it anyway on success.
-            int cost = -1;
+            int minutes = -1;
 
             if (time.Length == 0)
             {
@@ -108,7 +108,7 @@ namespace BrivoVel.Core.Views
                 statusDraftError.InnerText = View.ResourceManager.GetString("requiredError");
                 isFormValid = false;
             }
-            else if (!int.TryParse(time, out cost) || cost < MinTime || cost > MaxTime)
+            else if (!int.TryParse(time, out minutes) || minutes < MinTime || minutes > MaxTime)
             {
                 statusDraft.AddClass("is-invalid");
                 statusDraftError.InnerText = string.Format(View.ResourceManager.GetString("rangeOfNumbersError"), MinTime, MaxTime);
@@ -116,7 +116,7 @@ namespace BrivoVel.Core.Views
             }
             else
             {
-                result.Add(CRStatus.Draft, cost);
+                result.Add(CRStatus.Draft, minutes);
                 // Only the invalid class is removed; the error text stays in the element and is
                 // hidden by the markup's styling.
                 statusDraft.RemoveClass("is-invalid");
@@ -125,7 +125,7 @@ namespace BrivoVel.Core.Views
             //Rejected
             time = GetInputValueById("status_rejected").Trim();
 
-            cost = -1;
+            minutes = -1;
 
             if (time.Length == 0)
             {
@@ -133,7 +133,7 @@ namespace BrivoVel.Core.Views
                 statusRejectedError.InnerText = View.ResourceManager.GetString("requiredError");
                 isFormValid = false;
             }
-            else if (!int.TryParse(time, out cost) || cost < MinTime || cost > MaxTime)
+            else if (!int.TryParse(time, out minutes) || minutes < MinTime || minutes > MaxTime)
             {
                 statusRejected.AddClass("is-invalid");
                 statusRejectedError.InnerText = string.Format(View.ResourceManager.GetString("rangeOfNumbersError"), MinTime, MaxTime);
@@ -141,14 +141,14 @@ namespace BrivoVel.Core.Views
             }
             else
             {
-                result.Add(CRStatus.Rejected, cost);
+                result.Add(CRStatus.Rejected, minutes);
                 statusRejected.RemoveClass("is-invalid");
             }
 
             //Received
             time = GetInputValueById("status_received").Trim();
 
-            cost = -1;
+            minutes = -1;
 
             if (time.Length == 0)
             {
@@ -156,7 +156,7 @@ namespace BrivoVel.Core.Views
                 statusReceivedError.InnerText = View.ResourceManager.GetString("requiredError");
                 isFormValid = false;
             }
-            else if (!int.TryParse(time, out cost) || cost < MinTime || cost > MaxTime)
+            else if (!int.TryParse(time, out minutes) || minutes < MinTime || minutes > MaxTime)
             {
                 statusReceived.AddClass("is-invalid");
                 statusReceivedError.InnerText = string.Format(View.ResourceManager.GetString("rangeOfNumbersError"), MinTime, MaxTime);
@@ -164,7 +164,7 @@ namespace BrivoVel.Core.Views
             }
             else
             {
-                result.Add(CRStatus.Received, cost);
+                result.Add(CRStatus.Received, minutes);
                 statusReceived.RemoveClass("is-invalid");
             }
 

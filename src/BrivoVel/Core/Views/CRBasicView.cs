@@ -165,7 +165,7 @@ namespace BrivoVel.Core.Views
                             command.Transaction = transaction;
                             command.CommandText = "INSERT INTO cr_history (status_id, cr_id, user_id, date) VALUES (@status_id, @cr_id, @user_id, @date)";
                             command.Parameters.AddWithValue("status_id", (int)cr.Status);
-                            command.Parameters.AddWithValue("cr_id", (long)id);
+                            command.Parameters.AddWithValue("cr_id", id);
                             command.Parameters.AddWithValue("user_id", LayoutView.LoggedUser.Id);
                             command.Parameters.AddWithValue("date", date);
                             command.ExecuteNonQuery();

@@ -223,7 +223,6 @@ namespace BrivoVel.Core.Views
                     command.Parameters.AddWithValue("cr_id", cr.Id);
                     command.Parameters.AddWithValue("user_id", LayoutView.LoggedUser.Id);
                     command.Parameters.AddWithValue("date", DateTime.Now);
-                    command.Parameters.AddWithValue("date", DateTime.Now);
                     command.ExecuteNonQuery();
                 }
 

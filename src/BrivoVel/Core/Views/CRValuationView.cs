@@ -20,7 +20,6 @@ namespace BrivoVel.Core.Views
 
         public CRValuationView() : base()
         {
-            // Fixed view id, kept apart from the other views (the dashboard uses 6).
             Id = 22;
             Name = CRValuationName;
         }
@@ -149,15 +148,15 @@ namespace BrivoVel.Core.Views
                 isValid = false;
             }
             else if (!decimal.TryParse(manDaysString.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator), out manDaysNumber)
-                || manDaysNumber.CompareTo(new decimal(1, 0, 0, false, 1)) < 0
-                || manDaysNumber.CompareTo(new decimal(100000, 0, 0, false, 2)) > 0
+                || manDaysNumber.CompareTo(0.1m) < 0
+                || manDaysNumber.CompareTo(1000.00m) > 0
             )
             {
                 manDaysEl.AddClass("is-invalid");
                 manDaysErrorEl.InnerText = string.Format(
                     View.ResourceManager.GetString("rangeOfNumbersError"),
-                    ToNumber(new decimal(1, 0, 0, false, 1)),
-                    ToNumber(new decimal(100000, 0, 0, false, 2))
+                    ToNumber(0.1m),
+                    ToNumber(1000.00m)
                 );
                 isValid = false;
             }

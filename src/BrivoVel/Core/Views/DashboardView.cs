@@ -30,9 +30,9 @@ namespace BrivoVel.Core.Views
             Name = DashboardName;
             // Status ids are joined into SQL lists once. They come from enum values, not user
             // input, so they are concatenated into the queries. Employees see everything except
-            // these two statuses.
+            // archived requests.
             EmployeeCRNoStatuses = ((int)Classes.CRStatus.Archived) + ", " + ((int)Classes.CRStatus.Archived);
-            // Providers only see requests at or after the pricing stage.
+            // Providers see only approved, to order, forwarded, in process and priced requests.
             ProviderCRStatuses = ((int)Classes.CRStatus.Approved) + ", " + ((int)Classes.CRStatus.ToOrder) + ", "
                 + ((int)Classes.CRStatus.Forwarded) + ", " + ((int)Classes.CRStatus.Process) + ", "
                 + ((int)Classes.CRStatus.Priced);
@@ -54,12 +54,12 @@ namespace BrivoVel.Core.Views
             // Every indexer below throws KeyNotFoundException if its status was not pre-filled by
             // GetStatusIdsByUser for this role. Statuses with no requests show 0 because of that
             // pre-fill.
-            Dictionary<int, int> cs = GetCRStatusesStatistics();
-            HTMLView.Document.GetElementById("cr_approved").InnerText = cs[(int)Classes.CRStatus.Approved].ToString();
-            HTMLView.Document.GetElementById("cr_forwarded").InnerText = cs[(int)Classes.CRStatus.Forwarded].ToString();
-            HTMLView.Document.GetElementById("cr_priced").InnerText = cs[(int)Classes.CRStatus.Priced].ToString();
-            HTMLView.Document.GetElementById("cr_to_order").InnerText = cs[(int)Classes.CRStatus.ToOrder].ToString();
-            HTMLView.Document.GetElementById("cr_process").InnerText = cs[(int)Classes.CRStatus.Process].ToString();
+            Dictionary<int, int> statusCounts = GetCRStatusesStatistics();
+            HTMLView.Document.GetElementById("cr_approved").InnerText = statusCounts[(int)Classes.CRStatus.Approved].ToString();
+            HTMLView.Document.GetElementById("cr_forwarded").InnerText = statusCounts[(int)Classes.CRStatus.Forwarded].ToString();
+            HTMLView.Document.GetElementById("cr_priced").InnerText = statusCounts[(int)Classes.CRStatus.Priced].ToString();
+            HTMLView.Document.GetElementById("cr_to_order").InnerText = statusCounts[(int)Classes.CRStatus.ToOrder].ToString();
+            HTMLView.Document.GetElementById("cr_process").InnerText = statusCounts[(int)Classes.CRStatus.Process].ToString();
 
             // Employees and admins get the early and late stages. Providers see only the five
             // shared counts above.
@@ -67,13 +67,13 @@ namespace BrivoVel.Core.Views
                 || LayoutView.LoggedUser.Role == Classes.UserRole.Admin
             )
             {
-                HTMLView.Document.GetElementById("cr_draft").InnerText = cs[(int)Classes.CRStatus.Draft].ToString();
-                HTMLView.Document.GetElementById("cr_new").InnerText = cs[(int)Classes.CRStatus.New].ToString();
-                HTMLView.Document.GetElementById("cr_rejected").InnerText = cs[(int)Classes.CRStatus.Rejected].ToString();
-                HTMLView.Document.GetElementById("cr_to_complete").InnerText = cs[(int)Classes.CRStatus.ToComplete].ToString();
-                HTMLView.Document.GetElementById("cr_completed").InnerText = cs[(int)Classes.CRStatus.Completed].ToString();
-                HTMLView.Document.GetElementById("cr_finished").InnerText = cs[(int)Classes.CRStatus.Finished].ToString();
-                HTMLView.Document.GetElementById("cr_received").InnerText = cs[(int)Classes.CRStatus.Received].ToString();
+                HTMLView.Document.GetElementById("cr_draft").InnerText = statusCounts[(int)Classes.CRStatus.Draft].ToString();
+                HTMLView.Document.GetElementById("cr_new").InnerText = statusCounts[(int)Classes.CRStatus.New].ToString();
+                HTMLView.Document.GetElementById("cr_rejected").InnerText = statusCounts[(int)Classes.CRStatus.Rejected].ToString();
+                HTMLView.Document.GetElementById("cr_to_complete").InnerText = statusCounts[(int)Classes.CRStatus.ToComplete].ToString();
+                HTMLView.Document.GetElementById("cr_completed").InnerText = statusCounts[(int)Classes.CRStatus.Completed].ToString();
+                HTMLView.Document.GetElementById("cr_finished").InnerText = statusCounts[(int)Classes.CRStatus.Finished].ToString();
+                HTMLView.Document.GetElementById("cr_received").InnerText = statusCounts[(int)Classes.CRStatus.Received].ToString();
                 HTMLView.Document.GetElementById("cr_draft_row").Show();
                 HTMLView.Document.GetElementById("cr_new_row").Show();
                 HTMLView.Document.GetElementById("cr_rejected_row").Show();
@@ -96,10 +96,10 @@ namespace BrivoVel.Core.Views
                     HTMLView.Document.GetElementById("units_count").InnerText = CountUnits().ToString();
                     HTMLView.Document.GetElementById("users_count").InnerText = CountUsers().ToString();
 
-                    Dictionary<int, int> rs = GetUserRolesStatistics();
-                    HTMLView.Document.GetElementById("role_admin").InnerText = rs[(int)Classes.UserRole.Admin].ToString();
-                    HTMLView.Document.GetElementById("role_employe").InnerText = rs[(int)Classes.UserRole.Employee].ToString();
-                    HTMLView.Document.GetElementById("role_provider").InnerText = rs[(int)Classes.UserRole.Provider].ToString();
+                    Dictionary<int, int> roleCounts = GetUserRolesStatistics();
+                    HTMLView.Document.GetElementById("role_admin").InnerText = roleCounts[(int)Classes.UserRole.Admin].ToString();
+                    HTMLView.Document.GetElementById("role_employe").InnerText = roleCounts[(int)Classes.UserRole.Employee].ToString();
+                    HTMLView.Document.GetElementById("role_provider").InnerText = roleCounts[(int)Classes.UserRole.Provider].ToString();
 
                     HTMLView.Document.GetElementById("providers_row").Show();
                     HTMLView.Document.GetElementById("units_row").Show();
@@ -107,9 +107,9 @@ namespace BrivoVel.Core.Views
                     HTMLView.Document.GetElementById("users_title_row").Show();
                     HTMLView.Document.GetElementById("users_details_row").Show();
 
-                    // Period is one of the statuses hidden from employees, so its count is shown
-                    // only to admins.
-                    HTMLView.Document.GetElementById("cr_archive").InnerText = cs[(int)Classes.CRStatus.Archived].ToString();
+                    // Archived is the status hidden from employees, so its count is shown only to
+                    // admins.
+                    HTMLView.Document.GetElementById("cr_archive").InnerText = statusCounts[(int)Classes.CRStatus.Archived].ToString();
                     HTMLView.Document.GetElementById("cr_archive_row").Show();
                 }
             }
@@ -157,8 +157,8 @@ namespace BrivoVel.Core.Views
 
         /// <summary>
         /// Counts requests visible to the current role: an employee's own requests, a provider's
-        /// priced-onward requests, or all non-archived requests for everyone else. Returns 0 on any
-        /// error.
+        /// requests in the provider statuses, or all non-archived requests for everyone else.
+        /// Returns 0 on any error.
         /// </summary>
         private int CountCRs()
         {

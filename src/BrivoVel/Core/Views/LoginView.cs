@@ -35,7 +35,7 @@ namespace BrivoVel.Core.Views
             LoginButton.Click += LoginButton_Click;
 
             UsernameInput = HTMLView.Document.GetElementById("username");
-            // Enter (key code 13) in either field submits the form, as the sign-in button does.
+            // Enter in either field submits the form, as the sign-in button does.
             UsernameInput.KeyUp += Input_KeyUp;
 
             PasswordInput = HTMLView.Document.GetElementById("password");
@@ -49,7 +49,7 @@ namespace BrivoVel.Core.Views
 
         private void Input_KeyUp(object sender, HtmlElementEventArgs e)
         {
-            if (e.KeyPressedCode == 13)
+            if (e.KeyPressedCode == (int)Keys.Enter)
             {
                 // Called with null event args, so LoginButton_Click must guard before touching e.
                 LoginButton_Click(sender, null);
@@ -81,9 +81,8 @@ namespace BrivoVel.Core.Views
             // LOWER(username), so sign-in ignores case.
             string username = GetInputValueById("username").Trim().ToLower();
             string password = GetInputValueById("password");
-            // Despite its name, isFormValid set to true means an error was found; the user lookup
-            // and sign-in run only while it stays false.
-            bool isFormValid = false;
+            // The user lookup and sign-in run only while no error was found.
+            bool hasErrors = false;
 
             if (username.Length == 0)
             {
@@ -99,14 +98,14 @@ namespace BrivoVel.Core.Views
             {
                 PasswordInput.AddClass("is-invalid");
                 passwordError.InnerText = View.ResourceManager.GetString("requiredError");
-                isFormValid = true;
+                hasErrors = true;
             }
             else
             {
                 PasswordInput.RemoveClass("is-invalid");
             }
 
-            if (!isFormValid)
+            if (!hasErrors)
             {
                 // An empty username still reaches the lookup when a password was given, and then
                 // fails with the general sign-in error.
@@ -118,17 +117,17 @@ namespace BrivoVel.Core.Views
                 {
                     formError.AddClass("d-block");
                     formError.InnerText = View.ResourceManager.GetString("loginError");
-                    isFormValid = true;
+                    hasErrors = true;
                 }
                 else if (user.Status == UserStatus.Blocked)
                 {
                     formError.AddClass("d-block");
                     formError.InnerText = View.ResourceManager.GetString("userBlockedError");
-                    isFormValid = true;
+                    hasErrors = true;
                 }
             }
 
-            if (!isFormValid)
+            if (!hasErrors)
             {
                 LayoutView.LoggedUser = user;
                 OnChangeView(DashboardName);

@@ -183,8 +183,8 @@ namespace BrivoVel.Core.Views
 
             if (Delete(id))
             {
-                var user = Units.First(x => x.Id == id);
-                Units.Remove(user);
+                var unit = Units.First(x => x.Id == id);
+                Units.Remove(unit);
 
                 RowToDelete.Click -= new HtmlElementEventHandler(Delete_Click);
                 RowToDelete.Remove();

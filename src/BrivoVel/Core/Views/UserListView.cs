@@ -364,8 +364,8 @@ namespace BrivoVel.Core.Views
 
                     // Counts the user's change requests that are not archived. Archived ones do
                     // not block deletion.
-                    string tmp = "SELECT COUNT(*) FROM cr AS c WHERE c.employee_id = u.id AND c.status_id != @c_status_id";
-                    cm.CommandText = "SELECT u.id, u.status_id, u.role_id, u.username, u.first_name, u.last_name, (" + tmp + ") FROM user AS u";
+                    string crCountQuery = "SELECT COUNT(*) FROM cr AS c WHERE c.employee_id = u.id AND c.status_id != @c_status_id";
+                    cm.CommandText = "SELECT u.id, u.status_id, u.role_id, u.username, u.first_name, u.last_name, (" + crCountQuery + ") FROM user AS u";
                     // The conditions list always has the status condition, so the WHERE clause is
                     // never empty.
                     cm.CommandText += " WHERE " + string.Join(" AND ", conditions);

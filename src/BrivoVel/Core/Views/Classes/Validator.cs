@@ -10,7 +10,7 @@ namespace BrivoVel.Core.Views.Classes
         {
             try
             {
-                MailAddress m = new MailAddress(email);
+                new MailAddress(email);
                 return Regex.IsMatch(email, @"^.+@.+\..{2,}$");
             }
             catch
@@ -29,20 +29,20 @@ namespace BrivoVel.Core.Views.Classes
             return Regex.IsMatch(firstName, @"^[\p{L}]{1}[-\p{L}\s\\\']*$", RegexOptions.IgnoreCase);
         }
 
-        public static bool IsValidLastName(string lastname)
+        public static bool IsValidLastName(string lastName)
         {
-            return Regex.IsMatch(lastname, @"^[\p{L}]{1}[-\p{L}\s\\\']*$", RegexOptions.IgnoreCase);
+            return Regex.IsMatch(lastName, @"^[\p{L}]{1}[-\p{L}\s\\\']*$", RegexOptions.IgnoreCase);
         }
 
         public static bool IsValidPhoneNumber(string phoneNumber)
         {
-            var num = phoneNumber.Count(x => char.IsDigit(x));
-            return Regex.IsMatch(phoneNumber, @"^[-\+\(\)0-9\s]+$", RegexOptions.IgnoreCase) && num >= 9 && num <= 13;
+            var digitCount = phoneNumber.Count(x => char.IsDigit(x));
+            return Regex.IsMatch(phoneNumber, @"^[-\+\(\)0-9\s]+$", RegexOptions.IgnoreCase) && digitCount >= 9 && digitCount <= 13;
         }
 
-        public static bool IsValidDecimal(string value, int max1, int max2)
+        public static bool IsValidDecimal(string value, int maxIntegerDigits, int maxFractionDigits)
         {
-            return Regex.IsMatch(value, @"^[0-9]{1," + max1 + @"}(\.[0-9]{1," + max2 + @"})?$", RegexOptions.IgnoreCase);
+            return Regex.IsMatch(value, @"^[0-9]{1," + maxIntegerDigits + @"}(\.[0-9]{1," + maxFractionDigits + @"})?$", RegexOptions.IgnoreCase);
         }
 
         public static bool IsValidName(string name)
@@ -264,12 +264,12 @@ namespace BrivoVel.Core.Views.Classes
             {
                 return IsProviderIdExists(connection, id, out provider) && id != clonedCR.Provider.Id;
             }
-            var usedProviders = GetUsedProviderIdsForClone(connection, clonedCR);
-            provider = usedProviders.FirstOrDefault(x => x.Id == id);
+            var availableProviders = GetAvailableProvidersForClone(connection, clonedCR);
+            provider = availableProviders.FirstOrDefault(x => x.Id == id);
             return provider != null;
         }
 
-        private static System.Collections.Generic.List<Provider> GetUsedProviderIdsForClone(System.Data.SQLite.SQLiteConnection connection, CR clonedCR)
+        private static System.Collections.Generic.List<Provider> GetAvailableProvidersForClone(System.Data.SQLite.SQLiteConnection connection, CR clonedCR)
         {
             var list = new System.Collections.Generic.List<Provider>();
             connection.Open();
