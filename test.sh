@@ -23,6 +23,6 @@ if [ -n "${DISPLAY:-}" ]; then
 else
     xvfb-run -a mono "$runner" BrivoVel.Tests.dll -noappdomain | tee /tmp/brivovel-tests.log
 fi
-# The runner's summary as the plain closing line: "N passed, N failed".
+# The runner's summary as the plain closing line: "tests: N passed, N failed, N skipped".
 sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' /tmp/brivovel-tests.log |
     awk '{ print "tests: " $1 - $2 - $3 - $4 " passed, " $2 + $3 " failed, " $4 " skipped" }'

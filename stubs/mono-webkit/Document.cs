@@ -116,10 +116,10 @@ namespace Mono.WebKit
             return null;
         }
 
-        public IElementCollection GetElementsByTagName(string id)
+        public IElementCollection GetElementsByTagName(string tagName)
         {
             List<Element> found = new List<Element>();
-            Element.Collect(this, id.ToLowerInvariant(), found);
+            Element.Collect(this, tagName.ToLowerInvariant(), found);
             return new NodeList(found);
         }
 

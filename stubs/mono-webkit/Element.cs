@@ -221,10 +221,10 @@ namespace Mono.WebKit
             get { return GetElementsByTagName("*"); }
         }
 
-        public IElementCollection GetElementsByTagName(string id)
+        public IElementCollection GetElementsByTagName(string tagName)
         {
             List<Element> found = new List<Element>();
-            Collect(this, id.ToLowerInvariant(), found);
+            Collect(this, tagName.ToLowerInvariant(), found);
             return new NodeList(found);
         }
 

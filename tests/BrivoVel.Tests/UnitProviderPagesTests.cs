@@ -164,9 +164,9 @@ namespace BrivoVel.Tests
             long acme = Id(app, "provider", "Acme"), globex = Id(app, "provider", "Globex");
             var statuses = new[] { 1, 2, 3, 4, 5, 6, 8, 12 };
             foreach (int status in statuses)
-                Cr(app, status, acme, 10m);
-            Cr(app, 1, acme, null);
-            Cr(app, 1, globex, 10m);
+                AddCR(app, status, acme, 10m);
+            AddCR(app, 1, acme, null);
+            AddCR(app, 1, globex, 10m);
 
             app.Open("edit_" + acme, "price");
             app.Type("price", "25.75");
@@ -185,8 +185,8 @@ namespace BrivoVel.Tests
             var app = UnitList();
             AddUnit(app, "Sales");
             long unit = Id(app, "unit", "Sales");
-            User(app, 1, unit, null);
-            User(app, 3, unit, null);
+            AddUser(app, 1, unit, null);
+            AddUser(app, 3, unit, null);
             app.Click("clear");
             Assert.Equal("1", app["item_" + unit].Children[1].InnerText);
             Assert.False(app.Has("delete_" + unit));
@@ -201,26 +201,26 @@ namespace BrivoVel.Tests
             app.Open("menu_providers", "filter_phrase");
             AddProvider(app, "Acme", "10");
             long provider = Id(app, "provider", "Acme");
-            User(app, 2, null, provider);
-            Cr(app, 13, provider, 10m);
+            AddUser(app, 2, null, provider);
+            AddCR(app, 13, provider, 10m);
             app.Click("clear");
             Assert.False(app.Has("delete_" + provider));
             app.Scalar("UPDATE user SET status_id = 3 WHERE provider_id = @p0", provider);
             app.Click("clear");
             Assert.True(app.Has("delete_" + provider));
-            Cr(app, 2, provider, 10m);
+            AddCR(app, 2, provider, 10m);
             app.Click("clear");
             Assert.False(app.Has("delete_" + provider));
         }
 
-        private static void User(App app, int status, long? unit, long? provider)
+        private static void AddUser(App app, int status, long? unit, long? provider)
         {
             app.Scalar("INSERT INTO user (status_id, role_id, unit_id, provider_id, username, password, salt, first_name, last_name, phone_number, email) " +
                 "VALUES (@p0, 3, @p1, @p2, @p3, 'x', 'x', 'A', 'B', '123456789', 'a@b.cd')",
                 status, (object)unit ?? DBNull.Value, (object)provider ?? DBNull.Value, Guid.NewGuid().ToString("N"));
         }
 
-        private static void Cr(App app, int status, long provider, decimal? price)
+        private static void AddCR(App app, int status, long provider, decimal? price)
         {
             app.Scalar("INSERT INTO cr (status_id, employee_id, provider_id, create_date, modify_date, number, name, description, reason, financial_sources, risk, price) " +
                 "VALUES (@p0, 1, @p1, @p2, @p2, @p3, 'n', 'd', 'r', 'f', 'k', @p4)",

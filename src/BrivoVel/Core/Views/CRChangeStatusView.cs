@@ -42,7 +42,7 @@ namespace BrivoVel.Core.Views
         /// </summary>
         public CRChangeStatusView()
         {
-            Id = 21u;
+            Id = 21;
             Name = CRChangeStatusName;
         }
         #endregion Constructors

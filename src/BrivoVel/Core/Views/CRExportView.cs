@@ -43,7 +43,7 @@ namespace BrivoVel.Core.Views
 		/// </summary>
 		public CRExportView()
 		{
-			Id = 24u;
+			Id = 24;
 			Name = CRExportName;
 		}
 

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace BrivoVel.Core.Views
 {
     /// <summary>
-    /// Base for screens that share the main layout. Holds the logged-in user for all views and
+    /// Base for both page layouts (main and empty). Holds the logged-in user for all views and
     /// fills in the page's CSS and script placeholders.
     /// </summary>
     public abstract class LayoutView : HTMLView

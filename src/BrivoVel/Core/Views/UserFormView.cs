@@ -110,7 +110,7 @@ namespace BrivoVel.Core.Views
             user.Email = GetInputValueById("email").Trim();
             user.PhoneNumber = GetInputValueById("phone_number").Trim();
             string password = GetInputValueById("password").Trim();
-            string confirmpassword = GetInputValueById("confirm_password").Trim();
+            string confirmPassword = GetInputValueById("confirm_password").Trim();
 
             HtmlElement usernameInput = HTMLView.Document.GetElementById("username");
             HtmlElement usernameMessage = HTMLView.Document.GetElementById("username_error");
@@ -348,13 +348,13 @@ namespace BrivoVel.Core.Views
                     passwordInput.RemoveClass("is-invalid");
 
                     /* Confirm password validation */
-                    if (confirmpassword.Length == 0)
+                    if (confirmPassword.Length == 0)
                     {
                         confirmPasswordInput.AddClass("is-invalid");
                         confirmPasswordMessage.InnerText = View.ResourceManager.GetString("requiredError");
                         valid = false;
                     }
-                    else if (confirmpassword != password)
+                    else if (confirmPassword != password)
                     {
                         confirmPasswordInput.AddClass("is-invalid");
                         confirmPasswordMessage.InnerText = View.ResourceManager.GetString("differentRepeatedPasswordError");

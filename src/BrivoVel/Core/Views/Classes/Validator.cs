@@ -278,9 +278,9 @@ namespace BrivoVel.Core.Views.Classes
                 using (var cmd = new System.Data.SQLite.SQLiteCommand(connection))
                 {
                     string statusIds =
-                        ((int)CRStatus.Rejected).ToString() +
-                        "," + ((int)CRStatus.Archived).ToString() +
-                        "," + ((int)CRStatus.Deleted).ToString();
+                        (int)CRStatus.Rejected +
+                        "," + (int)CRStatus.Archived +
+                        "," + (int)CRStatus.Deleted;
                     string subQuery = "SELECT COUNT(*) FROM cr WHERE cr.parent_id = @parent_id" +
                         " AND cr.provider_id = p.id AND cr.status_id NOT IN(" + statusIds + ")";
 
